@@ -1,0 +1,68 @@
+using System;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using System.Windows.Interop;
+using ElviRel.Auth;
+using ElviRel.Security;
+using ElviRel.Utils;
+
+namespace ElviRel.Comandos.Geral.CameraFOV
+{
+    /// <summary>
+    /// Manual mode is needed because the command controls any transactions itself; opening the
+    /// window starts none.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public class CameraFOVCmd : IExternalCommand
+    {
+        // VARIÁVEL ESTÁTICA: Isso impede de abrir várias janelas iguais.
+        public static CameraFovWindow ActiveWindow;
+
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            // The licence check comes before the login check, so an invalid licence returns Failed
+            // even when no one is logged in.
+            if (LicenseChecker.cjj() == null)
+            {
+                TaskDialog.Show("SISTEMA BLOQUEADO", "Licença Inválida.");
+                return Result.Failed;
+            }
+            if (AuthService.dst() == null)
+            {
+                TaskDialog.Show("Login Necessário", "Faça login no plugin primeiro.");
+                return Result.Cancelled;
+            }
+
+            try
+            {
+                // SE A JANELA JÁ EXISTE E ESTÁ ABERTA, TRAZ PRO TOPO (FOCO)
+                if (ActiveWindow != null && ActiveWindow.IsLoaded)
+                {
+                    ActiveWindow.Activate(); // Traz a janela pra frente
+                    return Result.Succeeded;
+                }
+
+                // SE NÃO EXISTE, CRIA UMA NOVA
+                ActiveWindow = new CameraFovWindow();
+
+                // Configura o dono da janela (para não sumir atrás do Revit)
+                var helper = new WindowInteropHelper(ActiveWindow);
+                // Owning the window by Revit's main handle keeps it above Revit and minimises it
+                // along with Revit.
+                helper.Owner = commandData.Application.MainWindowHandle;
+
+                // Abre sem travar o Revit (Show em vez de ShowDialog)
+                ActiveWindow.Show();
+
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                Logger.cix("Falha ao abrir a janela, verifique se respectivamente esta telec foi fechada", ex);
+                message = ex.Message;
+                return Result.Failed;
+            }
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using Autodesk.Revit.Attributes;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
+using Autodesk.Revit.DB.Mechanical;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using ElviRel.Auth;
+using ElviRel.Security;
+using System.Linq;
+using ElviRel.Utils;
+
+namespace ElviRel.Comandos.Geral.ColorirTags
+{
+    /// <summary>
+    /// Comando que abre a janela WPF do Colorir Tags, apos validar o token
+    /// e a licenca do usuario.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public class ColorirTagsCmd : IExternalCommand
+    {
+        /// <summary>Referencia a janela aberta para reativar em clique repetido.</summary>
+        private static ColorTagsWindow _dialog;
+
+        public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            // 1. Token valido.
+            if (LicenseChecker.ValidateToken() == null)
+            {
+                TaskDialog.Show(Module.Concessionaria.ColorirTagsAvisoTokenTitulo, Module.Concessionaria.ColorirTagsAvisoTokenConteudo);
+                return Result.Failed;
+            }
+
+            // 2. Sem licenca ativa nega.
+            if (AuthService.GetActiveLicense() == null)
+            {
+                TaskDialog.Show(Module.Concessionaria.ColorirTagsAvisoSemLicencaTitulo, Module.Concessionaria.ColorirTagsAvisoSemLicencaConteudo);
+                return Result.Cancelled;
+            }
+
+            try
+            {
+                // Reativa instancia aberta sem reabrir; janela fica nao-modal.
+                if (_dialog != null && _dialog.IsLoaded)
+                {
+                    _dialog.Activate();
+                    return Result.Succeeded;
+                }
+
+                _dialog = new ColorTagsWindow();
+                // Show (not ShowDialog) keeps Revit usable while the window is open, and the
+                // command returns straight away.
+                _dialog.Show();
+                return Result.Succeeded;
+            }
+            catch (Exception ex)
+            {
+                Logger.Append(Module.FluxoClassificador.FalhaAoAbrirPainel, ex);
+                message = ex.Message;
+                return Result.Failed;
+            }
+        }
+    }
+}
