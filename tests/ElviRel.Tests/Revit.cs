@@ -1,0 +1,12 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+
+namespace ElviRel.Tests
+{
+    /// <summary>Builds the stand-in Revit session a test runs a command in.</summary>
+    internal static class Revit
+    {
+        public static ExternalCommandData Session(Document doc = null) =>
+            new ExternalCommandData(new UIApplication(new UIDocument(doc ?? new Document())));
+    }
+}
