@@ -1,5 +1,9 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Xunit;
+
+// Tests change process-wide settings (PATH, AppData, the service address): run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ElviRel.Tests
 {
