@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
         {
             BuiltInCategory = builtIn;
             Name = name;
-            Id = new ElementId(-1000L - (long)builtIn);
+            Id = new ElementId((long)builtIn);
         }
 
         public ElementId Id { get; }
