@@ -32,7 +32,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                     StringCipher.DecryptString(Module.ConstantBlock13.Bytes, Module.dh.dux, Module.dg.duv));
                 return Result.Failed;
             }
-            if (ElviRel.Auth.AuthService.dst() == null)
+            if (!ElviRel.Auth.AuthService.dst())
             {
                 TaskDialog.Show(StringCipher.DecryptString(Module.ConstantBlock14.Bytes, Module.dh.dux, Module.dg.duv), 
                     StringCipher.DecryptString(Module.ConstantBlock15.Bytes, Module.dh.dux, Module.dg.duv));

@@ -66,14 +66,4 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 
         public string GetName() => LanguageManager.T(Translations.DimensionarCircuitos.Dialogs.HandlerName);
     }
-
-    /// <summary>
-    /// Lets picking accept only electrical equipment elements; references such as faces or edges
-    /// are always rejected.
-    /// </summary>
-    public class ElementCategoryFilter : ISelectionFilter
-    {
-        public bool AllowElement(Element e) => e.Category?.Id.Value == (long)BuiltInCategory.OST_ElectricalEquipment;
-        public bool AllowReference(Reference r, XYZ p) => false;
-    }
 }
