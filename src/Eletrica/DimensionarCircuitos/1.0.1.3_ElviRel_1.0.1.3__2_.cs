@@ -24,8 +24,8 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
     {
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            // Both gates run before anything touches the document; a null from either ends the
-            // command with a dialog, Failed for the first and Cancelled for the second.
+            // Both gates run before anything touches the document; no licence or no sign-in ends
+            // the command with a dialog, Failed for the first and Cancelled for the second.
             if (ElviRel.Security.LicenseChecker.cjj() == null)
             {
                 TaskDialog.Show(StringCipher.DecryptString(Module.ConstantBlock12.Bytes, Module.dh.dux, Module.dg.duv), 
