@@ -158,7 +158,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
             switch (options.BuilderMode)
             {
-                case ConduitGroupingMode.Straight:
+                case ConduitGroupingMode.IndividualDevices:
                     ConduitBuilder builder = new ConduitBuilder(_document, options, GetLevelAtElevation);
                     builder.Run(elements);
                     LastRunStatusMessage = builder.LastRunStatusMessage;
@@ -167,8 +167,8 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                     _trackedConduits.UnionWith(builder.CreatedConduits);
                     break;
 
-                case ConduitGroupingMode.Derivations:
-                case ConduitGroupingMode.MultiTray:
+                case ConduitGroupingMode.MultipleDevices:
+                case ConduitGroupingMode.DevicesInSpaces:
                     CreateTrayConduits(elements, options);
                     break;
 
@@ -192,7 +192,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             // Eixo para definir a direção da rota por andares
             XYZ endPoint = ConduitGeometry.OffsetPoint(origin, new XYZ(origin.X, origin.Y, targetHeight), options.ConduitOrientation);
             // Eixo para definir a direção por parede
-            endPoint = ConduitGeometry.ApplyRoutingAngle(origin, endPoint, options.WallAngle, forceMirrorCheck: true);
+            endPoint = ConduitGeometry.ApplyRoutingAngle(origin, endPoint, options.WallAngle, dontChangeZ: true);
 
             Level level = GetLevelAtElevation(origin.Z);
 
@@ -210,7 +210,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 // The plan leg starts as 1 m along X from the first leg's end, and is then rotated
                 // by the plan angle.
                 XYZ planPoint = new XYZ(endPoint.X + UnitUtils.ConvertToInternalUnits(1.0, UnitTypeId.Meters), endPoint.Y, endPoint.Z);
-                planPoint = ConduitGeometry.ApplyRoutingAngle(endPoint, planPoint, options.FloorPlanAngle, forceMirrorCheck: false);
+                planPoint = ConduitGeometry.ApplyRoutingAngle(endPoint, planPoint, options.FloorPlanAngle, dontChangeZ: false);
 
                 Conduit conduit2 = ConduitHelper.CreateConduit(_document, endPoint, planPoint, options.CeilingConduitTypeId, options.ConduitDiameter, level);
                 if (conduit2 != null)
@@ -281,7 +281,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                     // The other connectors are sorted from lowest to highest, and the
                     // representative is placed last so the chain ends at it. For example, with Z
                     // at 0.3, 1.2 and a representative at 0.8, the order is 0.3, 1.2, 0.8.
-                    var verticalPath = new List<(Element element, Connector connector)>(cluster.Where(c => c != cableTrayCable).OrderBy(c => c.connector.Origin.Z)) { cableTrayCable };
+                    var verticalPath = new List<(Element element, Connector connector)>(cluster.Where(c => c != cableTrayCable).OrderBy(c => c.conn.Origin.Z)) { cableTrayCable };
 
                     for (int i = 0; i < verticalPath.Count - 1; i++)
                     {

@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         OST_ElectricalFixtureTags, OST_ElectricalFixtures, OST_GenericAnnotation, OST_GenericModel,
         OST_LightingDeviceTags, OST_LightingDevices, OST_LightingFixtureTags, OST_LightingFixtures,
         OST_Lines, OST_Walls, OST_Windows,
+        OST_ConduitFitting,
     }
 
     public enum BuiltInParameter
