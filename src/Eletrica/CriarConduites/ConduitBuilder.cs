@@ -746,7 +746,8 @@ public partial class ConduitBuilder
             endpointCount,
             pairCount,
             droppedCount,
-            rejections.Count));
+            rejections.Count,
+            rejectionSummary));
 
         ElviRel.Utils.Logger.civ(string.Format(
             CultureInfo.InvariantCulture,
