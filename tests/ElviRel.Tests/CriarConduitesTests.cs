@@ -152,5 +152,30 @@ namespace ElviRel.Tests
             var ex = Assert.Throws<InvalidOperationException>(() => ConduitCommands.ValidateFamilyInstance(device));
             Assert.Equal("A família 'Luminária sem eletroduto' não possui conector de conduíte livre.", ex.Message);
         }
+
+        [Fact]
+        public void ConduitTypes_OfferTheirSegmentSizes_OrTheSizeTableMatchingTheirName()
+        {
+            var doc = new Document();
+            var segmento = doc.Add(new Segment { Name = "Segmento" });
+            foreach (double d in new[] { 0.1, 0.05, 0.1 })
+                segmento.AddSize(new MEPSize(d, d, d, true, true));
+            var curva45 = doc.Add(new FamilySymbol { Name = "Curva 45°" });
+            var comSegmento = doc.Add(new ConduitType { Name = "Eletroduto" });
+            comSegmento.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Segments, new RoutingPreferenceRule(segmento.Id, ""));
+            comSegmento.RoutingPreferenceManager.AddRule(RoutingPreferenceRuleGroupType.Elbows, new RoutingPreferenceRule(curva45.Id, ""));
+            doc.Add(new ConduitType { Name = "PVC Rigido_Leve" });
+            var tabelas = ConduitSizeSettings.GetConduitSizeSettings(doc);
+            tabelas.AddSize("Aço", new ConduitSize(0.3, 0.3, 0.3, 1, true, true));
+            tabelas.AddSize("Rigido Leve", new ConduitSize(0.2, 0.2, 0.2, 1, true, true));
+
+            var tipos = ConduitHelper.GetConduitTypes(doc);
+
+            Assert.Equal(new[] { "Eletroduto", "PVC Rigido_Leve" }, tipos.Select(t => t.TypeName));
+            Assert.Equal(new[] { 0.05, 0.1 }, tipos[0].AvailableDiameters);
+            Assert.Equal(AllowedBends._90And45Degrees, tipos[0].SupportedAngles);
+            Assert.Equal(new[] { 0.2 }, tipos[1].AvailableDiameters);
+            Assert.Equal(AllowedBends._90Degrees, tipos[1].SupportedAngles);
+        }
     }
 }

@@ -25,7 +25,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             private set
             {
                 _typeName = value;
-                OnPropertyChanged("Prop_TypeName");
+                OnPropertyChanged(nameof(TypeName));
             }
         }
         public IReadOnlyList<double> AvailableDiameters { get; }
