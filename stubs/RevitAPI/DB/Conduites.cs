@@ -9,11 +9,11 @@ using Autodesk.Revit.DB.Electrical;
 
 namespace Autodesk.Revit.DB
 {
-    public enum Domain { DomainUndefined, DomainHvac, DomainPiping, DomainElectrical, DomainCableTrayConduit }
+    public enum Domain { DomainHvac, DomainElectrical, DomainCableTrayConduit }
 
-    public enum ConnectorType { End, Curve, Physical, Logical, Reference }
+    public enum ConnectorType { End, Logical, Reference }
 
-    public enum RoutingPreferenceRuleGroupType { Segments, Elbows, Junctions, Crosses, Transitions, Unions }
+    public enum RoutingPreferenceRuleGroupType { Segments, Elbows }
 
     public partial class Transform
     {
@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
         public Domain Domain { get; }
         public ConnectorType ConnectorType { get; }
-        public XYZ Origin { get; set; }
+        public XYZ Origin { get; }
         public Transform CoordinateSystem { get; }
         public bool IsConnected => _links.Count > 0;
 
@@ -55,7 +55,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Connector> _items;
         public ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -123,15 +122,14 @@ namespace Autodesk.Revit.DB
 
     public static partial class UnitTypeId
     {
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet");
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters");
-        public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("autodesk.unit.unit:centimeters");
-        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters");
+        public static ForgeTypeId Meters { get; } = new ForgeTypeId("meters");
+        public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("centimeters");
+        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("millimeters");
     }
 
     public static partial class SpecTypeId
     {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("autodesk.spec.aec:length");
+        public static ForgeTypeId Length { get; } = new ForgeTypeId("length");
     }
 
     public static partial class UnitUtils
@@ -148,25 +146,21 @@ namespace Autodesk.Revit.DB
 
     public partial class FormatOptions
     {
-        public FormatOptions(ForgeTypeId unitTypeId) { UnitTypeId = unitTypeId; }
-        private ForgeTypeId UnitTypeId { get; }
-        public ForgeTypeId GetUnitTypeId() => UnitTypeId;
+        private readonly ForgeTypeId _unitTypeId;
+        public FormatOptions(ForgeTypeId unitTypeId) { _unitTypeId = unitTypeId; }
+        public ForgeTypeId GetUnitTypeId() => _unitTypeId;
     }
 
-    /// <summary>Stand-in: the document's units; lengths are shown in metres unless set.</summary>
+    /// <summary>Stand-in: the document's units; lengths are shown in metres.</summary>
     public partial class Units
     {
-        private readonly Dictionary<ForgeTypeId, FormatOptions> _options = new Dictionary<ForgeTypeId, FormatOptions>();
-        public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
-            _options.TryGetValue(specTypeId, out var o) ? o : new FormatOptions(UnitTypeId.Meters);
-        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions options) => _options[specTypeId] = options;
+        public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) => new FormatOptions(UnitTypeId.Meters);
     }
 
     public partial class RoutingPreferenceRule
     {
-        public RoutingPreferenceRule(ElementId mepPartId, string description) { MEPPartId = mepPartId; Description = description; }
+        public RoutingPreferenceRule(ElementId mepPartId, string description) { MEPPartId = mepPartId; }
         public ElementId MEPPartId { get; }
-        public string Description { get; }
     }
 
     public partial class RoutingPreferenceManager
@@ -187,13 +181,9 @@ namespace Autodesk.Revit.DB
         public MEPSize(double nominalDiameter, double innerDiameter, double outerDiameter, bool usedInSizeLists, bool usedInSizing)
         {
             NominalDiameter = nominalDiameter;
-            InnerDiameter = innerDiameter;
-            OuterDiameter = outerDiameter;
         }
 
         public double NominalDiameter { get; }
-        public double InnerDiameter { get; }
-        public double OuterDiameter { get; }
     }
 
     /// <summary>Stand-in: a segment type with its list of sizes.</summary>
