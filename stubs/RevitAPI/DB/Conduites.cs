@@ -109,41 +109,6 @@ namespace Autodesk.Revit.DB
         public Units GetUnits() => _units;
     }
 
-    public partial class ForgeTypeId : IEquatable<ForgeTypeId>
-    {
-        public ForgeTypeId(string typeId) { TypeId = typeId; }
-        public string TypeId { get; }
-        public bool Equals(ForgeTypeId other) => other is not null && other.TypeId == TypeId;
-        public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
-        public override int GetHashCode() => TypeId?.GetHashCode() ?? 0;
-        public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
-    }
-
-    public static partial class UnitTypeId
-    {
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("meters");
-        public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("centimeters");
-        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("millimeters");
-    }
-
-    public static partial class SpecTypeId
-    {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("length");
-    }
-
-    public static partial class UnitUtils
-    {
-        private static double FeetPer(ForgeTypeId unit) =>
-            unit == UnitTypeId.Meters ? 1 / 0.3048
-            : unit == UnitTypeId.Centimeters ? 1 / 30.48
-            : unit == UnitTypeId.Millimeters ? 1 / 304.8
-            : 1.0;
-
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * FeetPer(unitTypeId);
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / FeetPer(unitTypeId);
-    }
-
     public partial class FormatOptions
     {
         private readonly ForgeTypeId _unitTypeId;

@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (Revit is not on this machine): a panel's schedule view with its circuit
-// table, the circuits' apparent load per phase, and the unit conversion the phase balancer reads.
+// table and the circuits' apparent load per phase.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -13,26 +13,6 @@ namespace Autodesk.Revit.DB
         public int LastRowNumber { get; set; }
         public int FirstColumnNumber { get; set; }
         public int LastColumnNumber { get; set; }
-    }
-
-    public partial class ForgeTypeId
-    {
-        public ForgeTypeId(string typeId) { TypeId = typeId; }
-        public string TypeId { get; }
-
-        /// <summary>Stand-in: how many internal units (feet, kilograms, seconds) one of this unit is.</summary>
-        internal double InternalPerUnit { get; init; } = 1;
-    }
-
-    public static partial class UnitTypeId
-    {
-        // A volt-ampere is kg·m²/s³; in the feet-based internal units that is 1/0.3048² of one.
-        public static ForgeTypeId VoltAmperes { get; } = new ForgeTypeId("VoltAmperes") { InternalPerUnit = 1 / (0.3048 * 0.3048) };
-    }
-
-    public static partial class UnitUtils
-    {
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / unitTypeId.InternalPerUnit;
     }
 }
 
