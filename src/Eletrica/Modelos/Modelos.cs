@@ -68,15 +68,15 @@ namespace ElviRel.Comandos.Eletrica.Modelos
     public class EdgeOffsets
     {
         /// <summary>
-        /// The four edge points have no default and are null until set or loaded.
+        /// The four edge points start with their default offsets, so every dialog can read them.
         /// </summary>
-        public OffsetPoint direita { get; set; }
+        public OffsetPoint direita { get; set; } = new OffsetPoint { x = StringCipher.DecryptString(Blob26.Data26, CipherKey.Key, CipherIv.Iv), y = StringCipher.DecryptString(Blob27.Data27, CipherKey.Key, CipherIv.Iv) };
         
-        public OffsetPoint esquerda { get; set; }
+        public OffsetPoint esquerda { get; set; } = new OffsetPoint { x = StringCipher.DecryptString(Blob28.Data28, CipherKey.Key, CipherIv.Iv), y = StringCipher.DecryptString(Blob29.Data29, CipherKey.Key, CipherIv.Iv) };
         
-        public OffsetPoint cima { get; set; }
+        public OffsetPoint cima { get; set; } = new OffsetPoint { x = StringCipher.DecryptString(Blob30.Data30, CipherKey.Key, CipherIv.Iv), y = StringCipher.DecryptString(Blob31.Data31, CipherKey.Key, CipherIv.Iv) };
         
-        public OffsetPoint baixo { get; set; }
+        public OffsetPoint baixo { get; set; } = new OffsetPoint { x = StringCipher.DecryptString(Blob32.Data32, CipherKey.Key, CipherIv.Iv), y = StringCipher.DecryptString(Blob33.Data33, CipherKey.Key, CipherIv.Iv) };
     }
 
     public class OffsetPoint

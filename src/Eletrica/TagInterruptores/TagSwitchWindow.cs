@@ -61,8 +61,8 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
 
         private void TrocarPerfil(string perfil)
         {
-            // The profile name is used directly as the file name.
-            string caminho = Path.Combine(_pastaJson, perfil);
+            // Reads the file SalvarPerfilAtual writes for this profile.
+            string caminho = Path.Combine(_pastaJson, perfil == "padrao" ? "config_tags.json" : "config_tags_" + perfil + ".json");
             LightingSettings cfg = null;
             if (File.Exists(caminho))
             {
@@ -92,13 +92,13 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
             _configAtual = cfg;
             // The tag type is matched by its "Family: Type" display text; a profile naming a type
             // absent from this project leaves no tag selected.
-            var familyTagGeral = _tagsNoProjeto.FirstOrDefault(x => x.Name == cfg.nomeTag);
+            var familyTagGeral = _tagsNoProjeto.FirstOrDefault(x => x.Name == cfg.ultima_tag_geral);
             _tagGeralId = familyTagGeral != null ? familyTagGeral.Id : null;
         }
 
         private void BtnConfig_Click(object sender, RoutedEventArgs e)
         {
-            TagInterruptoresConfigwindow cfgWindow = new TagInterruptoresConfigwindow(_configAtual, _tagsNoProjeto);
+            JanelaTagInterruptores cfgWindow = new JanelaTagInterruptores(_configAtual, _tagsNoProjeto);
             cfgWindow.Owner = this;
             // Accepting the dialog writes the profile to disk at once; cancelling keeps the
             // previous settings.

@@ -19,9 +19,9 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
         private UIDocument _uidoc;
         private string _diretorioApp;
         /// <summary>
-        /// Relative path, combined with the assembly folder when loading.
+        /// File name, combined with the assembly folder when loading and saving.
         /// </summary>
-        private string _nomeArquivoConfig = ".kiro/specs/2026-04-08-elvirel-ates-revit-addin/tag_luminaria_config.json";
+        private string _nomeArquivoConfig = "tag_luminaria_config.json";
         
         private LightingSettings _configCarregada;
         private List<SymbolItem> ListaTagsDisponiveis;
@@ -149,10 +149,8 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
         {
             try
             {
-                // The saved file name is built from _nomeArquivoConfig, so it is not the path that
-                // CarregarConfiguracao reads.
-                string nomeSalvo = _nomeArquivoConfig == "Pronto para rodar." ? "tag_luminaria_config.json" : "tag_luminaria_config_" + _nomeArquivoConfig + ".json";
-                string caminhoCompleto = Path.Combine(_diretorioApp, nomeSalvo);
+                // Saves to the same file CarregarConfiguracao reads.
+                string caminhoCompleto = Path.Combine(_diretorioApp, _nomeArquivoConfig);
                 string novoJson = JsonSerializer.Serialize(_configCarregada, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(caminhoCompleto, novoJson);
             }

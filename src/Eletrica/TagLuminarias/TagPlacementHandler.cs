@@ -76,8 +76,8 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
                         // An orientation outside the four known values leaves both offsets at
                         // zero, so the tag sits on the fixture point.
                         double offsetXpx = 0, offsetYpx = 0;
-                        if (orientacao == "acima") { offsetXpx = ParseDecimal(ConfigAtual.offsets.cima.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.cima.y); }
-                        else if (orientacao == "abaixo") { offsetXpx = ParseDecimal(ConfigAtual.offsets.baixo.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.baixo.y); }
+                        if (orientacao == "cima") { offsetXpx = ParseDecimal(ConfigAtual.offsets.cima.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.cima.y); }
+                        else if (orientacao == "baixo") { offsetXpx = ParseDecimal(ConfigAtual.offsets.baixo.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.baixo.y); }
                         else if (orientacao == "esquerda") { offsetXpx = ParseDecimal(ConfigAtual.offsets.esquerda.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.esquerda.y); }
                         else if (orientacao == "direita") { offsetXpx = ParseDecimal(ConfigAtual.offsets.direita.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.direita.y); }
 

@@ -127,8 +127,8 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         // The group's direction, offsets and 4X4 status come only from this first
                         // fixture, even when it is later skipped as already tagged.
                         var t1 = listaTomadas[0];
-                        string dirRaw = GetFacingDirection(t1);
-                        XYZ direcaoVetor = GetDirectionVector(dirRaw);
+                        string dirRaw = GetFacingDirection(t1).ToUpperInvariant();
+                        XYZ direcaoVetor = GetDirectionVector(dirRaw.ToLowerInvariant());
 
                         // Verifica Metragem 4X4
                         bool is4x4 = false;

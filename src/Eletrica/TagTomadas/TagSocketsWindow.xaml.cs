@@ -163,7 +163,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
             _configAtual = novaConfig; // Atualiza a configuração ativa
 
             // Busca o TagGeral na lista com base no nome salvo ou padrão
-            _tagGeralId = _tagItems.FirstOrDefault(t => t.Name.Contains(_configAtual.tag_geral_nome))?.Id;
+            _tagGeralId = _tagItems.FirstOrDefault(t => _configAtual.ultima_tag_geral != null && t.Name.Contains(_configAtual.ultima_tag_geral))?.Id;
         }
 
         internal class TagItem
@@ -227,7 +227,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
             };
 
             // Se a execução foi bem-sucedida ou com erro, reativa o botão de execução.
-            if (message.StartsWith("Sucesso!") || message.StartsWith("Erro ao Tagear"))
+            if (message.StartsWith("Concluído") || message.StartsWith("Erro"))
             {
                 ApplyButton.IsEnabled = true;
             }
@@ -248,8 +248,8 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
 
             _revitHandler.ConfigAtual = _configAtual;
             _revitHandler.TagGeralId = _tagGeralId;
-            // Any state other than the Dupla radio being checked runs in 4x4 mode.
-            _revitHandler.Mode = SelectedModeRadio.IsChecked == true ? "Dupla" : "4x4";
+            // Any state other than the "Apenas novas" radio being checked replaces existing tags.
+            _revitHandler.Mode = SelectedModeRadio.IsChecked == true ? "apenas_novas" : "substituir";
 
             _revitEvent.Raise();
         }
