@@ -98,25 +98,6 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
 	}
 }
 
-namespace ElviRel.Comandos.Geral.ColorirTags
-{
-	public enum TagTarget
-	{
-		Fundo,
-		LinhasTexto
-	}
-
-	public enum TagPalette
-	{
-		Pastel,
-		Vibrante,
-		Escuro,
-		Azul,
-		Vermelho,
-		Cinza
-	}
-}
-
 namespace ElviRel.Utils
 {
 	public static class LabelText

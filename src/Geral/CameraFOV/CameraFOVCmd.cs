@@ -28,7 +28,7 @@ namespace ElviRel.Comandos.Geral.CameraFOV
                 TaskDialog.Show("SISTEMA BLOQUEADO", "Licença Inválida.");
                 return Result.Failed;
             }
-            if (AuthService.dst() == null)
+            if (!AuthService.dst())
             {
                 TaskDialog.Show("Login Necessário", "Faça login no plugin primeiro.");
                 return Result.Cancelled;

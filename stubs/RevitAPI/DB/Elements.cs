@@ -67,6 +67,6 @@ namespace Autodesk.Revit.DB
             });
         }
 
-        public ICollection<ElementId> GetTaggedLocalElementIds() => new List<ElementId> { TaggedId };
+        public ISet<ElementId> GetTaggedLocalElementIds() => new HashSet<ElementId> { TaggedId };
     }
 }
