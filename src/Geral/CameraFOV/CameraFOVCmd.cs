@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -36,26 +37,7 @@ namespace ElviRel.Comandos.Geral.CameraFOV
 
             try
             {
-                // SE A JANELA JÁ EXISTE E ESTÁ ABERTA, TRAZ PRO TOPO (FOCO)
-                if (ActiveWindow != null && ActiveWindow.IsLoaded)
-                {
-                    ActiveWindow.Activate(); // Traz a janela pra frente
-                    return Result.Succeeded;
-                }
-
-                // SE NÃO EXISTE, CRIA UMA NOVA
-                ActiveWindow = new CameraFovWindow();
-
-                // Configura o dono da janela (para não sumir atrás do Revit)
-                var helper = new WindowInteropHelper(ActiveWindow);
-                // Owning the window by Revit's main handle keeps it above Revit and minimises it
-                // along with Revit.
-                helper.Owner = commandData.Application.MainWindowHandle;
-
-                // Abre sem travar o Revit (Show em vez de ShowDialog)
-                ActiveWindow.Show();
-
-                return Result.Succeeded;
+                return AbrirJanela(commandData);
             }
             catch (Exception ex)
             {
@@ -63,6 +45,35 @@ namespace ElviRel.Comandos.Geral.CameraFOV
                 message = ex.Message;
                 return Result.Failed;
             }
+        }
+
+        /// <summary>
+        /// Kept apart from Execute (and never inlined) so the gates run without loading the
+        /// window's types.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Result AbrirJanela(ExternalCommandData commandData)
+        {
+            // SE A JANELA JÁ EXISTE E ESTÁ ABERTA, TRAZ PRO TOPO (FOCO)
+            if (ActiveWindow != null && ActiveWindow.IsLoaded)
+            {
+                ActiveWindow.Activate(); // Traz a janela pra frente
+                return Result.Succeeded;
+            }
+
+            // SE NÃO EXISTE, CRIA UMA NOVA
+            ActiveWindow = new CameraFovWindow();
+
+            // Configura o dono da janela (para não sumir atrás do Revit)
+            var helper = new WindowInteropHelper(ActiveWindow);
+            // Owning the window by Revit's main handle keeps it above Revit and minimises it
+            // along with Revit.
+            helper.Owner = commandData.Application.MainWindowHandle;
+
+            // Abre sem travar o Revit (Show em vez de ShowDialog)
+            ActiveWindow.Show();
+
+            return Result.Succeeded;
         }
     }
 }

@@ -177,7 +177,7 @@ namespace ElviRel.Comandos.Geral.CameraFOV
         /// <summary>
         /// Lança raios horizontais a partir do ponto, varrendo a abertura do cone (2 raios por grau)
         /// </summary>
-        private List<XYZ> CastRays(XYZ origin, XYZ centerDir, ReferenceIntersector intersector, double maxDist)
+        internal List<XYZ> CastRays(XYZ origin, XYZ centerDir, ReferenceIntersector intersector, double maxDist)
         {
             List<XYZ> points = new List<XYZ>();
             double rays = 2; // raios por grau
@@ -216,7 +216,7 @@ namespace ElviRel.Comandos.Geral.CameraFOV
         /// Monta um contorno plano na cota da câmera a partir dos pontos de impacto
         /// e o extruda com espessura fixa para formar o sólido do campo de visão.
         /// </summary>
-        private Solid? CreateFoVSolid(List<XYZ> hitPoints, XYZ origin, XYZ originSegura)
+        internal Solid? CreateFoVSolid(List<XYZ> hitPoints, XYZ origin, XYZ originSegura)
         {
             // All hit points are flattened to the camera height so the loop is planar and can be
             // extruded along Z.
@@ -267,7 +267,7 @@ namespace ElviRel.Comandos.Geral.CameraFOV
         /// <summary>
         /// Transferimos para uma DirectShape vinculada ao ID da Câmera, sobrescrevendo visibilidade local na View.
         /// </summary>
-        private void RenderFoV(Document doc, Solid solid, ElementId camId)
+        internal void RenderFoV(Document doc, Solid solid, ElementId camId)
         {
             using (Transaction t = new Transaction(doc, "Atualizar Campo de Visão da Câmera"))
             {

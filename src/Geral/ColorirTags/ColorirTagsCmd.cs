@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -38,18 +39,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
 
             try
             {
-                // Reativa instancia aberta sem reabrir; janela fica nao-modal.
-                if (_dialog != null && _dialog.IsLoaded)
-                {
-                    _dialog.Activate();
-                    return Result.Succeeded;
-                }
-
-                _dialog = new ColorTagsWindow();
-                // Show (not ShowDialog) keeps Revit usable while the window is open, and the
-                // command returns straight away.
-                _dialog.Show();
-                return Result.Succeeded;
+                return AbrirJanela(commandData);
             }
             catch (Exception ex)
             {
@@ -57,6 +47,27 @@ namespace ElviRel.Comandos.Geral.ColorirTags
                 message = ex.Message;
                 return Result.Failed;
             }
+        }
+
+        /// <summary>
+        /// Kept apart from Execute (and never inlined) so the gates run without loading the
+        /// window's types.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Result AbrirJanela(ExternalCommandData commandData)
+        {
+            // Reativa instancia aberta sem reabrir; janela fica nao-modal.
+            if (_dialog != null && _dialog.IsLoaded)
+            {
+                _dialog.Activate();
+                return Result.Succeeded;
+            }
+
+            _dialog = new ColorTagsWindow();
+            // Show (not ShowDialog) keeps Revit usable while the window is open, and the
+            // command returns straight away.
+            _dialog.Show();
+            return Result.Succeeded;
         }
     }
 }

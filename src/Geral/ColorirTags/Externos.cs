@@ -137,7 +137,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
         // --- CÉREBRO DAS CORES ---
         static int GetHash(string text) { int hash = 5381; foreach (char c in text) hash = ((hash << 5) + hash) + c; return hash; }
 
-        Color GenerateColor(string input)
+        internal Color GenerateColor(string input)
         {
             // Seeding Random with the hash makes the draws repeatable, so the same value and
             // palette always give the same colour; different values that hash alike share a
@@ -214,7 +214,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
             return null;
         }
 
-        string GetParamValue(Element elem, string paramName)
+        internal string GetParamValue(Element elem, string paramName)
         {
             Parameter p = elem.LookupParameter(paramName);
             // Falls back to the element's type when the instance has no parameter with that name,

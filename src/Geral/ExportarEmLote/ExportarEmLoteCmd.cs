@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Interop;
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -30,17 +31,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             }
             try
             {
-                // A loaded window is reactivated so two export windows never share the static
-                // field.
-                if (janelaAberta != null && janelaAberta.IsLoaded)
-                {
-                    janelaAberta.Activate();
-                    return Result.Succeeded;
-                }
-                janelaAberta = new SheetExportWindow(commandData.Application.ActiveUIDocument.Document);
-                new WindowInteropHelper(janelaAberta).Owner = commandData.Application.MainWindowHandle;
-                janelaAberta.Show();
-                return Result.Succeeded;
+                return AbrirJanela(commandData);
             }
             catch (Exception ex)
             {
@@ -48,6 +39,26 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
                 message = ex.Message;
                 return Result.Failed;
             }
+        }
+
+        /// <summary>
+        /// Kept apart from Execute (and never inlined) so the gates run without loading the
+        /// window's types.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Result AbrirJanela(ExternalCommandData commandData)
+        {
+            // A loaded window is reactivated so two export windows never share the static
+            // field.
+            if (janelaAberta != null && janelaAberta.IsLoaded)
+            {
+                janelaAberta.Activate();
+                return Result.Succeeded;
+            }
+            janelaAberta = new SheetExportWindow(commandData.Application.ActiveUIDocument.Document);
+            new WindowInteropHelper(janelaAberta).Owner = commandData.Application.MainWindowHandle;
+            janelaAberta.Show();
+            return Result.Succeeded;
         }
     }
 }

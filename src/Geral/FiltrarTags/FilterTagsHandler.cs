@@ -37,75 +37,7 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
                     });
                 }
 
-                // Only tags owned by the active view are considered, so switching views between
-                // clicks changes the candidate set.
-                var coletorTags = new FilteredElementCollector(doc, doc.ActiveView.Id)
-                                          .OfClass(typeof(IndependentTag))
-                                          .Cast<IndependentTag>()
-                                          .ToList();
-
-                var elementosParaSelecionar = new List<ElementId>();
-
-                // The search text is parsed once; a null or blank text gives null and disables
-                // every numeric comparison.
-                var numeroConvertido = ConverterParaDouble(TextoBusca);
-                string termoLower = TextoBusca?.ToLower() ?? "";
-
-                foreach (IndependentTag tag in coletorTags)
-                {
-                    // An empty category or the "Todas as Categorias" entry means no category
-                    // filter; a tag without a category then still passes.
-                    bool categoriaCorresponde = string.IsNullOrEmpty(CategoriaEscolhida) ||
-                                                CategoriaEscolhida == "Todas as Categorias" ||
-                                                (tag.Category != null && tag.Category.Name == CategoriaEscolhida);
-
-                    if (!categoriaCorresponde) continue;
-
-                    string textoTag = tag.TagText ?? "";
-                    string textoTagLower = textoTag.ToLower();
-
-                    var numeroTag = ConverterParaDouble(textoTag);
-
-                    bool bateu = false;
-
-                    // The cases must match the rule texts in the window's combo box exactly; an
-                    // unknown rule matches nothing.
-                    switch (Regra)
-                    {
-                        case "Contém":
-                            // An empty search term is contained in every text, so "Contém" selects
-                            // every tag and "Não Contém" none.
-                            bateu = textoTagLower.Contains(termoLower);
-                            break;
-                        case "Não Contém":
-                            bateu = !textoTagLower.Contains(termoLower);
-                            break;
-                        case "Igual a":
-                            // Numeric equality is tried first, so "2,50" and "2.5" both read as
-                            // 2.5 and match; otherwise the lowercased texts are compared.
-                            bateu = (numeroTag.HasValue && numeroConvertido.HasValue) ? (numeroTag.Value == numeroConvertido.Value) : (textoTagLower == termoLower);
-                            break;
-                        case "Inicia com":
-                            bateu = textoTagLower.StartsWith(termoLower);
-                            break;
-                        case "Termina com":
-                            bateu = textoTagLower.EndsWith(termoLower);
-                            break;
-                        case "Maior que":
-                            // Comparisons need both sides numeric; a tag such as "A1" never
-                            // matches "Maior que" or "Menor que".
-                            if (numeroTag.HasValue && numeroConvertido.HasValue) bateu = (numeroTag.Value > numeroConvertido.Value);
-                            break;
-                        case "Menor que":
-                            if (numeroTag.HasValue && numeroConvertido.HasValue) bateu = (numeroTag.Value < numeroConvertido.Value);
-                            break;
-                    }
-
-                    if (bateu)
-                    {
-                        elementosParaSelecionar.Add(tag.Id);
-                    }
-                }
+                var elementosParaSelecionar = TagsQueAtendem(doc);
 
                 if (elementosParaSelecionar.Count > 0)
                 {
@@ -149,6 +81,85 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
                 
                 TaskDialog.Show("Erro", "Ocorreu um erro: " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// The tags of the active view whose category and text meet the category, search text and
+        /// rule set on the handler.
+        /// </summary>
+        internal List<ElementId> TagsQueAtendem(Document doc)
+        {
+            // Only tags owned by the active view are considered, so switching views between
+            // clicks changes the candidate set.
+            var coletorTags = new FilteredElementCollector(doc, doc.ActiveView.Id)
+                                      .OfClass(typeof(IndependentTag))
+                                      .Cast<IndependentTag>()
+                                      .ToList();
+
+            var elementosParaSelecionar = new List<ElementId>();
+
+            // The search text is parsed once; a null or blank text gives null and disables
+            // every numeric comparison.
+            var numeroConvertido = ConverterParaDouble(TextoBusca);
+            string termoLower = TextoBusca?.ToLower() ?? "";
+
+            foreach (IndependentTag tag in coletorTags)
+            {
+                // An empty category or the "Todas as Categorias" entry means no category
+                // filter; a tag without a category then still passes.
+                bool categoriaCorresponde = string.IsNullOrEmpty(CategoriaEscolhida) ||
+                                            CategoriaEscolhida == "Todas as Categorias" ||
+                                            (tag.Category != null && tag.Category.Name == CategoriaEscolhida);
+
+                if (!categoriaCorresponde) continue;
+
+                string textoTag = tag.TagText ?? "";
+                string textoTagLower = textoTag.ToLower();
+
+                var numeroTag = ConverterParaDouble(textoTag);
+
+                bool bateu = false;
+
+                // The cases must match the rule texts in the window's combo box exactly; an
+                // unknown rule matches nothing.
+                switch (Regra)
+                {
+                    case "Contém":
+                        // An empty search term is contained in every text, so "Contém" selects
+                        // every tag and "Não Contém" none.
+                        bateu = textoTagLower.Contains(termoLower);
+                        break;
+                    case "Não Contém":
+                        bateu = !textoTagLower.Contains(termoLower);
+                        break;
+                    case "Igual a":
+                        // Numeric equality is tried first, so "2,50" and "2.5" both read as
+                        // 2.5 and match; otherwise the lowercased texts are compared.
+                        bateu = (numeroTag.HasValue && numeroConvertido.HasValue) ? (numeroTag.Value == numeroConvertido.Value) : (textoTagLower == termoLower);
+                        break;
+                    case "Inicia com":
+                        bateu = textoTagLower.StartsWith(termoLower);
+                        break;
+                    case "Termina com":
+                        bateu = textoTagLower.EndsWith(termoLower);
+                        break;
+                    case "Maior que":
+                        // Comparisons need both sides numeric; a tag such as "A1" never
+                        // matches "Maior que" or "Menor que".
+                        if (numeroTag.HasValue && numeroConvertido.HasValue) bateu = (numeroTag.Value > numeroConvertido.Value);
+                        break;
+                    case "Menor que":
+                        if (numeroTag.HasValue && numeroConvertido.HasValue) bateu = (numeroTag.Value < numeroConvertido.Value);
+                        break;
+                }
+
+                if (bateu)
+                {
+                    elementosParaSelecionar.Add(tag.Id);
+                }
+            }
+
+            return elementosParaSelecionar;
         }
 
         public string GetName() => "Evento Filtrar Tags Avançado";

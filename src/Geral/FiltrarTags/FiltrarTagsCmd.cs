@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -28,20 +29,7 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
             }
             try
             {
-                // Only one window per session: a window that is still loaded is brought forward
-                // instead of opening a second one.
-                if (janelaAberta != null && janelaAberta.IsLoaded)
-                {
-                    janelaAberta.Activate();
-                    return Result.Succeeded;
-                }
-                
-                janelaAberta = new FilterTagsWindow(commandData.Application.ActiveUIDocument.Document);
-                // Owning the window by the Revit main window keeps it above Revit and tied to its
-                // lifetime while staying modeless.
-                new WindowInteropHelper(janelaAberta).Owner = commandData.Application.MainWindowHandle;
-                janelaAberta.Show();
-                return Result.Succeeded;
+                return AbrirJanela(commandData);
             }
             catch (Exception ex)
             {
@@ -49,6 +37,29 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
                 message = ex.Message;
                 return Result.Failed;
             }
+        }
+
+        /// <summary>
+        /// Kept apart from Execute (and never inlined) so the gates run without loading the
+        /// window's types.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Result AbrirJanela(ExternalCommandData commandData)
+        {
+            // Only one window per session: a window that is still loaded is brought forward
+            // instead of opening a second one.
+            if (janelaAberta != null && janelaAberta.IsLoaded)
+            {
+                janelaAberta.Activate();
+                return Result.Succeeded;
+            }
+            
+            janelaAberta = new FilterTagsWindow(commandData.Application.ActiveUIDocument.Document);
+            // Owning the window by the Revit main window keeps it above Revit and tied to its
+            // lifetime while staying modeless.
+            new WindowInteropHelper(janelaAberta).Owner = commandData.Application.MainWindowHandle;
+            janelaAberta.Show();
+            return Result.Succeeded;
         }
     }
 }
