@@ -1,5 +1,5 @@
 // Stand-in for Revit's API (Revit is not on this machine): what the general tools call (camera
-// field of view, colour tags, filter tags, batch export): units, rotations, ray casts against the
+// field of view, colour tags, filter tags, batch export): rotations, ray casts against the
 // elements' boxes, extrusions, direct shapes, graphic overrides, fill patterns, sheets and export.
 using System;
 using System.Collections;
@@ -11,36 +11,20 @@ namespace Autodesk.Revit.DB
 {
     public partial class ElementId
     {
-        /// <summary>The id of a built-in category (the same value as <see cref="Category.Id"/>).</summary>
-        public ElementId(BuiltInCategory builtInCategory) : this(-1000L - (long)builtInCategory) { }
+        /// <summary>The id of a built-in category: its BuiltInCategory.</summary>
+        public ElementId(BuiltInCategory builtInCategory) : this((long)builtInCategory) { }
     }
 
     public partial class Element
     {
         /// <summary>Stand-in: the element's box in model coordinates (null: no geometry for ray casts).</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
-
-        public ParameterSet Parameters => new ParameterSet(_byName.Values.Concat(_byBuiltIn.Values));
-    }
-
-    public partial class ParameterSet : IEnumerable<Parameter>
-    {
-        private readonly List<Parameter> _items;
-        internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
-        public IEnumerator<Parameter> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class BoundingBoxXYZ
     {
         public XYZ Min { get; set; }
         public XYZ Max { get; set; }
-    }
-
-    public partial class FamilyInstance
-    {
-        /// <summary>Stand-in: settable; the instance faces +Y unless set.</summary>
-        public XYZ FacingOrientation { get; set; } = XYZ.BasisY;
     }
 
     public partial class View
@@ -57,27 +41,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewSheet() { ViewType = ViewType.DrawingSheet; }
         public string SheetNumber { get; set; }
-    }
-
-    public partial class ForgeTypeId
-    {
-        public ForgeTypeId(string typeId) { TypeId = typeId; }
-        public string TypeId { get; }
-    }
-
-    public static partial class UnitTypeId
-    {
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("autodesk.unit.unit:meters");
-    }
-
-    public static partial class UnitUtils
-    {
-        /// <summary>Internal units are feet.</summary>
-        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId)
-        {
-            if (unitTypeId?.TypeId == UnitTypeId.Meters.TypeId) return value / 0.3048;
-            throw new ArgumentException("Unidade não suportada pelo substituto: " + unitTypeId?.TypeId);
-        }
     }
 
     public partial class Transform
@@ -214,7 +177,7 @@ namespace Autodesk.Revit.DB
         private readonly List<GeometryObject> _shape = new List<GeometryObject>();
 
         public static DirectShape CreateElement(Document document, ElementId categoryId) =>
-            document.Add(new DirectShape { Category = new Category((BuiltInCategory)(-1000L - categoryId.Value), "DirectShape") });
+            document.Add(new DirectShape { Category = new Category((BuiltInCategory)categoryId.Value, "DirectShape") });
 
         public void SetShape(IList<GeometryObject> shape)
         {
