@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
 
     public partial class FamilyInstance
     {
-        public XYZ FacingOrientation { get; set; } = XYZ.Zero;
         public Element SuperComponent { get; set; }
     }
 
