@@ -21,10 +21,7 @@ namespace ElviRel.Auth
         /// Per-user roaming application data, so saved credentials follow the Windows user, not the
         /// machine.
         /// </summary>
-        private static readonly string CredentialsPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            StringCipher.DecryptString(Module.buq.jcw, Module.dh.dux, Module.dg.duv),
-            StringCipher.DecryptString(Module.bur.jcy, Module.dh.dux, Module.dg.duv));
+        private static string CredentialsPath => AuthService.CredentialsPath;
 
         public bool IsAuthenticated { get; private set; } = false;
 
