@@ -21,7 +21,7 @@ namespace ElviRel.Auth
         /// One shared client for the process, avoiding socket exhaustion from creating one per
         /// call.
         /// </summary>
-        private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
         /// <summary>
         /// Compared with the remote version; must be raised by hand on each release or the prompt
@@ -33,10 +33,6 @@ namespace ElviRel.Auth
         {
             try
             {
-                // Changing Timeout after the first request has been sent throws
-                // InvalidOperationException, which the outer catch logs, so only the first check
-                // in a process runs.
-                _http.Timeout = TimeSpan.FromSeconds(5);
                 string jsonString = await _http.GetStringAsync(StringCipher.DecryptString(Module.DataBlock32.Bytes32, Module.dh.dux, Module.dg.duv));
                 // Case-insensitive so the JSON may spell the property names in any case.
                 var remote = System.Text.Json.JsonSerializer.Deserialize<UpdateInfo>(jsonString, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
@@ -71,9 +67,8 @@ namespace ElviRel.Auth
                                 }
 
                                 var allowedHosts = new[] { StringCipher.DecryptString(Module.bvi.jeg, Module.dh.dux, Module.dg.duv), StringCipher.DecryptString(Module.bvj.jei, Module.dh.dux, Module.dg.duv), StringCipher.DecryptString(Module.bvk.jek, Module.dh.dux, Module.dg.duv) };
-                                // Suffix match allows subdomains of each listed host; a host
-                                // merely ending with the same characters also passes.
-                                if (!allowedHosts.Any(host => downloadUri.Host.EndsWith(host, StringComparison.OrdinalIgnoreCase)))
+                                // Each listed host or one of its subdomains.
+                                if (!allowedHosts.Any(host => downloadUri.Host.Equals(host, StringComparison.OrdinalIgnoreCase) || downloadUri.Host.EndsWith("." + host, StringComparison.OrdinalIgnoreCase)))
                                 {
                                     Utils.Logger.cix(StringCipher.DecryptString(Module.bvl.jem, Module.dh.dux, Module.dg.duv) + downloadUri.Host, null);
                                     MessageBox.Show(StringCipher.DecryptString(Module.bvm.jeo, Module.dh.dux, Module.dg.duv), StringCipher.DecryptString(Module.bvn.jeq, Module.dh.dux, Module.dg.duv), MessageBoxButton.OK, MessageBoxImage.Error);
