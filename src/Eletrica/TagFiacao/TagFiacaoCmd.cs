@@ -50,7 +50,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             // Verificar autenticação ANTES de qualquer outra operação
             if (Security.LicenseChecker.ObterLicenca() == null)
             {
-                TaskDialog.Show(Strings.sucesso_title, Strings.semLicenca_msg);
+                TaskDialog.Show(Strings.semLicenca_title, Strings.semLicenca_msg);
                 return Result.Cancelled;
             }
             if (Auth.AuthService.ObterToken() == null)
@@ -74,7 +74,13 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
                 TaskDialog.Show(Strings.jsonMissing_title, Strings.jsonMissing_msg);
                 return Result.Failed;
             }
+            return ExecutarMenu();
+        }
 
+        // The menu loop names the WPF windows; kept apart from Execute so the gates above run
+        // without loading WPF.
+        private Result ExecutarMenu()
+        {
             bool continuarLoop = true;
             while (continuarLoop)
             {
