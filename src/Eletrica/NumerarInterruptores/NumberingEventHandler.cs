@@ -63,6 +63,23 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
 
         private void ExecutarNumeracao(Document doc, View viewAtiva)
         {
+            int contador = NumerarDispositivos(doc, viewAtiva);
+
+            // Chama o método público de atualização
+            JanelaPrincipal?.RefreshSwitchList(doc);
+
+            string escopo = ApenasVistaAtual ? StringCipher.DecryptString(Module.Blob09.Data09, Module.KeyBlob.Key, Module.IvBlob.Iv) : StringCipher.DecryptString(Module.Blob08.Data08, Module.KeyBlob.Key, Module.IvBlob.Iv);
+            // Marshalled to the WPF dispatcher because this handler runs in Revit's API context.
+            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
+            {
+                System.Windows.MessageBox.Show($"{StringCipher.DecryptString(Module.SummaryText1.Bytes, Module.KeyBlob.Key, Module.IvBlob.Iv)}{contador}{StringCipher.DecryptString(Module.SummaryText2.Bytes, Module.KeyBlob.Key, Module.IvBlob.Iv)}{escopo}{StringCipher.DecryptString(Module.SummaryText3.Bytes, Module.KeyBlob.Key, Module.IvBlob.Iv)}", StringCipher.DecryptString(Module.SummaryText4.Bytes, Module.KeyBlob.Key, Module.IvBlob.Iv), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            });
+        }
+
+        // The numbering itself names no WPF type (the refresh and the summary box above do), so
+        // it runs apart from them; returns how many devices got a value.
+        private int NumerarDispositivos(Document doc, View viewAtiva)
+        {
             FilteredElementCollector coletor;
 
             if (ApenasVistaAtual)
@@ -103,16 +120,7 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
                 }
                 t.Commit();
             }
-
-            // Chama o método público de atualização
-            JanelaPrincipal?.RefreshSwitchList(doc);
-
-            string escopo = ApenasVistaAtual ? StringCipher.DecryptString(Module.Blob09.Data09, Module.KeyBlob.Key, Module.IvBlob.Iv) : StringCipher.DecryptString(Module.Blob08.Data08, Module.KeyBlob.Key, Module.IvBlob.Iv);
-            // Marshalled to the WPF dispatcher because this handler runs in Revit's API context.
-            System.Windows.Application.Current?.Dispatcher.Invoke(() =>
-            {
-                System.Windows.MessageBox.Show($"{StringCipher.DecryptString(Module.SummaryText1.Bytes, Module.KeyBlob.Key, Module.IvBlob.Iv)}{contador}{StringCipher.DecryptString(Module.SummaryText2.Bytes, Module.KeyBlob.Key, Module.IvBlob.Iv)}{escopo}{StringCipher.DecryptString(Module.SummaryText3.Bytes, Module.KeyBlob.Key, Module.IvBlob.Iv)}", StringCipher.DecryptString(Module.SummaryText4.Bytes, Module.KeyBlob.Key, Module.IvBlob.Iv), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
-            });
+            return contador;
         }
 
         private void ExecutarEdicaoManual(Document doc)

@@ -29,7 +29,13 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
                 // A missing user cancels rather than fails, unlike the check above.
                 return Result.Cancelled;
             }
+            return AbrirJanela(commandData, ref message);
+        }
 
+        // Opening the window names WPF types; kept apart from Execute so the gates above run
+        // without loading WPF.
+        private Result AbrirJanela(ExternalCommandData commandData, ref string message)
+        {
             try
             {
                 // IsLoaded turns false after the window closes, so a closed window is replaced by
