@@ -77,6 +77,8 @@ namespace ElviRel.Tests
             string circuits = "[{\"ConduiteId\":" + tagged.Id + ",\"Circuitos\":[" +
                 "{\"NumeroCircuito\":\"10\",\"BitolaFase\":4.0,\"QtdFases\":2,\"QtdNeutros\":0,\"QtdTerras\":1,\"QtdRetornos\":0}," +
                 "{\"NumeroCircuito\":\"2\",\"BitolaFase\":2.5,\"QtdFases\":1,\"QtdNeutros\":1,\"QtdTerras\":1,\"QtdRetornos\":2}," +
+                "{\"NumeroCircuito\":null,\"BitolaFase\":6.0,\"QtdFases\":3}," + // unnumbered but sized: still tagged
+                "{\"NumeroCircuito\":\"\",\"BitolaFase\":0}," +
                 "{\"NumeroCircuito\":\"TAG_REPASSE\",\"BitolaFase\":2.5,\"QtdFases\":1}]}";
             foreach (var other in new[] { marked, tooShort })
                 circuits += ",{\"ConduiteId\":" + other.Id + ",\"Circuitos\":[{\"NumeroCircuito\":\"1\",\"BitolaFase\":1.5,\"QtdFases\":1}]}";
@@ -90,10 +92,10 @@ namespace ElviRel.Tests
 
             var tags = new FilteredElementCollector(doc, view.Id).OfCategory(BuiltInCategory.OST_GenericAnnotation)
                 .Cast<FamilyInstance>().OrderBy(t => ((LocationPoint)t.Location).Point.X).ToList();
-            Assert.Equal(new[] { "2", "10" }, tags.Select(t => t.LookupParameter(cfg.Param_Numero).AsString()));
+            Assert.Equal(new[] { null, "2", "10" }, tags.Select(t => t.LookupParameter(cfg.Param_Numero).AsString()));
             Assert.All(tags, t => Assert.Equal(tagged.Id.ToString(), t.LookupParameter(cfg.NomeParametroIdConduite).AsString()));
             Assert.All(tags, t => Assert.Equal(5, ((LocationPoint)t.Location).Point.Y, 9));
-            var first = tags[0];
+            var first = tags[1];
             Assert.Equal(2.5, first.LookupParameter(cfg.Param_Bitola).AsDouble());
             Assert.Equal(new[] { 1, 1, 1, 2 }, new[] { cfg.Param_Fase, cfg.Param_Neutro, cfg.Param_Terra, cfg.Param_Retorno }
                 .Select(n => first.LookupParameter(n).AsInteger()));

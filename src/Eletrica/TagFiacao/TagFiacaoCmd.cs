@@ -218,7 +218,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             if (tagType == null) return;
             if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-            var validIts = conduitIts.Where(c => !c.NumeroCircuito.Contains("TAG_REPASSE") && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+            var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
             if (validIts.Count == 0) return;
 
@@ -290,7 +290,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             if (tagType == null) return;
             if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-            var validIts = conduitIts.Where(c => !c.NumeroCircuito.Contains("TAG_REPASSE") && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+            var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
              if (validIts.Count == 0) return;
 
@@ -327,7 +327,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              if (tagType == null) return;
              if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-             var validIts = conduitIts.Where(c => !c.NumeroCircuito.Contains("TAG_REPASSE") && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+             var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
              if (validIts.Count == 0) return;
 
@@ -494,7 +494,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              var p = e.LookupParameter(n);
              if (p == null || p.IsReadOnly) return;
 
-             if (p.StorageType == StorageType.String) p.Set(v.ToString());
+             if (p.StorageType == StorageType.String) p.Set(v?.ToString());
              else if (p.StorageType == StorageType.Double) p.Set(Convert.ToDouble(v));
              else if (p.StorageType == StorageType.Integer) p.Set(Convert.ToInt32(v));
         }
