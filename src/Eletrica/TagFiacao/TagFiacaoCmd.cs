@@ -50,7 +50,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             // Verificar autenticação ANTES de qualquer outra operação
             if (Security.LicenseChecker.ObterLicenca() == null)
             {
-                TaskDialog.Show(Strings.sucesso_title, Strings.semLicenca_msg);
+                TaskDialog.Show(Strings.semLicenca_title, Strings.semLicenca_msg);
                 return Result.Cancelled;
             }
             if (Auth.AuthService.ObterToken() == null)
@@ -74,7 +74,13 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
                 TaskDialog.Show(Strings.jsonMissing_title, Strings.jsonMissing_msg);
                 return Result.Failed;
             }
+            return ExecutarMenu();
+        }
 
+        // The menu loop names the WPF windows; kept apart from Execute so the gates above run
+        // without loading WPF.
+        private Result ExecutarMenu()
+        {
             bool continuarLoop = true;
             while (continuarLoop)
             {
@@ -212,7 +218,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             if (tagType == null) return;
             if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-            var validIts = conduitIts.Where(c => !c.NumeroCircuito.Contains("TAG_REPASSE") && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+            var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
             if (validIts.Count == 0) return;
 
@@ -284,7 +290,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             if (tagType == null) return;
             if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-            var validIts = conduitIts.Where(c => !c.NumeroCircuito.Contains("TAG_REPASSE") && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+            var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
              if (validIts.Count == 0) return;
 
@@ -321,7 +327,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              if (tagType == null) return;
              if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-             var validIts = conduitIts.Where(c => !c.NumeroCircuito.Contains("TAG_REPASSE") && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+             var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
              if (validIts.Count == 0) return;
 
@@ -488,7 +494,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              var p = e.LookupParameter(n);
              if (p == null || p.IsReadOnly) return;
 
-             if (p.StorageType == StorageType.String) p.Set(v.ToString());
+             if (p.StorageType == StorageType.String) p.Set(v?.ToString());
              else if (p.StorageType == StorageType.Double) p.Set(Convert.ToDouble(v));
              else if (p.StorageType == StorageType.Integer) p.Set(Convert.ToInt32(v));
         }

@@ -1,14 +1,9 @@
 // Stand-in for Revit's API (Revit is not on this machine): what the switch, light-fixture and
-// outlet tagging tools call: view scale, facing of an instance, tagged references.
+// outlet tagging tools call: facing of an instance, tagged references.
 using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class View
-    {
-        public int Scale { get; set; } = 1;
-    }
-
     public partial class LocationPoint
     {
         public double Rotation { get; set; }
