@@ -305,9 +305,9 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             {
                 _fatorTemp = tabela[0];
             }
-            else if (t >= 55)
+            else if (t >= 60)
             {
-                // At 55 C and above, a fixed factor is used instead of the table.
+                // At 60 C and above, past the table's last step (55 C), a fixed factor is used.
                 _fatorTemp = isPvc ? 0.50 : 0.71;
             }
             else

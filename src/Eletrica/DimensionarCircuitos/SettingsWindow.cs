@@ -2,7 +2,6 @@
 #pragma warning disable
 
 using System.Windows.Controls.Primitives;
-using Autodesk.Revit.DB;
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -254,9 +253,9 @@ internal class SettingsWindow : Window
 	{
 		SizingSettings.ParametroSecao = sectionParameterBox.Text;
 		double fatorComprimento;
-		// A separator is swapped before parsing so the factor can be typed either way, for example
-		// "1,2" as well as "1.2".
-		if (double.TryParse(lengthFactorBox.Text.Replace(StringCipher.DecryptString(Module.agd.fzy, Module.dh.dux, Module.dg.duv), StringCipher.DecryptString(Module.age.gaa, Module.dh.dux, Module.dg.duv)), out fatorComprimento))
+		// A separator is swapped before parsing with the invariant culture so the factor can be typed
+		// either way, for example "1,2" as well as "1.2".
+		if (double.TryParse(lengthFactorBox.Text.Replace(StringCipher.DecryptString(Module.agd.fzy, Module.dh.dux, Module.dg.duv), StringCipher.DecryptString(Module.age.gaa, Module.dh.dux, Module.dg.duv)), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out fatorComprimento))
 		{
 			SizingSettings.FatorComprimento = fatorComprimento;
 		}

@@ -32,4 +32,37 @@ internal static class SizingSettings
 	public static bool InterruptorRecebeTerra { get; set; } = false;
 
 	public static bool SecaoRetornoFixa15 { get; set; } = true;
+
+	// Defaults of a new circuit: PVC cable in conduit embedded in masonry (method B1).
+	public const string PVC = "PVC";
+
+	public static string DefaultIsolacao { get; set; } = PVC;
+
+	public static string DefaultTipoCabo { get; set; } = "Uni ou multipolares";
+
+	public static string DefaultMetodo { get; set; } = "B1";
+
+	// Colours of the memory panel and of the table rows, passing or failing.
+	public const string CorFundoPainelOk = "#E8F5E9";
+
+	public const string CorFundoPainelErro = "#FFEBEE";
+
+	public const string CorLinhaTabelaOk = "#FFFFFF";
+
+	public const string CorLinhaTabelaErro = "#FFCDD2";
+
+	// Status and check texts.
+	public const string VerOk = "DIMENSIONAMENTO PASSOU";
+
+	public const string StatusVerificado = "VERIFICADO";
+
+	public const string StatusReprovado = "REPROVADO";
+
+	public const string NBR5410RiscoTomada = "Circuito de tomadas abaixo de 2,5 mm² (NBR 5410)";
+
+	public const string NBR5410IpMenorIb = "Disjuntor menor que a corrente de projeto (Ip < Ib)";
+
+	public const string NBR5410IzMenorIp = "Capacidade do cabo menor que o disjuntor (Iz < Ip)";
+
+	public const string DuFalha = "Queda de tensão acima de 4%";
 }
