@@ -25,7 +25,8 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Centimeters { get; } = new ForgeTypeId("centimeters") { InternalPerUnit = 1 / 30.48 };
         public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("millimeters") { InternalPerUnit = 1 / 304.8 };
 
-        // A volt-ampere is kg·m²/s³; in the feet-based internal units that is 1/0.3048² of one.
+        // A volt (per ampere) and a volt-ampere are kg·m²/s³; in the feet-based internal units that is 1/0.3048² of one.
+        public static ForgeTypeId Volts { get; } = new ForgeTypeId("Volts") { InternalPerUnit = 1 / (0.3048 * 0.3048) };
         public static ForgeTypeId VoltAmperes { get; } = new ForgeTypeId("VoltAmperes") { InternalPerUnit = 1 / (0.3048 * 0.3048) };
     }
 
