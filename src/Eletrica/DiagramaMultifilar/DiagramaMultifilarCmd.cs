@@ -34,9 +34,6 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
             UIDocument uidoc = commandData.Application.ActiveUIDocument;
             Document doc = uidoc.Document;
 
-            // --- INICIALIZAÇÃO E CARREGAMENTO DE CONFIGURAÇÕES ---
-            DiagramSettings config = DiagramSettings.Load();
-
             try
             {
                 // 1. Busca os quadros existentes no modelo.
@@ -49,14 +46,47 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
                     return Result.Cancelled;
                 }
 
-                // 2. Interface Gráfica (super limpa: apenas o Quadro).
-                var dialogoSelecao = new PanelPickerWindow(quadros, () => new MultifilarDiagramWindow(doc).ShowDialog());
-                if (dialogoSelecao.ShowDialog() != true || dialogoSelecao.QuadroSelecionado == null)
+                // 2. Interface Gráfica (super limpa: apenas o Quadro), num método à parte, para que
+                // este não cite nenhum tipo WPF.
+                FamilyInstance quadroSelecionado = EscolherQuadro(doc, quadros);
+                if (quadroSelecionado == null)
                 {
                     return Result.Cancelled;
                 }
 
-                FamilyInstance quadroSelecionado = dialogoSelecao.QuadroSelecionado;
+                return GerarDiagrama(uidoc, quadroSelecionado, ref message);
+            }
+            catch (Exception ex)
+            {
+                Logger.Logar("DiagramaMultifilarCmd", ex);
+                message = $"{ex.Message}{Environment.NewLine}{ex.StackTrace}";
+                return Result.Failed;
+            }
+        }
+
+        /// <summary>
+        /// The panel picker; its Configurar opens the settings. Null when it is cancelled.
+        /// </summary>
+        private FamilyInstance EscolherQuadro(Document doc, List<FamilyInstance> quadros)
+        {
+            var dialogoSelecao = new PanelPickerWindow(quadros, () => new MultifilarDiagramWindow(doc).ShowDialog());
+            if (dialogoSelecao.ShowDialog() != true) return null;
+            return dialogoSelecao.QuadroSelecionado;
+        }
+
+        /// <summary>
+        /// Draws the chosen panel's diagram in one transaction and opens its view. The settings
+        /// are read here, after the picker's Configurar may have saved new ones.
+        /// </summary>
+        internal Result GerarDiagrama(UIDocument uidoc, FamilyInstance quadroSelecionado, ref string message)
+        {
+            Document doc = uidoc.Document;
+
+            // --- INICIALIZAÇÃO E CARREGAMENTO DE CONFIGURAÇÕES ---
+            DiagramSettings config = DiagramSettings.Load();
+
+            try
+            {
                 ElectricalEquipment equipHost = quadroSelecionado.MEPModel as ElectricalEquipment;
                 if (equipHost == null) return Result.Failed;
 

@@ -135,6 +135,21 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
         }
 
         /// <summary>
+        /// The value type a diagram parameter is set from: text or a number. Other storage types
+        /// (element ids, none) give null and are left out of the lists.
+        /// </summary>
+        private static Type ObterTipoRevit(Autodesk.Revit.DB.Parameter p)
+        {
+            switch (p.StorageType)
+            {
+                case StorageType.String: return typeof(string);
+                case StorageType.Double: return typeof(double);
+                case StorageType.Integer: return typeof(int);
+                default: return null;
+            }
+        }
+
+        /// <summary>
         /// Builds settings from scratch, so values not shown in the dialog return to their
         /// defaults. Family names use the combo text, which is empty when nothing is selected.
         /// </summary>

@@ -37,6 +37,8 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
         public string P_Circ_R { get; set; } = "_Circ_Barramento_R";
         public string P_Circ_S { get; set; } = "_Circ_Barramento_S";
         public string P_Circ_T { get; set; } = "_Circ_Barramento_T";
+        // Parâmetro do circuito elétrico (origem) somado quando o painel não tem potência demandada
+        public string P_Origem_Potencia { get; set; } = "Potência Demandada";
 
         // --- MAPEAMENTO DE PARÂMETROS (PAINEL/CORPO) ---
         public string P_Painel_Nome { get; set; } = "_Nome_Painel";

@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using ElviRel.Auth;
 using ElviRel.Comandos.Eletrica.UI;
@@ -31,8 +30,6 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
             UIDocument uiDoc = commandData.Application.ActiveUIDocument;
             Document doc = uiDoc.Document;
 
-            var settings = DiagramSettings.Load();
-
             try
             {
                 var painеis = ObterPaineisEletricos(doc);
@@ -42,24 +39,58 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                     return Result.Cancelled;
                 }
 
-                var sel = new PanelPickerWindow(painеis, () => {
-                    // Callback para configs
-                    new SingleLineDiagramWindow(doc).ShowDialog();
-                });
-                if (sel.ShowDialog() != true || sel.QuadroSelecionado == null) return Result.Cancelled;
+                // The windows open in a method of their own, so this one names no WPF type.
+                Result? escolha = EscolherNasJanelas(doc, painеis, out FamilyInstance painelSel, out bool usarDrGeral, out var resultadoAgrupado);
+                if (escolha.HasValue) return escolha.Value;
 
-                FamilyInstance painelSel = sel.QuadroSelecionado;
-                ElectricalEquipment painelEE = painelSel.MEPModel as ElectricalEquipment;
-                if (painelEE == null) return Result.Failed;
+                return GerarDiagrama(uiDoc, painelSel, usarDrGeral, resultadoAgrupado, ref message);
+            }
+            catch (Exception ex)
+            {
+                Utils.Logger.Error("Erro ao gerar diagrama", ex);
+                message = ex.Message + "\n" + ex.StackTrace;
+                return Result.Failed;
+            }
+        }
 
-                // Circuits are ordered numerically by number. Non-numeric numbers sort last, as
-                // 9999.
-                var wAgsp = new AgrupamentoDRWindow(painelEE.GetAssignedElectricalSystems().OrderBy(c => ObterNumeroCircuito(c.CircuitNumber)).ToList());
-                if (wAgsp.ShowDialog() != true) return Result.Cancelled;
+        /// <summary>
+        /// The panel picker (its Configurar opens the settings) and the grouping under
+        /// residual-current devices. Null when both were confirmed.
+        /// </summary>
+        private Result? EscolherNasJanelas(Document doc, List<FamilyInstance> painеis, out FamilyInstance painelSel, out bool usarDrGeral, out Dictionary<string, List<ElectricalSystem>> resultadoAgrupado)
+        {
+            painelSel = null; usarDrGeral = false; resultadoAgrupado = null;
+            var sel = new PanelPickerWindow(painеis, () => {
+                // Callback para configs
+                new SingleLineDiagramWindow(doc).ShowDialog();
+            });
+            if (sel.ShowDialog() != true || sel.QuadroSelecionado == null) return Result.Cancelled;
 
-                bool usarDrGeral = wAgsp.UsarDRGeral;
-                var resultadoAgrupado = wAgsp.ResultadoAgrupado;
+            painelSel = sel.QuadroSelecionado;
+            ElectricalEquipment painelEE = painelSel.MEPModel as ElectricalEquipment;
+            if (painelEE == null) return Result.Failed;
 
+            // Circuits are ordered numerically by number. Non-numeric numbers sort last, as
+            // 9999.
+            var wAgsp = new AgrupamentoDRWindow(painelEE.GetAssignedElectricalSystems().OrderBy(c => ObterNumeroCircuito(c.CircuitNumber)).ToList());
+            if (wAgsp.ShowDialog() != true) return Result.Cancelled;
+
+            usarDrGeral = wAgsp.UsarDRGeral;
+            resultadoAgrupado = wAgsp.ResultadoAgrupado;
+            return null;
+        }
+
+        /// <summary>
+        /// Draws the chosen panel's diagram in one transaction and opens its view. The settings
+        /// are read here, after the picker's Configurar may have saved new ones.
+        /// </summary>
+        internal Result GerarDiagrama(UIDocument uiDoc, FamilyInstance painelSel, bool usarDrGeral, Dictionary<string, List<ElectricalSystem>> resultadoAgrupado, ref string message)
+        {
+            Document doc = uiDoc.Document;
+            var settings = DiagramSettings.Load();
+
+            try
+            {
                 using (Transaction t = new Transaction(doc, "Gerar Diagrama"))
                 {
                     t.Start();
@@ -373,7 +404,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
         {
             var d = new CircuitData();
             d.HasNeutral = GetParamValor(c, "Neutro") > 0;
-            d.HasEarth = GetParamValor(c, "Terrt") > 0;
+            d.HasEarth = GetParamValor(c, "Terra") > 0;
             string fs = GetParamTexto(c, "Fases Fornecidas") ?? "";
             d.HasPhaseR = fs.Contains("R"); d.HasPhaseS = fs.Contains("S"); d.HasPhaseT = fs.Contains("T");
 

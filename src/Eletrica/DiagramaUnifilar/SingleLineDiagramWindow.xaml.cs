@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
-using Module;
+using static Module;
 
 namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 {
