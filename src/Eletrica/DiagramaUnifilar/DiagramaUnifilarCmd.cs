@@ -147,6 +147,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                             // always holds the last placed circuit. minY then tracks the lowest
                             // point, where the vertical bus line ends.
                             if (cont > 1) y -= offV;
+                            if (i == 0) yIn = y; // the group starts at its first circuit, below the gap
                             FamilyInstance iC = doc.Create.NewFamilyInstance(new XYZ(x, y, 0), symC, nv);
                             if (y < minY) minY = y;
 
