@@ -71,6 +71,7 @@ namespace ElviRel.Tests
             var marked = AddConduit(doc, 4);
             marked.AddParameter("DF_Nao_Criar_Tag", StorageType.Integer, 1);
             var tooShort = AddConduit(doc, 0.2); // 6 cm, under the 10 cm default
+            symbol.Activate();
             var old = doc.Create.NewFamilyInstance(XYZ.Zero, symbol, view); // a tag of an earlier run
             old.LookupParameter(cfg.NomeParametroIdConduite).Set("123");
 

@@ -74,11 +74,6 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager { get; set; }
     }
 
-    public partial class FamilyInstance
-    {
-        public MEPModel MEPModel { get; set; }
-    }
-
     public partial class Element
     {
         public string UniqueId => Document == null ? string.Empty : $"{Document.Title}-{Id.Value}";

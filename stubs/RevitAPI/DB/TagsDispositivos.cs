@@ -4,11 +4,6 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class LocationPoint
-    {
-        public double Rotation { get; set; }
-    }
-
     public partial class FamilyInstance
     {
         public Element SuperComponent { get; set; }
