@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Resources;
-using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using ElviRel.Auth;
@@ -51,7 +50,7 @@ namespace ElviRel.Tests
             Module.fr.dzp, Module.fz.eaf, Module.ge.eap, Module.gm.ebf, Module.gr.ebp,
         };
 
-        /// <summary>Criar Conduítes and Dimensionar Circuitos, whose classes later parts write.</summary>
+        /// <summary>Criar Conduítes and Dimensionar Circuitos, added to the electrical pull-down.</summary>
         private static readonly byte[][] LaterSlots = { Module.hw.edz, Module.ib.eej };
 
         private static readonly byte[][] ImageSlots =
@@ -62,33 +61,11 @@ namespace ElviRel.Tests
             Module.gs.ebr, Module.hb.ecj, Module.hg.ect, Module.hl.edd,
         };
 
-        /// <summary>A command whose part is not in the build yet is looked for in its source.</summary>
-        private static bool DeclaredInSource(string fullName)
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "src", "ElviRel.csproj"))) dir = dir.Parent;
-            if (dir == null) return false;
-            int dot = fullName.LastIndexOf('.');
-            var ns = new Regex(@"\bnamespace\s+" + Regex.Escape(fullName[..dot]) + @"\s*[{;\r\n]");
-            var cls = new Regex(@"\bclass\s+" + Regex.Escape(fullName[(dot + 1)..]) + @"\s*:\s*IExternalCommand\b");
-            return Directory.EnumerateFiles(Path.Combine(dir.FullName, "src"), "*.cs", SearchOption.AllDirectories)
-                .Select(File.ReadAllText).Any(text => ns.IsMatch(text) && cls.IsMatch(text));
-        }
-
         [Fact]
         public void EverySlotNamesACommandAndTheAvailabilityClass()
         {
-            foreach (string name in CommandSlots.Select(Open))
-            {
-                Type type = AddIn.GetType(name);
-                Assert.True(type != null ? typeof(IExternalCommand).IsAssignableFrom(type) : DeclaredInSource(name), name);
-            }
-            foreach (string name in LaterSlots.Select(Open))
-            {
-                Assert.Matches(@"^ElviRel\.Comandos\.Eletrica\.\w+\.\w+Cmd$", name);
-                Type type = AddIn.GetType(name);
-                Assert.True(type == null || typeof(IExternalCommand).IsAssignableFrom(type), name);
-            }
+            foreach (string name in CommandSlots.Concat(LaterSlots).Select(Open))
+                Assert.True(typeof(IExternalCommand).IsAssignableFrom(AddIn.GetType(name)), name);
             Assert.Equal(CommandSlots.Length + LaterSlots.Length,
                 CommandSlots.Concat(LaterSlots).Select(Open).Distinct().Count());
 
