@@ -87,24 +87,10 @@ namespace ElviRel.Tests
             var session = Revit.Session(doc);
             session.Application.ActiveUIDocument.Selection.QueuePick(panel);
 
-            TextWriter antes = Console.Out;
-            var saida = new StringWriter();
-            Console.SetOut(saida);
-            Result result;
-            try
-            {
-                string message = null;
-                result = new BalancearFasesCmd().Execute(session, ref message, new ElementSet());
-            }
-            finally
-            {
-                Console.SetOut(antes);
-            }
-
-            Assert.Equal(Result.Failed, result);
+            Assert.Equal(Result.Failed, Revit.Run(new BalancearFasesCmd(), session, out string saida));
             string titulo = StringCipher.DecryptString(Module.ConstantBlock12.Bytes, Module.dh.dux, Module.dg.duv);
             string texto = StringCipher.DecryptString(Module.ConstantBlock13.Bytes, Module.dh.dux, Module.dg.duv);
-            Assert.Equal($"[{titulo}] {texto}", saida.ToString().Trim());
+            Assert.Equal($"[{titulo}] {texto}", saida.Trim());
             Assert.Equal((1000, 0, 0), (circuito.ApparentLoadPhaseA, circuito.ApparentLoadPhaseB, circuito.ApparentLoadPhaseC));
         }
     }

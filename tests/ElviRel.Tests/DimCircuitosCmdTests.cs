@@ -109,19 +109,8 @@ namespace ElviRel.Tests
         [Fact]
         public void WithNoLicenceTheCommandRefuses()
         {
-            var saida = new StringWriter();
-            TextWriter antes = Console.Out;
-            Console.SetOut(saida);
-            try
-            {
-                string message = null;
-                Assert.Equal(Result.Failed, new DimCircuitosCmd().Execute(Revit.Session(_doc), ref message, new ElementSet()));
-            }
-            finally
-            {
-                Console.SetOut(antes);
-            }
-            Assert.Contains("[SISTEMA BLOQUEADO] Licença Inválida.", saida.ToString());
+            Assert.Equal(Result.Failed, Revit.Run(new DimCircuitosCmd(), Revit.Session(_doc), out string saida));
+            Assert.Contains("[SISTEMA BLOQUEADO] Licença Inválida.", saida);
         }
 
         [Fact]

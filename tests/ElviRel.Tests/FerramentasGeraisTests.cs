@@ -31,19 +31,8 @@ namespace ElviRel.Tests
         [MemberData(nameof(Comandos))]
         public void Command_WithoutLicence_FailsAtTheFirstGate(IExternalCommand comando, string titulo)
         {
-            var saida = new StringWriter();
-            var antes = Console.Out;
-            Console.SetOut(saida);
-            try
-            {
-                string message = null;
-                Assert.Equal(Result.Failed, comando.Execute(Revit.Session(), ref message, new ElementSet()));
-            }
-            finally
-            {
-                Console.SetOut(antes);
-            }
-            Assert.Contains("[" + titulo + "]", saida.ToString());
+            Assert.Equal(Result.Failed, Revit.Run(comando, Revit.Session(), out string saida));
+            Assert.Contains("[" + titulo + "]", saida);
         }
 
         // ----- Camera field of view -----

@@ -87,16 +87,8 @@ namespace ElviRel.Tests
         [Fact]
         public void WithNoLicenceTheCommandFails()
         {
-            var output = new StringWriter();
-            var oldOut = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                string message = null;
-                Assert.Equal(Result.Failed, new NumerarInterruptoresCmd().Execute(Revit.Session(), ref message, new ElementSet()));
-            }
-            finally { Console.SetOut(oldOut); }
-            Assert.Contains(StringCipher.DecryptString(Module.ByteBlob56.Bytes56, Module.KeyBlob.Key, Module.IvBlob.Iv), output.ToString());
+            Assert.Equal(Result.Failed, Revit.Run(new NumerarInterruptoresCmd(), Revit.Session(), out string output));
+            Assert.Contains(StringCipher.DecryptString(Module.ByteBlob56.Bytes56, Module.KeyBlob.Key, Module.IvBlob.Iv), output);
         }
     }
 }

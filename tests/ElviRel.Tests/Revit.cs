@@ -12,5 +12,23 @@ namespace ElviRel.Tests
     {
         public static ExternalCommandData Session(Document doc = null) =>
             new ExternalCommandData(new UIApplication(new UIDocument(doc ?? new Document())));
+
+        /// <summary>Runs a command as Revit does; what its dialogs said comes back in shown.</summary>
+        public static Result Run(IExternalCommand command, ExternalCommandData session, out string shown)
+        {
+            var output = new System.IO.StringWriter();
+            var old = System.Console.Out;
+            System.Console.SetOut(output);
+            try
+            {
+                string message = null;
+                return command.Execute(session, ref message, new ElementSet());
+            }
+            finally
+            {
+                System.Console.SetOut(old);
+                shown = output.ToString();
+            }
+        }
     }
 }

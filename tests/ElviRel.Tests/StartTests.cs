@@ -92,23 +92,6 @@ namespace ElviRel.Tests
             }
         }
 
-        private static Result Run(IExternalCommand cmd, out string shown)
-        {
-            var output = new StringWriter();
-            var old = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                string message = null;
-                return cmd.Execute(Revit.Session(), ref message, new ElementSet());
-            }
-            finally
-            {
-                Console.SetOut(old);
-                shown = output.ToString();
-            }
-        }
-
         [Fact]
         public void SairLeavesNoSessionAndNoCredentials()
         {
@@ -116,7 +99,7 @@ namespace ElviRel.Tests
             File.WriteAllText(AuthService.SessionPath, "{}");
             File.WriteAllText(AuthService.CredentialsPath, "{}");
 
-            Assert.Equal(Result.Succeeded, Run(new SairCmd(), out _));
+            Assert.Equal(Result.Succeeded, Revit.Run(new SairCmd(), Revit.Session(), out _));
             Assert.False(File.Exists(AuthService.SessionPath));
             Assert.False(File.Exists(AuthService.CredentialsPath));
             Assert.Null(AuthService.GetCurrentSession());
@@ -125,7 +108,7 @@ namespace ElviRel.Tests
         [Fact]
         public void MeusDadosWithNobodySignedInSaysSo()
         {
-            Assert.Equal(Result.Succeeded, Run(new MeusDadosCmd(), out string shown));
+            Assert.Equal(Result.Succeeded, Revit.Run(new MeusDadosCmd(), Revit.Session(), out string shown));
             Assert.Contains("Nenhum usuário conectado", shown);
         }
 

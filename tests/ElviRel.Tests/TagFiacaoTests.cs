@@ -108,16 +108,8 @@ namespace ElviRel.Tests
         {
             var doc = new Document();
             doc.ActiveView = doc.Add(new View());
-            var output = new StringWriter();
-            var oldOut = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                string message = null;
-                Assert.Equal(Result.Cancelled, new TagFiacaoCmd().Execute(Revit.Session(doc), ref message, new ElementSet()));
-            }
-            finally { Console.SetOut(oldOut); }
-            Assert.Contains(Strings.semLicenca_msg, output.ToString());
+            Assert.Equal(Result.Cancelled, Revit.Run(new TagFiacaoCmd(), Revit.Session(doc), out string output));
+            Assert.Contains(Strings.semLicenca_msg, output);
         }
 
         [Theory]
