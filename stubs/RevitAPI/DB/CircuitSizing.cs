@@ -2,7 +2,6 @@
 // a circuit's data, its members and panel, and what a connector is joined to.
 using System.Collections;
 using System.Collections.Generic;
-using Autodesk.Revit.UI;
 
 namespace Autodesk.Revit.DB
 {
@@ -32,10 +31,8 @@ namespace Autodesk.Revit.DB.Electrical
     }
 }
 
-namespace Autodesk.Revit.UI
+namespace Autodesk.Revit.DB
 {
-    using Autodesk.Revit.DB;
-
     public partial class ElementSet : IEnumerable
     {
         private readonly List<Element> _items = new List<Element>();

@@ -4,6 +4,11 @@ using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 
+namespace Autodesk.Revit.DB
+{
+    public partial class ElementSet { }
+}
+
 namespace Autodesk.Revit.UI
 {
     public enum Result { Succeeded, Failed, Cancelled }
@@ -12,8 +17,6 @@ namespace Autodesk.Revit.UI
     {
         Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
     }
-
-    public partial class ElementSet { }
 
     public partial class ExternalCommandData
     {
