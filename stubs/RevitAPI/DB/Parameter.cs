@@ -28,12 +28,6 @@ namespace Autodesk.Revit.DB
         public double AsDouble() => _value is double d ? d : _value is int i ? i : 0.0;
         public int AsInteger() => _value is int i ? i : 0;
         public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
-        public string AsValueString() => _value switch
-        {
-            null => null,
-            double d => d.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            _ => _value.ToString(),
-        };
 
         public bool Set(string value) => Store(StorageType.String, value);
         public bool Set(double value) => Store(StorageType.Double, value);

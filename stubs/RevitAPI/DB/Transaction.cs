@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
         public Transaction(Document document, string name) { _doc = document; Name = name; }
-        public Transaction(Document document) : this(document, null) { }
 
         public string Name { get; }
 
