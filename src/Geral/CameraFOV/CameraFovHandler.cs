@@ -110,8 +110,10 @@ namespace ElviRel.Comandos.Geral.CameraFOV
 
                 if (UsarDirecaoManual)
                 {
-                    // Cenário C: direção informada manualmente em graus (Norte = 0°)
-                    angleRadians = (DirecaoManualGraus * Math.PI / 180.0) - (Math.PI / 2.0);
+                    // Cenário C: rumo de bússola informado em graus, no sentido horário a partir do
+                    // Norte (+Y): 0° = +Y, 90° = +X, 180° = -Y, 270° = -X, seja qual for a face da família
+                    baseFacing = XYZ.BasisY;
+                    angleRadians = -(DirecaoManualGraus * Math.PI / 180.0);
                 }
                 else
                 {
@@ -130,8 +132,8 @@ namespace ElviRel.Comandos.Geral.CameraFOV
 
                     if (paramAngulo != null)
                     {
-                        // The parameter value is read as radians, with the same 90° offset as the
-                        // manual direction.
+                        // The parameter value is read as radians, less a 90° offset, turned from
+                        // the family's own facing.
                         angleRadians = paramAngulo.AsDouble() - (Math.PI / 2.0);
                     }
                 }
