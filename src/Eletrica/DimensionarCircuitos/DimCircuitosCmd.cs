@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -10,7 +11,6 @@ using Autodesk.Revit.UI.Selection;
 using ElviRel.Auth;
 using ElviRel.Security;
 using ElviRel.Utils;
-using Newtonsoft.Json;
 
 namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 {
@@ -242,7 +242,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 ConduiteId = p.Key.Value,
                 Circuitos = p.Value.Select(w => new { NumeroCircuito = w.Numero, w.BitolaFase, w.QtdFases, w.QtdNeutros, w.QtdTerras, w.QtdRetornos }).ToList(),
             }).ToList();
-            File.WriteAllText(CaminhoFiacao, JsonConvert.SerializeObject(json, Formatting.Indented));
+            File.WriteAllText(CaminhoFiacao, JsonSerializer.Serialize(json, new JsonSerializerOptions { WriteIndented = true }));
 
             TaskDialog.Show("Dimensionamento de Circuitos", $"Disjuntor e seção aplicados a {aplicados} circuito(s).");
         }
