@@ -111,6 +111,23 @@ namespace ElviRel.Tests
             Assert.StartsWith("Não foi possível criar a pasta de saída", r.ErrorMessage);
         }
 
+        [Fact]
+        public void Handler_ExportTheHostDeclines_IsAFailure()
+        {
+            var doc = new Document { DeclinesExport = true };
+            var handler = new ExportarEmLoteHandler
+            {
+                SheetsToExport = { Item(Folha(doc, "A101", "Planta"), true) },
+                Config = new ExportOptions { ExportDwg = true, ExportPdf = true, OutputFolder = _pasta },
+            };
+
+            handler.Execute(new UIApplication(new UIDocument(doc)));
+
+            Assert.Empty(Arquivos(_pasta));
+            Assert.Equal(new[] { "DWG", "PDF" }, handler.Results.Select(r => r.Format));
+            Assert.All(handler.Results, r => { Assert.False(r.Success); Assert.False(string.IsNullOrEmpty(r.ErrorMessage)); });
+        }
+
         [Theory]
         [InlineData("{SheetNumber}_{SheetName}", "Planta Baixa", "", "A101_Planta Baixa")]
         [InlineData("{SheetNumber} rev {Revisão}", "Planta Baixa", "Revisão=R02", "A101 rev R02")]

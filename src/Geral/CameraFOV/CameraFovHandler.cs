@@ -82,7 +82,7 @@ namespace ElviRel.Comandos.Geral.CameraFOV
                 var view3d = new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().FirstOrDefault(x => !x.IsTemplate) 
                              ?? new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>().FirstOrDefault();
                 
-                if (view3d == null)
+                if (view3d == null || view3d.IsTemplate)
                 {
                     TaskDialog.Show("Erro", "É necessário ter ao menos uma Vista 3D na sua lista de vistas do projeto para analisar as colisões.");
                     return;

@@ -59,8 +59,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
 
         void ApplyClick(object e, RoutedEventArgs f)
         {
-            // The text is passed as is to LookupParameter, which matches names exactly, so
-            // surrounding spaces make the lookup fail.
+            // LookupParameter matches names exactly, so the text goes to it without surrounding spaces.
             if (string.IsNullOrWhiteSpace(ParameterBox.Text)) { StatusText.Text = StringCipher.DecryptString(Module.oh.eqp, Module.dh.dux, Module.dg.duv); return; }
 
             var item = PaletteBox.SelectedItem as PaletteItem;
@@ -68,7 +67,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
 
             StatusText.Text = StringCipher.DecryptString(Module.oi.eqr, Module.dh.dux, Module.dg.duv);
             handler.ModoLimpar = false;
-            handler.NomeParametro = ParameterBox.Text;
+            handler.NomeParametro = ParameterBox.Text.Trim();
             // Any state of LineRadio other than checked, including null, falls back to fill mode.
             handler.ModoAplicacao = LineRadio.IsChecked == true ? TagTarget.Outline : TagTarget.Pintura;
             handler.PaletaEscolhida = item.Tipo; // Passa o tipo

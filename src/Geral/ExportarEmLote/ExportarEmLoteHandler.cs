@@ -90,7 +90,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
                     : new DWGExportOptions();
 
                 var ids = new List<ElementId> { ToElementId(sheet.Id) };
-                doc.Export(pasta, nomeBase, ids, dwgOpts);
+                if (!doc.Export(pasta, nomeBase, ids, dwgOpts)) throw new InvalidOperationException("O Revit não gerou o arquivo DWG.");
                 resultado.Success = true;
             }
             catch (Exception ex)
@@ -128,7 +128,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
                 })
                 {
                     var ids = new List<ElementId> { ToElementId(sheet.Id) };
-                    doc.Export(pasta, ids, opts);
+                    if (!doc.Export(pasta, ids, opts)) throw new InvalidOperationException("O Revit não gerou o arquivo PDF.");
                 }
                 resultado.Success = true;
             }

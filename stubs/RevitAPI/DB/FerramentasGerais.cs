@@ -245,14 +245,18 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    /// <summary>Stand-in: export writes a placeholder file at the asked path.</summary>
+    /// <summary>Stand-in: export writes a placeholder file at the asked path, unless the host declines.</summary>
     public partial class Document
     {
         /// <summary>Stand-in: the names of the document's predefined DWG export setups.</summary>
         public List<string> PredefinedDwgSetups { get; } = new List<string>();
 
+        /// <summary>Stand-in: set by the caller to have the host decline every export (Export writes nothing and returns false).</summary>
+        public bool DeclinesExport { get; set; }
+
         public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options)
         {
+            if (DeclinesExport) return false;
             var viewNames = ExportedViews(views).Select(v => v.Name).ToList();
             string file = name.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase) ? name : name + ".dwg";
             File.WriteAllText(Path.Combine(folder, file), "DWG (substituto): " + string.Join(", ", viewNames) + " " + options?.SetupName);
@@ -261,6 +265,7 @@ namespace Autodesk.Revit.DB
 
         public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options)
         {
+            if (DeclinesExport) return false;
             var views = ExportedViews(viewIds);
             if (options.Combine)
                 File.WriteAllText(Path.Combine(folder, (options.FileName ?? Title) + ".pdf"), "PDF (substituto): " + string.Join(", ", views.Select(v => v.Name)));
