@@ -121,7 +121,7 @@ namespace ElviRel.Tests
         }
 
         [Fact]
-        public void ConnectorClustering_RepresentativeIsTheHighest_ThenNearestAFixture_ThenMostCentral()
+        public void ConnectorClustering_RepresentativeIsTheHighest_ThenNearestAPanel_ThenMostCentral()
         {
             var doc = new Document();
             var stepped = Points(doc, new XYZ(0, 0, 1), new XYZ(5, 0, 3), new XYZ(9, 0, 2));
@@ -130,7 +130,7 @@ namespace ElviRel.Tests
             var level = Points(doc, new XYZ(0, 0, 3), new XYZ(2, 0, 3), new XYZ(1, 0.1, 3));
             Assert.Equal(level[2], ConnectorClustering.SelectRepresentativeConnector(level, doc));
 
-            doc.Add(new FamilyInstance { Category = new Category(BuiltInCategory.OST_LightingFixtures, "Luminárias"), Location = new LocationPoint(new XYZ(10, 0, 0)) });
+            doc.Add(new FamilyInstance { Category = new Category(BuiltInCategory.OST_ElectricalEquipment, "Equipamentos elétricos"), Location = new LocationPoint(new XYZ(10, 0, 0)) });
             Assert.Equal(level[1], ConnectorClustering.SelectRepresentativeConnector(level, doc));
         }
 

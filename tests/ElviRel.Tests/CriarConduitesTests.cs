@@ -117,6 +117,29 @@ namespace ElviRel.Tests
         }
 
         [Fact]
+        public void Undo_InAnotherOpenProject_LeavesItsElementsAndTheRoute()
+        {
+            var run = new Run();
+            run.App.ActiveUIDocument.Selection.QueuePick(Device(run.Doc, "Tomada", new XYZ(0, 0, 1), XYZ.BasisZ));
+            run.App.ActiveUIDocument.Selection.QueuePick(Device(run.Doc, "Interruptor", new XYZ(3, 0, 2), XYZ.BasisZ));
+            run.Raise();
+            // Built the same way, the other project holds elements under the same ids as the route.
+            var outro = new Run();
+            for (int i = 0; i < 10; i++) Device(outro.Doc, "Tomada " + i, new XYZ(i, 5, 1), XYZ.BasisZ);
+            int antes = outro.Doc.Elements.Count();
+
+            outro.Handler.PendingDeleteLastRoute = true;
+            outro.Raise();
+
+            Assert.Equal(antes, outro.Doc.Elements.Count());
+            Assert.Equal("Erro", outro.Status.Last().State);
+            Assert.Equal(3, run.Conduits.Count);
+            run.Handler.PendingDeleteLastRoute = true;
+            run.Raise();
+            Assert.Empty(run.Conduits);
+        }
+
+        [Fact]
         public void Handler_WithARejectedSecondPick_BuildsNothing()
         {
             var run = new Run();

@@ -46,10 +46,10 @@ namespace ElviRel.Tests
             var semMarca = Tomada(tipo, 80, 0, XYZ.BasisY, marcada: false);
             var velha = _cena.TagExistente(_tipoTag, a1);
 
-            Assert.Equal("Concluído: 4 etiquetas criadas, puladas: 0", Rodar("substituir"));
+            Assert.Equal("Concluído: 3 etiquetas criadas, puladas: 0", Rodar("substituir"));
 
             Assert.Null(_cena.Doc.GetElement(velha.Id));
-            // The unmarked outlet's tag is created, then removed.
+            // The unmarked outlet gets no tag.
             Assert.Equal(3, _cena.Tags(TagsTomada).Count);
             CenaTags.Em(a1, 1, 2, _cena.TagDe(TagsTomada, a1));
             CenaTags.Em(a2, 1, 2 + 10, _cena.TagDe(TagsTomada, a2));

@@ -173,7 +173,7 @@ public partial class ConduitBuilder
             flattened.AddRange(group);
         }
 
-        return new RoutingPlan(clusters, flattened, 0.16404199475065617);
+        return new RoutingPlan(clusters, flattened, thresholdFt);
     }
 
     /// <summary>

@@ -128,6 +128,11 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         private static readonly HashSet<ElementId> _trackedConduits = new();
 
         /// <summary>
+        /// The document the tracked ids belong to; ids mean nothing in another open project.
+        /// </summary>
+        private static Document _trackedDocument;
+
+        /// <summary>
         /// A 2 m threshold converted to internal units. It is passed to the clustering step that
         /// sorts connectors by elevation.
         /// </summary>
@@ -154,6 +159,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         {
             // Clearing here, before any mode runs, keeps the delete command tied to this run only.
             _trackedConduits.Clear();
+            _trackedDocument = _document;
             Logger.civ($"[Builder.Run] Mode: {options.BuilderMode}, Selection Count: {elements?.Count ?? 0}");
 
             switch (options.BuilderMode)
@@ -239,6 +245,8 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         {
             if (_trackedConduits.Count == 0)
                 return;
+            if (!document.Equals(_trackedDocument))
+                throw new InvalidOperationException("A última rota foi criada em outro projeto; abra-o para excluí-la.");
 
             using Transaction transaction = new Transaction(document, StringCipher.DecryptString(Module.PayloadBlock152.Data, Module.dh.dux, Module.dg.duv));
             transaction.Start();

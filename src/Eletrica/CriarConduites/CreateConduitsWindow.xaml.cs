@@ -694,6 +694,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             // is not part of the key and is ignored.
             bool isCtrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
             bool isShift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+            // Shift+letter is a capital letter while typing in a text box, not a hotkey.
+            if (isShift && !isCtrl && e.OriginalSource is TextBox)
+                return;
 
             if (hotkeys.TryGetValue((e.Key, isCtrl, isShift), out var action))
             {

@@ -150,7 +150,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
         /// <summary>
         /// Expects a non-empty group; an empty one throws from Max. Tie-breaks run in order:
-        /// highest Z, then nearest lighting fixture in plan, then nearest the plan centre of the
+        /// highest Z, then nearest electrical panel in plan, then nearest the plan centre of the
         /// highest ones.
         /// </summary>
         public static (Element elem, Connector conn) SelectRepresentativeConnector(
@@ -177,12 +177,12 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             {
                 var collector = new FilteredElementCollector(documento);
                 var quadrosFisicos = collector
-                    .OfCategory(BuiltInCategory.OST_LightingFixtures)
+                    .OfCategory(BuiltInCategory.OST_ElectricalEquipment)
                     .WhereElementIsNotElementType()
                     .Cast<FamilyInstance>()
                     .ToList();
 
-                // Any lighting fixture anywhere in the document counts, not only those near the
+                // Any panel anywhere in the document counts, not only those near the
                 // group.
                 if (quadrosFisicos.Count > 0)
                 {
@@ -199,7 +199,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                             .Select(lp => lp.Point)
                             .Select(p => new XYZ(p.X, p.Y, 0).DistanceTo(new XYZ(pontoConector.X, pontoConector.Y, 0)));
 
-                        // Fixtures without a point location are skipped; if none have one every
+                        // Panels without a point location are skipped; if none have one every
                         // distance is MaxValue, no candidate beats it and the first highest
                         // connector is returned.
                         var distanciaMinima = distanciasQuadros.DefaultIfEmpty(double.MaxValue).Min();

@@ -45,23 +45,20 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
 
                 foreach (Element disjuntor in coletor)
                 {
-                    // Only elements without an origin type are listed.
-                    var origem = NumberingEventHandler.GetTipoOrigem(disjuntor);
-                    if (origem == null)
-                    {
-                        Parameter p = disjuntor.LookupParameter(StringCipher.DecryptString(Module.Blob15.Data15, Module.KeyBlob.Key, Module.IvBlob.Iv));
-                        // A missing parameter shows a fallback text; an existing but unset one
-                        // gives null from AsString and an empty cell.
-                        string valor = p != null ? p.AsString() : StringCipher.DecryptString(Module.Blob16.Data16, Module.KeyBlob.Key, Module.IvBlob.Iv);
+                    // Every device is listed, numbered or not, so the automatic result can be
+                    // checked and any device, on a circuit or not, numbered by hand.
+                    Parameter p = disjuntor.LookupParameter(StringCipher.DecryptString(Module.Blob15.Data15, Module.KeyBlob.Key, Module.IvBlob.Iv));
+                    // A missing parameter shows a fallback text; an existing but unset one
+                    // gives null from AsString and an empty cell.
+                    string valor = p != null ? p.AsString() : StringCipher.DecryptString(Module.Blob16.Data16, Module.KeyBlob.Key, Module.IvBlob.Iv);
 
-                        lista.Add(new SwitchRow
-                        {
-                            ElementIdValue = (int)ElementIdConverter.GetLongId(disjuntor.Id),
-                            Nome = disjuntor.Name,
-                            ValorAtual = valor,
-                            ElementIdRef = disjuntor.Id
-                        });
-                    }
+                    lista.Add(new SwitchRow
+                    {
+                        ElementIdValue = (int)ElementIdConverter.GetLongId(disjuntor.Id),
+                        Nome = disjuntor.Name,
+                        ValorAtual = valor,
+                        ElementIdRef = disjuntor.Id
+                    });
                 }
                 SwitchesGrid.ItemsSource = lista;
             }

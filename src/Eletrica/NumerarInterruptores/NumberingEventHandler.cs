@@ -101,8 +101,8 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
 
                 foreach (Element disjuntor in lista)
                 {
-                    // Only elements with an origin type get letters, while RefreshSwitchList lists
-                    // only those without one.
+                    // Only elements with an origin type get letters; RefreshSwitchList lists every
+                    // device, so the others can be numbered by hand.
                     if (GetTipoOrigem(disjuntor) != null)
                     {
                         string sufixo = ConverterIndice(contador);

@@ -102,14 +102,14 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
             cfgWindow.Owner = this;
             // Accepting the dialog writes the profile to disk at once; cancelling keeps the
             // previous settings.
-            if (cfgWindow.ShowDialog() == true) { _configAtual = cfgWindow.Config; _tagGeralId = cfgWindow.TagGeralId; SalvarPerfilAtual(); AtualizarStatus("Config aplicada!", "verde"); }
+            if (cfgWindow.ShowDialog() == true) { _configAtual = cfgWindow.Config; _tagGeralId = cfgWindow.TagGeralId; if (SalvarPerfilAtual()) AtualizarStatus("Config aplicada!", "verde"); else AtualizarStatus("Config aplicada, mas não foi salva no perfil.", "vermelho"); }
         }
 
-        private void SalvarPerfilAtual()
+        private bool SalvarPerfilAtual()
         {
             // The default profile saves to config_tags.json, others to config_tags_<name>.json.
-            try { string nomeArquivo = _perfilAtual == "padrao" ? "config_tags.json" : "config_tags_" + _perfilAtual + ".json"; string json = JsonSerializer.Serialize(_configAtual, new JsonSerializerOptions { WriteIndented = true }); File.WriteAllText(Path.Combine(_pastaJson, nomeArquivo), json); }
-            catch (Exception ex) { Logger.Log("Erro salver: " + ex.Message); }
+            try { string nomeArquivo = _perfilAtual == "padrao" ? "config_tags.json" : "config_tags_" + _perfilAtual + ".json"; string json = JsonSerializer.Serialize(_configAtual, new JsonSerializerOptions { WriteIndented = true }); File.WriteAllText(Path.Combine(_pastaJson, nomeArquivo), json); return true; }
+            catch (Exception ex) { Logger.Log("Erro salver: " + ex.Message); return false; }
         }
 
         private void AtualizarStatus(string texto, string tipo)

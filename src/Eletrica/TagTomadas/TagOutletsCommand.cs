@@ -226,6 +226,12 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                                 continue;
                             }
 
+                            // Sem o parâmetro TAGUEAMENTO_AT preenchido a tomada não recebe tag;
+                            // pulada antes de criar, não ocupa posição na pilha nem entra na contagem.
+                            Parameter check = parentFixture.LookupParameter("TAGUEAMENTO_AT");
+                            if (check == null || !check.HasValue)
+                                continue;
+
                             // Calculate Position
                             bool goesToColumn2 = (i >= threshold);
                             int positionIndex = goesToColumn2 ? (i - threshold) : i;
@@ -326,21 +332,6 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                     foreach (var item in tagsCriadasComInfo)
                     {
                         IndependentTag tag = item.Tag;
-                        // Tags whose host lacks a filled TAGUEAMENTO_AT parameter are deleted
-                        // here, after creation; they still count in count and may have pushed
-                        // later tags in their group aside.
-                        Element hostElement = GetTagHostSafe(doc, tag);
-                        
-                        if (hostElement != null)
-                        {
-                            // Remove a tag quando o host não possui o parâmetro preenchido
-                            Parameter check = hostElement.LookupParameter("TAGUEAMENTO_AT");
-                            if (check == null || !check.HasValue)
-                            {
-                                doc.Delete(tag.Id);
-                                continue;
-                            }
-                        }
                         
                         // Recalculate position with correct scale
                         // NewPos = BasePos + (Step * Index * Scale) + Delta

@@ -185,12 +185,12 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
             {
                 _configAtual = configWin.Config;
                 _tagGeralId = configWin.TagGeralId;
-                SalvarConfiguracaoAtual();
-                UpdateStatus("Configuração Atualizada", "Info");
+                if (SalvarConfiguracaoAtual()) UpdateStatus("Configuração Atualizada", "Info");
+                else UpdateStatus("Configuração aplicada, mas não foi salva no arquivo.", "Warning");
             }
         }
 
-        private void SalvarConfiguracaoAtual()
+        private bool SalvarConfiguracaoAtual()
         {
             try
             {
@@ -201,12 +201,14 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
 
                 string json = JsonSerializer.Serialize(_configAtual, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                 // Writes next to the add-in DLL; a failure, such as a read-only install folder, is
-                // only logged and the in-memory config still applies for this session.
+                // logged and reported, and the in-memory config still applies for this session.
                 File.WriteAllText(caminho, json);
+                return true;
             }
             catch (Exception ex)
             {
                 Logger.Log("Erro ao salvar config: " + ex.Message);
+                return false;
             }
         }
         
@@ -221,7 +223,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
             // Define a cor com base no tipo de log.
             StatusText.Foreground = type switch
             {
-                "Warning" => System.Windows.Media.Brushes.Green,
+                "Warning" => System.Windows.Media.Brushes.DarkOrange,
                 "Error" => System.Windows.Media.Brushes.Red,
                 _ => System.Windows.Media.Brushes.Gray,
             };
