@@ -52,13 +52,8 @@ namespace ElviRel.Tests
             return c;
         }
 
-        [Fact]
-        public void PlacingAllPutsOneTagPerCircuitAtEachConduit()
+        private static FamilySymbol AddTagType(Document doc, TagSettings cfg)
         {
-            var cfg = new TagSettings();
-            var doc = new Document();
-            var view = doc.Add(new View { Name = "Térreo" });
-            doc.ActiveView = view;
             var annotation = new Category(BuiltInCategory.OST_GenericAnnotation, "Anotações genéricas");
             var symbol = doc.Add(new FamilySymbol { Name = "Padrão", Category = annotation, Family = doc.Add(new Family { Name = cfg.NomeFamiliaTag }) });
             foreach (var name in new[] { cfg.NomeParametroIdConduite, cfg.Param_Numero })
@@ -66,6 +61,32 @@ namespace ElviRel.Tests
             symbol.AddParameter(cfg.Param_Bitola, StorageType.Double);
             foreach (var name in new[] { cfg.Param_Fase, cfg.Param_Neutro, cfg.Param_Terra, cfg.Param_Retorno })
                 symbol.AddParameter(name, StorageType.Integer);
+            return symbol;
+        }
+
+        private static TagFiacaoCmd Command(Document doc, UIDocument uiDoc = null)
+        {
+            var cmd = new TagFiacaoCmd();
+            Set(cmd, "_uiDoc", uiDoc);
+            Set(cmd, "_doc", doc);
+            Set(cmd, "_configuracao", TagSettings.Load());
+            Set(cmd, "_dadosJson", Call(cmd, "CarregarDadosTemporarios"));
+            return cmd;
+        }
+
+        private static string[] Numbers(Document doc, TagSettings cfg, double y) =>
+            new FilteredElementCollector(doc, doc.ActiveView.Id).OfCategory(BuiltInCategory.OST_GenericAnnotation).Cast<FamilyInstance>()
+                .Where(t => Math.Abs(((LocationPoint)t.Location).Point.Y - y) < 1e-9)
+                .OrderBy(t => ((LocationPoint)t.Location).Point.X).Select(t => t.LookupParameter(cfg.Param_Numero).AsString()).ToArray();
+
+        [Fact]
+        public void PlacingAllPutsOneTagPerCircuitAtEachConduit()
+        {
+            var cfg = new TagSettings();
+            var doc = new Document();
+            var view = doc.Add(new View { Name = "Térreo" });
+            doc.ActiveView = view;
+            var symbol = AddTagType(doc, cfg);
 
             var tagged = AddConduit(doc, 4);
             var marked = AddConduit(doc, 4);
@@ -85,11 +106,7 @@ namespace ElviRel.Tests
                 circuits += ",{\"ConduiteId\":" + other.Id + ",\"Circuitos\":[{\"NumeroCircuito\":\"1\",\"BitolaFase\":1.5,\"QtdFases\":1}]}";
             File.WriteAllText(Path.Combine(_dir, "ElviRel_Circuitos.json"), "[" + circuits.TrimStart('[') + "]");
 
-            var cmd = new TagFiacaoCmd();
-            Set(cmd, "_doc", doc);
-            Set(cmd, "_configuracao", TagSettings.Load());
-            Set(cmd, "_dadosJson", Call(cmd, "CarregarDadosTemporarios"));
-            Call(cmd, "ColocarTudo");
+            Call(Command(doc), "ColocarTudo");
 
             var tags = new FilteredElementCollector(doc, view.Id).OfCategory(BuiltInCategory.OST_GenericAnnotation)
                 .Cast<FamilyInstance>().OrderBy(t => ((LocationPoint)t.Location).Point.X).ToList();
@@ -100,6 +117,31 @@ namespace ElviRel.Tests
             Assert.Equal(2.5, first.LookupParameter(cfg.Param_Bitola).AsDouble());
             Assert.Equal(new[] { 1, 1, 1, 2 }, new[] { cfg.Param_Fase, cfg.Param_Neutro, cfg.Param_Terra, cfg.Param_Retorno }
                 .Select(n => first.LookupParameter(n).AsInteger()));
+            Assert.Null(doc.OpenTransaction);
+        }
+
+        [Fact]
+        public void MovingAndCentringTagAnUnnumberedCircuitThatHasAGauge()
+        {
+            var cfg = new TagSettings();
+            var doc = new Document();
+            doc.ActiveView = doc.Add(new View { Name = "Térreo" });
+            AddTagType(doc, cfg);
+            var conduit = AddConduit(doc, 4);
+            File.WriteAllText(Path.Combine(_dir, "ElviRel_Circuitos.json"), "[{\"ConduiteId\":" + conduit.Id + ",\"Circuitos\":[" +
+                "{\"NumeroCircuito\":\"3\",\"BitolaFase\":2.5,\"QtdFases\":1},{\"NumeroCircuito\":null,\"BitolaFase\":6.0,\"QtdFases\":3}]}]");
+            var uiDoc = new UIDocument(doc);
+            var cmd = Command(doc, uiDoc);
+
+            uiDoc.Selection.QueuePick(conduit);
+            uiDoc.Selection.QueuePoint(new XYZ(2, 8, 0));
+            Call(cmd, "MoverManual");
+            Assert.Equal(new[] { null, "3" }, Numbers(doc, cfg, 8));
+
+            uiDoc.Selection.QueuePick(conduit);
+            Call(cmd, "AlinharCentro");
+            Assert.Empty(Numbers(doc, cfg, 8));
+            Assert.Equal(new[] { null, "3" }, Numbers(doc, cfg, 5));
             Assert.Null(doc.OpenTransaction);
         }
 

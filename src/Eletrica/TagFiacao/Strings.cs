@@ -27,5 +27,6 @@ namespace ElviRel.Utils
         public const string centerTag_transName = "Alinhar tags de fiação ao conduíte";
         public const string selectConduitDeleteTag_prompt = "Selecione o conduíte cujas tags serão apagadas";
         public const string deleteTag_transName = "Apagar tags de fiação";
+        public const string settingsSaveFailed_msg = "Não foi possível salvar a configuração. Verifique se a pasta de configurações pode ser gravada.";
     }
 }

@@ -8,6 +8,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.UI;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using ElviRel.Utils;
 
 #nullable disable
@@ -428,7 +429,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
                 var paramId = tag.LookupParameter(_configuracao.NomeParametroIdConduite);
                 var paramComentario = tag.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
                 bool porId = paramId != null && paramId.AsString() == idTexto;
-                bool porComentario = paramComentario != null && paramComentario.AsString() != null && paramComentario.AsString().Contains(idTexto);
+                bool porComentario = paramComentario != null && paramComentario.AsString() != null && Regex.IsMatch(paramComentario.AsString(), @"(?<!\d)" + idTexto + @"(?!\d)");
                 if (porId | porComentario)
                     tagsParaDeletar.Add(tag.Id);
             }
@@ -444,7 +445,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             foreach (var linha in linhas)
             {
                 var paramComentario = linha.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
-                if (paramComentario != null && paramComentario.AsString() != null && paramComentario.AsString().Contains(comentarioLider))
+                if (paramComentario != null && paramComentario.AsString() != null && Regex.IsMatch(paramComentario.AsString(), Regex.Escape(comentarioLider) + @"(?!\d)"))
                     linhasParaDeletar.Add(linha.Id);
             }
 

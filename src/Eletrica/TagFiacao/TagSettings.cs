@@ -37,7 +37,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             return new TagSettings(); // Retorna o padrão se não existir
         }
 
-        public void Save()
+        public bool Save()
         {
             try
             {
@@ -48,12 +48,13 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
 
                 var json = JsonSerializer.Serialize(this, _jsonOptions);
                 File.WriteAllText(CaminhoArquivo, json);
+                return true;
             }
             catch (Exception ex)
             {
-                // A failed save is logged but not reported, so the caller cannot tell whether the
-                // file was written.
+                // A failed save is logged and returns false, so the caller can tell the user.
                 Logger.LogarErro(StringCipher.DecryptString(Module.ByteBlob42.Bytes42, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
+                return false;
             }
         }
 

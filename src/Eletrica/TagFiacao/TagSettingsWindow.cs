@@ -165,7 +165,11 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             _config.Param_Terra = GroundComboBox.Text;
             _config.Param_Retorno = ReturnComboBox.Text;
 
-            _config.Save();
+            if (!_config.Save())
+            {
+                MessageBox.Show(Strings.settingsSaveFailed_msg);
+                return;
+            }
 
             // Setting DialogResult closes a modal window; Close also covers the case where it was
             // shown modelessly.

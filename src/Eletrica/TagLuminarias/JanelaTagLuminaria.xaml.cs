@@ -110,8 +110,8 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
         }
 
         /// <summary>
-        /// Only families with instances in the active view are offered for mapping; mappings of
-        /// other families are kept only if the dialog's Config keeps them.
+        /// Only families with instances in the active view are offered for mapping; the dialog's
+        /// Config keeps the mappings of other families.
         /// </summary>
         private void btnMapear_Click(object sender, RoutedEventArgs e)
         {
@@ -137,15 +137,15 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
             if (janela.ShowDialog() == true)
             {
                 _configCarregada = janela.Config;
-                SalvarConfiguracao();
-                AtualizarStatus("Mapeamento concluído. Salvo!", "success");
+                if (SalvarConfiguracao()) AtualizarStatus("Mapeamento concluído. Salvo!", "success");
+                else AtualizarStatus("Mapeamento concluído, mas não foi possível salvá-lo.", "error");
             }
         }
 
         /// <summary>
-        /// Errors are only logged; the status is reported as saved either way.
+        /// Errors are logged and reported to the caller as false.
         /// </summary>
-        private void SalvarConfiguracao()
+        private bool SalvarConfiguracao()
         {
             try
             {
@@ -153,10 +153,12 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
                 string caminhoCompleto = Path.Combine(_diretorioApp, _nomeArquivoConfig);
                 string novoJson = JsonSerializer.Serialize(_configCarregada, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(caminhoCompleto, novoJson);
+                return true;
             }
             catch (Exception ex)
             {
                 Logger.WriteLine("Erro ao salvar: " + ex.Message);
+                return false;
             }
         }
 

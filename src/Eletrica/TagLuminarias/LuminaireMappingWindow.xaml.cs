@@ -12,16 +12,18 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
         public List<TagLuminariasWindow.TagMapping> Mappings;
 
         public LightingSettings Config { get; private set; }
+        private LightingSettings _configAtual;
 
         /// <summary>
-        /// The two lists are held by reference, not copied; the dialog reads them but builds a new
-        /// config on OK.
+        /// The two lists are held by reference, not copied; the dialog reads them and updates the
+        /// config passed in on OK.
         /// </summary>
         public LuminaireMappingWindow(LightingSettings currentConfig, List<TagLuminariasWindow.SymbolItem> tagItems, List<TagLuminariasWindow.TagMapping> mappings)
         {
             InitializeComponent();
             TagItems = tagItems;
             Mappings = mappings;
+            _configAtual = currentConfig;
             CarregarOffsets(currentConfig);
             CriarLinhasMapeamento();
         }
@@ -83,13 +85,13 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
         }
 
         /// <summary>
-        /// A new LightingSettings is built from the boxes, so only offsets and mappings carry over;
-        /// other fields of the config passed in take their defaults. Box text is stored
-        /// unvalidated.
+        /// The config passed in takes the offsets from the boxes and the mappings of the families
+        /// listed here; its other fields and the mappings of other families are kept. Box text is
+        /// stored unvalidated.
         /// </summary>
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            Config = new LightingSettings();
+            Config = _configAtual;
             Config.offsets.cima.y = TopYBox.Text;
             Config.offsets.cima.x = TopXBox.Text;
             Config.offsets.baixo.y = BottomYBox.Text;
@@ -99,7 +101,8 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
             Config.offsets.direita.y = RightYBox.Text;
             Config.offsets.direita.x = RightXBox.Text;
 
-            Config.mapeamento_luminarias = new List<TagLuminariasWindow.TagMapping>();
+            Config.mapeamento_luminarias = (Config.mapeamento_luminarias ?? new List<TagLuminariasWindow.TagMapping>())
+                .Where(m => !Mappings.Any(p => p.FamilyName == m.FamilyName)).ToList();
             foreach (object child in MappingPanel.Children)
             {
                 var combo = ((Grid)child).Children.OfType<ComboBox>().FirstOrDefault();
