@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ElviRel.Comandos.Eletrica.DimensionarCircuitos;
 using Xunit;
 
@@ -82,6 +83,29 @@ namespace ElviRel.Tests
             Assert.Equal(fca, c.FCA);
             Assert.Equal(20, c.DisjuntorCalc);
             Assert.Equal(secao, c.SecaoCalc);
+        }
+
+        [Fact]
+        public void MethodDReadsACapacity()
+        {
+            // Method D shares the B1 table: 1.5 mm² carries 22 A >= 10 A.
+            var c = Circuito(5, 10);
+            c.Metodo = "D";
+            Assert.Equal(1.5, c.SecaoCalc);
+            Assert.Equal("Verde", c.StatusCor);
+        }
+
+        [Fact]
+        public void AnAdoptedBreakerRefreshesTheMemoryFields()
+        {
+            var c = Circuito(5, 10);
+            var avisados = new List<string>();
+            c.PropertyChanged += (_, e) => avisados.Add(e.PropertyName);
+
+            c.DisjuntorAdotado = 16;
+            Assert.Equal("Ip: 16 A", c.MemVerificacao);
+            Assert.Subset(new HashSet<string>(avisados),
+                new HashSet<string> { "MemAgrupamento", "MemCapacidade", "MemVerificacao", "MemDu" });
         }
 
         [Theory]

@@ -22,7 +22,7 @@ namespace ElviRel.Tests
         public DiagramaMultifilarTests()
         {
             _circ = _m.Familia("QDF_DIAGRAMA_CIRCUITO", BuiltInCategory.OST_DetailComponents,
-                "NUM_CIRC:i", "NOME_CIRC:s", "I_DISJ:d", "MODELO_DISJ:s", "P_R:d", "R:i", "S:i", "T:i");
+                "NUM_CIRC:i", "NOME_CIRC:s", "POTENCIA:d", "I_DISJ:d", "MODELO_DISJ:s", "P_R:d", "R:i", "S:i", "T:i");
             _corpo = _m.Familia("QDF_DIAGRAMA_CORPO", BuiltInCategory.OST_GenericAnnotation,
                 "NOME_PAINEL:s", "QTD_CIRC:i", "POTENCIA_INST:d", "POTENCIA_DEM:d", "POT_A:d", "POT_B:d", "POT_C:d",
                 "QTD_BARRA:i", "I_DISJ:d", "I_DR:d", "NUM_FASES:i", "ALIMENTADOR:s");
@@ -57,8 +57,9 @@ namespace ElviRel.Tests
             painel.AddParameter("Ess_Global_Alimentador", StorageType.String, "4 mm²");
             // Listed out of order: the diagram follows the circuit numbers.
             _m.Circuito(painel, "3", ("Pole Number", 2), ("Ess_Circ_PotR", 300), ("Ess_Circ_PotS", 300), ("Ess_Circ_Disjuntor", 10), ("Ess_Circ_PotDemanda", 200));
-            _m.Circuito(painel, "1", ("Pole Number", 2), ("Ess_Circ_PotR", 1000), ("Ess_Circ_PotS", 1000), ("Ess_Circ_Disjuntor", 20),
-                ("Ess_Circ_PotDemanda", 1500), ("Ess_Circ_ModeloDisj", "C20"), ("PoloNumber", 10.7639), ("# Pólos", 2000));
+            var c1 = _m.Circuito(painel, "1", ("Pole Number", 2), ("Ess_Circ_PotR", 1000), ("Ess_Circ_PotS", 1000), ("Ess_Circ_Disjuntor", 20),
+                ("Ess_Circ_PotDemanda", 1500), ("Ess_Circ_ModeloDisj", "C20"));
+            (c1.ApparentCurrent, c1.Voltage) = (8, 250 * 10.7639); // 8 A at 250 V: 2000 VA
             _m.Circuito(painel, "2", ("Ess_Circ_PotT", 600), ("Ess_Circ_Disjuntor", 16), ("Ess_Circ_PotDemanda", 500));
 
             Assert.Equal(Result.Succeeded, Gerar(painel, out _));
@@ -82,6 +83,20 @@ namespace ElviRel.Tests
             Assert.Equal(new object[] { "QD-02", 3, 2000.0, 2200.0, 1300.0, 1300.0, 600.0, 2, 100.0, 25.0, 3, "4 mm²" },
                 new[] { "NOME_PAINEL", "QTD_CIRC", "POTENCIA_INST", "POTENCIA_DEM", "POT_A", "POT_B", "POT_C", "QTD_BARRA", "I_DISJ", "I_DR", "NUM_FASES", "ALIMENTADOR" }
                     .Select(n => DiagramasModelo.Valor(corpo, n)));
+        }
+
+        [Fact]
+        public void CircuitPowerIsItsCurrentTimesItsVoltageOr127V()
+        {
+            var painel = _m.Painel("QD");
+            var c1 = _m.Circuito(painel, "1", ("Pole Number", 3));
+            (c1.ApparentCurrent, c1.Voltage) = (10, 220 * 10.7639);
+            _m.Circuito(painel, "2").ApparentCurrent = 5;
+
+            Assert.Equal(Result.Succeeded, Gerar(painel, out _));
+
+            Assert.Equal(new[] { 2200.0, 635 }, _m.Instancias(_circ).Select(c => Math.Round((double)DiagramasModelo.Valor(c, "POTENCIA"), 6)));
+            Assert.Equal(2835.0, (double)DiagramasModelo.Valor(_m.Instancias(_corpo).Single(), "POTENCIA_INST"), 6);
         }
 
         [Fact]

@@ -32,8 +32,13 @@ namespace ElviRel.Tests
             return simbolo;
         }
 
-        public FamilyInstance Painel(string nome) =>
-            Doc.Add(new FamilyInstance { Name = nome, Category = new Category(BuiltInCategory.OST_ElectricalEquipment, "Equipamento elétrico"), MEPModel = new ElectricalEquipment() });
+        /// <summary>A panel named by its panel-name parameter; its Name, as in Revit, is its type's.</summary>
+        public FamilyInstance Painel(string nome)
+        {
+            var painel = Doc.Add(new FamilyInstance { Name = "Quadro 24 disjuntores", Category = new Category(BuiltInCategory.OST_ElectricalEquipment, "Equipamento elétrico"), MEPModel = new ElectricalEquipment() });
+            painel.AddParameter(BuiltInParameter.RBS_ELEC_PANEL_NAME, StorageType.String, nome);
+            return painel;
+        }
 
         /// <summary>A circuit fed by the panel; each value is a double parameter, or a text one when a string.</summary>
         public ElectricalSystem Circuito(FamilyInstance painel, string numero, params (string nome, object valor)[] parametros)

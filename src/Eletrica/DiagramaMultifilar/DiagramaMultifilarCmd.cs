@@ -145,7 +145,9 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
                     diagView.Scale = config.Escala; // 1 = real 1:1, 50 = 1:50, etc
                     // Names are checked against every view in the model, so regenerating the same
                     // panel gets a suffixed name instead of a duplicate.
-                    diagView.Name = GarantirNomeVistaUnico(doc, $"{config.NomeVistaBase} - {quadroSelecionado.Name}");
+                    // The panel's own name: an instance's Name is its type's.
+                    string nomeQuadro = quadroSelecionado.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME)?.AsString();
+                    diagView.Name = GarantirNomeVistaUnico(doc, $"{config.NomeVistaBase} - {nomeQuadro}");
 
                     // Coloca o Corpo do Quadro (Painel) na origem (0,0)
                     FamilyInstance fiCorpo = doc.Create.NewFamilyInstance(XYZ.Zero, symCorpo, diagView);
@@ -278,7 +280,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
                     }
 
                     // --- PARÂMETROS DO PAINEL ---
-                    SetParam(fiCorpo, config.P_Painel_Nome, quadroSelecionado.Name);
+                    SetParam(fiCorpo, config.P_Painel_Nome, nomeQuadro);
                     SetParam(fiCorpo, config.P_Painel_QtdCirc, listaCircuitos.Count);
                     SetParam(fiCorpo, config.P_Painel_PotInst, totalPotInstalada);
 
@@ -388,9 +390,11 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
 			d.PoleCount = (int)GetParamAsDouble(es, "Pole Number");
 			if (d.PoleCount == 0) d.PoleCount = es.PolesNumber;
 
-			double poles = GetParamAsDouble(es, "PoloNumber");
-			if (poles == 0) poles = 1367.0153;
-			d.Power = GetParamAsDouble(es, "# Pólos") * (poles / 10.7639);
+			// The circuit's load: its apparent current times its voltage (internal units, divided
+			// by 10.7639 to volts), or 127 V when the circuit has no voltage.
+			double volts = es.Voltage;
+			if (volts == 0) volts = 1367.0153;
+			d.Power = es.ApparentCurrent * (volts / 10.7639);
 
 			d.Name = GetParamAsString(es, "Ess_Circ_Nome");
 			// If the circuit has neither a name parameter nor an element name, it falls back to

@@ -119,7 +119,9 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
                     ViewDrafting nv = ViewDrafting.Create(doc, vt.Id);
                     nv.Scale = settings.Escala; // CONFIGURÁVEL
-                    nv.Name = GetUniqueViewName(doc, $"{settings.NomeVistaBase}_{painelSel.Name}");
+                    // The panel's own name: an instance's Name is its type's.
+                    string nomePainel = painelSel.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME)?.AsString();
+                    nv.Name = GetUniqueViewName(doc, $"{settings.NomeVistaBase}_{nomePainel}");
 
                     double x = 0, y = 0;
                     double offV = UnitUtils.ConvertToInternalUnits(settings.OffsetVerticalCm, UnitTypeId.Centimeters); // CONFIGURÁVEL
@@ -217,7 +219,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                     // circuits stands in for it.
                     if (pDem > 0) pDem /= 10.7639; else pDem = potOrigem;
 
-                    DefinirParam(iB, settings.P_Painel_Nome, painelSel.Name); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_Nome, nomePainel); // CONFIGURÁVEL
                     DefinirParam(iB, settings.P_Painel_QtdCirc, cont); // CONFIGURÁVEL
                     DefinirParam(iB, settings.P_Painel_PotInst, potInst); // CONFIGURÁVEL
                     DefinirParam(iB, settings.P_Painel_PotDem, pDem); // CONFIGURÁVEL

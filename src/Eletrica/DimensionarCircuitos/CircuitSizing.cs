@@ -427,7 +427,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 return ObterIz(tableXlpe_A1, s, fases);
             }
 
-            string[] metodosBCD = { "B1", "B2", "C" };
+            string[] metodosBCD = { "B1", "B2", "C", "D" };
             if (metodosBCD.Contains(metodo))
             {
                 if (isPvc)
@@ -481,7 +481,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             double izReal = izTabela * FCA * FCT;
 
             // 5. Ratio Visual
-            RatioIpIz = izTabela > 0 ? (CorrenteIb / izTabela) : 0;
+            RatioIpIz = izReal > 0 ? ((DisjuntorAdotado > 0 ? DisjuntorAdotado : CorrenteIb) / izReal) : 0;
 
             // 6. Verificacao de Protecao (Ip)
             double disjApi = DisjuntorAdotado > 0 ? DisjuntorAdotado : CorrenteIb;
@@ -558,6 +558,8 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             MemAgrupamento = $"{NcaExibido} cc x {FCA:F2}";
             MemCapacidade = $"{izReal:F1} A (Iz)";
             MemVerificacao = $"Ip: {disjApi} A";
+            OnPropertyChanged(nameof(MemAgrupamento)); OnPropertyChanged(nameof(MemCapacidade));
+            OnPropertyChanged(nameof(MemVerificacao)); OnPropertyChanged(nameof(MemDu));
 
             // Buscar Seccoes Calculadas
             double[] secoesPadraoList = new double[] { 10, 16, 20, 25, 32, 40, 50, 63, 70, 80, 100, 125, 150, 175, 200, 225, 250, 315, 400 };

@@ -25,15 +25,19 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
         {
             InitializeComponent();
             _uidoc = uidoc;
-            _todosDados = todosDados;
             _quadro = quadro;
             _exEvent = exEvent;
             _handler = handler;
-            ShowErrors(erros);
+            ShowErrors(erros, todosDados);
         }
 
-        internal void ShowErrors(List<CircuitSizing> erros)
+        /// <summary>
+        /// A recheck passes the circuits it reloaded, so the ignore button applies those and not
+        /// the ones loaded when the window opened.
+        /// </summary>
+        internal void ShowErrors(List<CircuitSizing> erros, List<CircuitSizing> todosDados)
         {
+            _todosDados = todosDados;
             // Setting ItemsSource to null first makes the grid show a fresh error list even when
             // the same list is passed again.
             ErrorsGrid.ItemsSource = null;

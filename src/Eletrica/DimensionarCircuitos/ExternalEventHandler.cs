@@ -50,7 +50,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 
             if (erros.Count > 0)
             {
-                JanelaAberta.ShowErrors(erros);
+                JanelaAberta.ShowErrors(erros, todosDados);
                 string titulo = LanguageManager.T(Translations.DimensionarCircuitos.Dialogs.ErrorHeader);
                 string msg = $"{LanguageManager.T(Translations.DimensionarCircuitos.Dialogs.ErrorFound)}{erros.Count}{LanguageManager.T(Translations.DimensionarCircuitos.Dialogs.ErrorFooter)}";
                 TaskDialog.Show(titulo, msg);
