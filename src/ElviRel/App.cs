@@ -16,7 +16,7 @@ namespace ElviRel
             // CreateRibbonTab throws when a tab with that name already exists. The failure is only
             // logged so the panels can still be added to the existing tab.
             try { application.CreateRibbonTab(tab); }
-            catch (Exception) { Utils.Logger.civ(StringCipher.DecryptString(Module.dm.dvh, Module.dh.dux, Module.dg.duv) + tab + StringCipher.DecryptString(Module.dn.dvj, Module.dh.dux, Module.dg.duv)); }
+            catch (Exception) { Utils.Logger.Info(StringCipher.DecryptString(Module.dm.dvh, Module.dh.dux, Module.dg.duv) + tab + StringCipher.DecryptString(Module.dn.dvj, Module.dh.dux, Module.dg.duv)); }
 
             // Every PushButtonData below needs the path of the assembly that holds its command
             // class. All commands live in this assembly, so one path serves them all.
@@ -181,7 +181,7 @@ namespace ElviRel
                 // renders on.
                 img.EndInit(); img.Freeze(); return img;
             }
-            catch (Exception ex) { Utils.Logger.ciw(StringCipher.DecryptString(Module.hs.edr, Module.dh.dux, Module.dg.duv) + fileName + StringCipher.DecryptString(Module.ht.edt, Module.dh.dux, Module.dg.duv) + ex.Message); return null; }
+            catch (Exception ex) { Utils.Logger.Warn(StringCipher.DecryptString(Module.hs.edr, Module.dh.dux, Module.dg.duv) + fileName + StringCipher.DecryptString(Module.ht.edt, Module.dh.dux, Module.dg.duv) + ex.Message); return null; }
         }
     }
 }

@@ -30,7 +30,7 @@ namespace ElviRel.Comandos.Geral
             }
             catch (Exception ex)
             {
-                ElviRel.Utils.Logger.cix(StringCipher.DecryptString(Module.jr.ehj, Module.dh.dux, Module.dg.duv), ex);
+                ElviRel.Utils.Logger.Error(StringCipher.DecryptString(Module.jr.ehj, Module.dh.dux, Module.dg.duv), ex);
                 // Revit shows this message to the user when the command returns Failed.
                 message = StringCipher.DecryptString(Module.js.ehl, Module.dh.dux, Module.dg.duv) + ex.Message;
                 return Result.Failed;

@@ -29,7 +29,7 @@ namespace ElviRel.Comandos.Geral
             }
             catch (Exception ex)
             {
-                Logger.ErrorItem("OpenTelegramCmd", ex);
+                Logger.Error("OpenTelegramCmd", ex);
                 message = "Erro ao abrir o Telegram: " + ex.Message;
                 return Result.Failed;
             }

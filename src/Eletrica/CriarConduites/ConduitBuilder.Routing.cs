@@ -71,11 +71,11 @@ public partial class ConduitBuilder
             List<XYZ> points = startDirection == null || endDirection == null
                 ? new List<XYZ>()
                 : BuildRoutePoints(start.Origin, startDirection, end.Origin, endDirection, options);
-            ElviRel.Utils.Logger.civ(string.Format(CultureInfo.InvariantCulture, "[{0}] {1} direções: início={2} fim={3}", RouteDirectionsMarker, pair!.PairStableKey, startDirection, endDirection));
-            ElviRel.Utils.Logger.civ(string.Format(CultureInfo.InvariantCulture, "[{0}] {1} pontos: {2}", RoutePathPointsMarker, pair.PairStableKey, points.Count));
+            ElviRel.Utils.Logger.Info(string.Format(CultureInfo.InvariantCulture, "[{0}] {1} direções: início={2} fim={3}", RouteDirectionsMarker, pair!.PairStableKey, startDirection, endDirection));
+            ElviRel.Utils.Logger.Info(string.Format(CultureInfo.InvariantCulture, "[{0}] {1} pontos: {2}", RoutePathPointsMarker, pair.PairStableKey, points.Count));
             for (int index = 0; index < points.Count; index++)
             {
-                ElviRel.Utils.Logger.civ(string.Format(CultureInfo.InvariantCulture, "[{0}] {1} #{2} {3}", RoutePointMarker, pair.PairStableKey, index, points[index]));
+                ElviRel.Utils.Logger.Info(string.Format(CultureInfo.InvariantCulture, "[{0}] {1} #{2} {3}", RoutePointMarker, pair.PairStableKey, index, points[index]));
             }
 
             if (points.Count < 2)
@@ -108,6 +108,6 @@ public partial class ConduitBuilder
 
     private static void LogDestination(string marker, ClusterPair pair, string detail)
     {
-        ElviRel.Utils.Logger.civ(string.Format(CultureInfo.InvariantCulture, "[{0}] {1} {2}", marker, pair?.PairStableKey, detail));
+        ElviRel.Utils.Logger.Info(string.Format(CultureInfo.InvariantCulture, "[{0}] {1} {2}", marker, pair?.PairStableKey, detail));
     }
 }

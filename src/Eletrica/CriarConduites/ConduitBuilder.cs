@@ -275,7 +275,7 @@ public partial class ConduitBuilder
         FamilyInstance? device = element as FamilyInstance;
         if (device == null)
         {
-            long elementIdValue = element.Id != null ? ElviRel.Utils.ElementIdConverter.ciq(element.Id) : long.MinValue;
+            long elementIdValue = element.Id != null ? ElviRel.Utils.ElementIdConverter.GetIdValue(element.Id) : long.MinValue;
             return EndpointOutcome.Reject(new RejectionRecord(
                 StringCipher.DecryptString(Module.bgo.iar, Module.dh.dux, Module.dg.duv),
                 StringCipher.DecryptString(Module.bgp.iat, Module.dh.dux, Module.dg.duv),
@@ -283,13 +283,13 @@ public partial class ConduitBuilder
                 BuildDeviceKey(element, elementIdValue)));
         }
 
-        long deviceId = device.Id != null ? ElviRel.Utils.ElementIdConverter.ciq(device.Id) : long.MinValue;
+        long deviceId = device.Id != null ? ElviRel.Utils.ElementIdConverter.GetIdValue(device.Id) : long.MinValue;
         string deviceKey = BuildDeviceKey(device, deviceId);
         string categoryName = device.Category?.Name ?? StringCipher.DecryptString(Module.bgq.iav, Module.dh.dux, Module.dg.duv);
         string familyName = device.Symbol?.FamilyName
             ?? device.Name
             ?? StringCipher.DecryptString(Module.bgr.iax, Module.dh.dux, Module.dg.duv);
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bgs.iaz, Module.dh.dux, Module.dg.duv),
             StringCipher.DecryptString(Module.bgt.ibb, Module.dh.dux, Module.dg.duv),
@@ -301,7 +301,7 @@ public partial class ConduitBuilder
         XYZ? devicePosition = (device.Location as LocationPoint)?.Point;
         if (devicePosition != null)
         {
-            ElviRel.Utils.Logger.civ(string.Format(
+            ElviRel.Utils.Logger.Info(string.Format(
                 CultureInfo.InvariantCulture,
                 StringCipher.DecryptString(Module.bgu.ibd, Module.dh.dux, Module.dg.duv),
                 StringCipher.DecryptString(Module.bgv.ibf, Module.dh.dux, Module.dg.duv),
@@ -312,7 +312,7 @@ public partial class ConduitBuilder
         }
         else
         {
-            ElviRel.Utils.Logger.civ(string.Format(
+            ElviRel.Utils.Logger.Info(string.Format(
                 CultureInfo.InvariantCulture,
                 StringCipher.DecryptString(Module.bgw.ibh, Module.dh.dux, Module.dg.duv),
                 StringCipher.DecryptString(Module.bgx.ibj, Module.dh.dux, Module.dg.duv),
@@ -387,7 +387,7 @@ public partial class ConduitBuilder
                 hasConduitConnector = true;
             }
 
-            ElviRel.Utils.Logger.civ(string.Format(
+            ElviRel.Utils.Logger.Info(string.Format(
                 CultureInfo.InvariantCulture,
                 StringCipher.DecryptString(Module.bha.ibp, Module.dh.dux, Module.dg.duv),
                 StringCipher.DecryptString(Module.bhb.ibr, Module.dh.dux, Module.dg.duv),
@@ -419,7 +419,7 @@ public partial class ConduitBuilder
                 ElementId? levelId = level?.Id;
                 if (levelId != null && levelId != ElementId.InvalidElementId)
                 {
-                    levelIdValue = ElviRel.Utils.ElementIdConverter.ciq(levelId);
+                    levelIdValue = ElviRel.Utils.ElementIdConverter.GetIdValue(levelId);
                 }
 
                 string levelName = level?.Name ?? string.Empty;
@@ -458,7 +458,7 @@ public partial class ConduitBuilder
             .OrderBy((ConnectorInfo candidate) => candidate.StableConnectorKey, StringComparer.Ordinal)
             .ToList();
         ConnectorInfo selected = sortedCandidates[0];
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bhh.icd, Module.dh.dux, Module.dg.duv),
             StringCipher.DecryptString(Module.bhi.icf, Module.dh.dux, Module.dg.duv),
@@ -495,7 +495,7 @@ public partial class ConduitBuilder
         LastRunStatusMessage = string.Empty;
 
         int count = elements?.Count ?? 0;
-        ElviRel.Utils.Logger.civ(
+        ElviRel.Utils.Logger.Info(
             $"{StringCipher.DecryptString(Module.bhk.icj, Module.dh.dux, Module.dg.duv)}{count}{StringCipher.DecryptString(Module.bhl.icl, Module.dh.dux, Module.dg.duv)}");
         LogPipelineStage(
             StringCipher.DecryptString(Module.bhm.icn, Module.dh.dux, Module.dg.duv),
@@ -536,7 +536,7 @@ public partial class ConduitBuilder
                 0,
                 0,
                 0);
-            ElviRel.Utils.Logger.civ(string.Format(
+            ElviRel.Utils.Logger.Info(string.Format(
                 CultureInfo.InvariantCulture,
                 StringCipher.DecryptString(Module.bht.idb, Module.dh.dux, Module.dg.duv),
                 StringCipher.DecryptString(Module.bhu.idd, Module.dh.dux, Module.dg.duv)));
@@ -571,7 +571,7 @@ public partial class ConduitBuilder
             // Multi-document safety guard: reject elements from a non-active document.
             if (element.Document != null && !element.Document.Equals((object)_document))
             {
-                long wrongDocId = element.Id != null ? ElviRel.Utils.ElementIdConverter.ciq(element.Id) : long.MinValue;
+                long wrongDocId = element.Id != null ? ElviRel.Utils.ElementIdConverter.GetIdValue(element.Id) : long.MinValue;
                 AddRejection(rejections, new RejectionRecord(
                     StringCipher.DecryptString(Module.bia.idp, Module.dh.dux, Module.dg.duv),
                     StringCipher.DecryptString(Module.bib.idr, Module.dh.dux, Module.dg.duv),
@@ -612,7 +612,7 @@ public partial class ConduitBuilder
         int pairCount = pairing.FlattenedPairs.Count;
         int droppedCount = pairing.DroppedEndpoints.Count;
 
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bie.idx, Module.dh.dux, Module.dg.duv),
             StringCipher.DecryptString(Module.bif.idz, Module.dh.dux, Module.dg.duv),
@@ -749,7 +749,7 @@ public partial class ConduitBuilder
             rejections.Count,
             rejectionSummary));
 
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.biv.iff, Module.dh.dux, Module.dg.duv),
             StringCipher.DecryptString(Module.biw.ifh, Module.dh.dux, Module.dg.duv),
@@ -760,7 +760,7 @@ public partial class ConduitBuilder
             pairCount,
             droppedCount,
             rejectionSummary));
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bix.ifj, Module.dh.dux, Module.dg.duv),
             endpoints.Count,
@@ -778,7 +778,7 @@ public partial class ConduitBuilder
             droppedCount,
             routedCount);
         // Uses elements.Count, which is safe here because the null case returned earlier.
-        ElviRel.Utils.Logger.civ(
+        ElviRel.Utils.Logger.Info(
             $"{StringCipher.DecryptString(Module.bja.ifp, Module.dh.dux, Module.dg.duv)}{elements.Count}{StringCipher.DecryptString(Module.bjb.ifr, Module.dh.dux, Module.dg.duv)}{CreatedConduits.Count}{StringCipher.DecryptString(Module.bjc.ift, Module.dh.dux, Module.dg.duv)}");
     }
 
@@ -799,7 +799,7 @@ public partial class ConduitBuilder
         int droppedCount,
         int routedCount)
     {
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bjd.ifv, Module.dh.dux, Module.dg.duv),
             marker,
@@ -829,7 +829,7 @@ public partial class ConduitBuilder
         long leftId = pair?.Left?.DeviceIdValue ?? long.MinValue;
         long rightId = pair?.Right?.DeviceIdValue ?? long.MinValue;
         string pairKey = pair?.PairStableKey ?? StringCipher.DecryptString(Module.bje.ifx, Module.dh.dux, Module.dg.duv);
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bjf.ifz, Module.dh.dux, Module.dg.duv),
             StringCipher.DecryptString(Module.bjg.igb, Module.dh.dux, Module.dg.duv),
@@ -873,7 +873,7 @@ public partial class ConduitBuilder
             cluster?.ClusterOrdinal ?? -1,
             cluster?.ClusterStableKey ?? string.Empty,
             dropped.DeviceStableKey ?? string.Empty);
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bji.igf, Module.dh.dux, Module.dg.duv),
             StringCipher.DecryptString(Module.bjj.igh, Module.dh.dux, Module.dg.duv),
@@ -898,7 +898,7 @@ public partial class ConduitBuilder
     private void SetStatus(string? message)
     {
         LastRunStatusMessage = message ?? string.Empty;
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bjl.igl, Module.dh.dux, Module.dg.duv),
             StringCipher.DecryptString(Module.bjm.ign, Module.dh.dux, Module.dg.duv),
@@ -958,7 +958,7 @@ public partial class ConduitBuilder
 
         RejectionRecord normalized = new RejectionRecord(NormalizeRejectCode(rejection.Code), rejection.Message, rejection.ElementIdValue, rejection.StableDeviceKey);
         rejections.Add(normalized);
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bkb.ihr, Module.dh.dux, Module.dg.duv),
             StringCipher.DecryptString(Module.bkc.iht, Module.dh.dux, Module.dg.duv),
@@ -1197,7 +1197,7 @@ public partial class ConduitBuilder
                 score += 0.01;
             }
 
-            ElviRel.Utils.Logger.civ(string.Format(
+            ElviRel.Utils.Logger.Info(string.Format(
                 CultureInfo.InvariantCulture,
                 StringCipher.DecryptString(Module.blk.ikj, Module.dh.dux, Module.dg.duv),
                 endpoint.DeviceIdValue, candidate.Origin.X, candidate.Origin.Y, candidate.Origin.Z, candidate.Direction.X, candidate.Direction.Y, candidate.Direction.Z, toTargetNormalized.X, toTargetNormalized.Y, toTargetNormalized.Z, dot, score));
@@ -1209,7 +1209,7 @@ public partial class ConduitBuilder
             }
         }
 
-        ElviRel.Utils.Logger.civ(string.Format(
+        ElviRel.Utils.Logger.Info(string.Format(
             CultureInfo.InvariantCulture,
             StringCipher.DecryptString(Module.bll.ikl, Module.dh.dux, Module.dg.duv),
             endpoint!.DeviceIdValue, best.Origin.X, best.Origin.Y, best.Origin.Z, best.Direction.X, best.Direction.Y, best.Direction.Z, bestScore));
@@ -1333,7 +1333,7 @@ public partial class ConduitBuilder
             }
             else
             {
-                ElviRel.Utils.Logger.civ(string.Format(CultureInfo.InvariantCulture, StringCipher.DecryptString(Module.blm.ikn, Module.dh.dux, Module.dg.duv), travelX, travelY));
+                ElviRel.Utils.Logger.Info(string.Format(CultureInfo.InvariantCulture, StringCipher.DecryptString(Module.blm.ikn, Module.dh.dux, Module.dg.duv), travelX, travelY));
                 travel = double.MaxValue;
             }
 
@@ -1344,7 +1344,7 @@ public partial class ConduitBuilder
                 XYZ diagonalEnd = startStub + startDirection * travel;
                 XYZ approachPoint = new XYZ(endStub.X, endStub.Y, startStub.Z);
                 double gap = diagonalEnd.DistanceTo(approachPoint);
-                ElviRel.Utils.Logger.civ(string.Format(CultureInfo.InvariantCulture, StringCipher.DecryptString(Module.bln.ikp, Module.dh.dux, Module.dg.duv), travel, gap, minLeg, cosAlign));
+                ElviRel.Utils.Logger.Info(string.Format(CultureInfo.InvariantCulture, StringCipher.DecryptString(Module.bln.ikp, Module.dh.dux, Module.dg.duv), travel, gap, minLeg, cosAlign));
                 // If the diagonal ends closer than minLeg to the approach point but not on it, the
                 // final leg would be too short for an elbow. The diagonal is pulled back by minLeg
                 // - gap so that leg gains at least that much; if the diagonal is too short to
@@ -1356,31 +1356,31 @@ public partial class ConduitBuilder
                     if (travel > pullBack + minLeg)
                     {
                         firstBend = startStub + startDirection * (travel - pullBack);
-                        ElviRel.Utils.Logger.civ(StringCipher.DecryptString(Module.blo.ikr, Module.dh.dux, Module.dg.duv));
+                        ElviRel.Utils.Logger.Info(StringCipher.DecryptString(Module.blo.ikr, Module.dh.dux, Module.dg.duv));
                     }
                     else
                     {
                         firstBend = approachPoint;
-                        ElviRel.Utils.Logger.civ(StringCipher.DecryptString(Module.blp.ikt, Module.dh.dux, Module.dg.duv));
+                        ElviRel.Utils.Logger.Info(StringCipher.DecryptString(Module.blp.ikt, Module.dh.dux, Module.dg.duv));
                     }
                 }
                 else
                 {
                     firstBend = diagonalEnd;
-                    ElviRel.Utils.Logger.civ(StringCipher.DecryptString(Module.blq.ikv, Module.dh.dux, Module.dg.duv));
+                    ElviRel.Utils.Logger.Info(StringCipher.DecryptString(Module.blq.ikv, Module.dh.dux, Module.dg.duv));
                 }
 
                 approach = approachPoint;
             }
             else
             {
-                ElviRel.Utils.Logger.civ(StringCipher.DecryptString(Module.blr.ikx, Module.dh.dux, Module.dg.duv));
+                ElviRel.Utils.Logger.Info(StringCipher.DecryptString(Module.blr.ikx, Module.dh.dux, Module.dg.duv));
                 useDiagonal = false;
             }
         }
         else if (useDiagonal)
         {
-            ElviRel.Utils.Logger.civ(string.Format(CultureInfo.InvariantCulture, StringCipher.DecryptString(Module.bls.ikz, Module.dh.dux, Module.dg.duv), cosAlign));
+            ElviRel.Utils.Logger.Info(string.Format(CultureInfo.InvariantCulture, StringCipher.DecryptString(Module.bls.ikz, Module.dh.dux, Module.dg.duv), cosAlign));
             useDiagonal = false;
         }
 
@@ -1426,7 +1426,7 @@ public partial class ConduitBuilder
             }
             else
             {
-                ElviRel.Utils.Logger.civ(string.Format(CultureInfo.InvariantCulture, StringCipher.DecryptString(Module.blt.ilb, Module.dh.dux, Module.dg.duv), spanX, spanY));
+                ElviRel.Utils.Logger.Info(string.Format(CultureInfo.InvariantCulture, StringCipher.DecryptString(Module.blt.ilb, Module.dh.dux, Module.dg.duv), spanX, spanY));
                 approach = alignedEnd;
             }
         }
@@ -1595,7 +1595,7 @@ public partial class ConduitBuilder
             LevelHint = levelHint;
             // long.MinValue marks a missing id. Every comparer and log line in this class uses
             // that same sentinel, so keep it in step with them.
-            DeviceIdValue = device?.Id != null ? ElviRel.Utils.ElementIdConverter.ciq(device.Id) : long.MinValue;
+            DeviceIdValue = device?.Id != null ? ElviRel.Utils.ElementIdConverter.GetIdValue(device.Id) : long.MinValue;
             DeviceUniqueId = device?.UniqueId ?? string.Empty;
             DeviceCategoryName = device?.Category?.Name ?? string.Empty;
             DeviceFamilyName = device?.Symbol?.FamilyName ?? device?.Name ?? string.Empty;

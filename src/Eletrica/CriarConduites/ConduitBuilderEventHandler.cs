@@ -42,7 +42,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                     }
                     catch (Exception ex)
                     {
-                        ElviRel.Utils.Logger.cix(StringCipher.DecryptString(Module.bfe.hxx, Module.dh.dux, Module.dg.duv), ex);
+                        ElviRel.Utils.Logger.Error(StringCipher.DecryptString(Module.bfe.hxx, Module.dh.dux, Module.dg.duv), ex);
                         UpdateStatusAction?.Invoke($"{StringCipher.DecryptString(Module.bff.hxz, Module.dh.dux, Module.dg.duv)}{ex.Message}", StringCipher.DecryptString(Module.bfg.hyb, Module.dh.dux, Module.dg.duv));
                     }
                     // A delete request never goes on to build a route in the same call, even when
@@ -65,7 +65,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 IList<Element> selElems = null;
                 try
                 {
-                    ElviRel.Utils.Logger.civ($"{StringCipher.DecryptString(Module.bfl.hyl, Module.dh.dux, Module.dg.duv)}{Settings.BuilderMode}");
+                    ElviRel.Utils.Logger.Info($"{StringCipher.DecryptString(Module.bfl.hyl, Module.dh.dux, Module.dg.duv)}{Settings.BuilderMode}");
                     // Picking happens outside any transaction because the user interacts with the
                     // model while it runs; pressing Escape raises OperationCanceledException,
                     // which is handled below as a cancel and is not logged as an error.
@@ -79,7 +79,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 }
                 catch (Exception exSel)
                 {
-                    ElviRel.Utils.Logger.cix(StringCipher.DecryptString(Module.bfo.hyr, Module.dh.dux, Module.dg.duv), exSel);
+                    ElviRel.Utils.Logger.Error(StringCipher.DecryptString(Module.bfo.hyr, Module.dh.dux, Module.dg.duv), exSel);
                     UpdateStatusAction?.Invoke($"{StringCipher.DecryptString(Module.bfp.hyt, Module.dh.dux, Module.dg.duv)}{exSel.Message}", StringCipher.DecryptString(Module.bfq.hyv, Module.dh.dux, Module.dg.duv));
                     SetBusyCallback?.Invoke(false);
                     return;
@@ -97,7 +97,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 try
                 {
                     ConduitBuilder2 routingMng = new ConduitBuilder2(doc);
-                    ElviRel.Utils.Logger.civ($"{StringCipher.DecryptString(Module.bft.hzb, Module.dh.dux, Module.dg.duv)}{Settings.BuilderMode}{StringCipher.DecryptString(Module.bfu.hzd, Module.dh.dux, Module.dg.duv)}{selElems.Count}");
+                    ElviRel.Utils.Logger.Info($"{StringCipher.DecryptString(Module.bft.hzb, Module.dh.dux, Module.dg.duv)}{Settings.BuilderMode}{StringCipher.DecryptString(Module.bfu.hzd, Module.dh.dux, Module.dg.duv)}{selElems.Count}");
 
                     // All conduits of one run are made in a single transaction. If CreateConduits
                     // throws, the transaction is disposed without Commit and Revit rolls back the
@@ -125,7 +125,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 }
                 catch (Exception ex)
                 {
-                    ElviRel.Utils.Logger.cix(StringCipher.DecryptString(Module.bfz.hzn, Module.dh.dux, Module.dg.duv), ex);
+                    ElviRel.Utils.Logger.Error(StringCipher.DecryptString(Module.bfz.hzn, Module.dh.dux, Module.dg.duv), ex);
                     UpdateStatusAction?.Invoke($"{StringCipher.DecryptString(Module.bga.hzp, Module.dh.dux, Module.dg.duv)}{ex.Message}", StringCipher.DecryptString(Module.bgb.hzr, Module.dh.dux, Module.dg.duv));
                     // A build failure also opens a modal dialog, because the status line alone is
                     // easy to miss after a failed transaction.
@@ -138,7 +138,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception ex)
             {
-                ElviRel.Utils.Logger.cix(StringCipher.DecryptString(Module.bge.hzx, Module.dh.dux, Module.dg.duv), ex);
+                ElviRel.Utils.Logger.Error(StringCipher.DecryptString(Module.bge.hzx, Module.dh.dux, Module.dg.duv), ex);
                 TaskDialog.Show(StringCipher.DecryptString(Module.bgf.hzz, Module.dh.dux, Module.dg.duv), $"{StringCipher.DecryptString(Module.bgg.iab, Module.dh.dux, Module.dg.duv)}");
             }
         }

@@ -20,7 +20,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             FamilyInstance instance = element as FamilyInstance;
             if (instance == null)
             {
-                Logger.civ(StringCipher.DecryptString(Module.blu.ild, Module.dh.dux, Module.dg.duv) + StringCipher.DecryptString(Module.blv.ilf, Module.dh.dux, Module.dg.duv) + ElementIdConverter.ciq(element.Id));
+                Logger.Info(StringCipher.DecryptString(Module.blu.ild, Module.dh.dux, Module.dg.duv) + StringCipher.DecryptString(Module.blv.ilf, Module.dh.dux, Module.dg.duv) + ElementIdConverter.GetIdValue(element.Id));
                 throw new InvalidOperationException(StringCipher.DecryptString(Module.blw.ilh, Module.dh.dux, Module.dg.duv));
             }
 
@@ -28,11 +28,11 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             // with its id, category and family, and then rejected.
             if (dkc(instance) != null)
                 return;
-            long elementId = ElementIdConverter.ciq(instance.Id);
+            long elementId = ElementIdConverter.GetIdValue(instance.Id);
             // The fallbacks keep the log line readable when the category or symbol is missing.
             string categoryName = instance.Category?.Name ?? StringCipher.DecryptString(Module.blx.ilj, Module.dh.dux, Module.dg.duv);
             string familyName = instance.Symbol?.FamilyName ?? instance.Name ?? StringCipher.DecryptString(Module.bly.ill, Module.dh.dux, Module.dg.duv);
-            Logger.civ(StringCipher.DecryptString(Module.blz.iln, Module.dh.dux, Module.dg.duv) + StringCipher.DecryptString(Module.bma.ilp, Module.dh.dux, Module.dg.duv) + elementId + StringCipher.DecryptString(Module.bmb.ilr, Module.dh.dux, Module.dg.duv) +
+            Logger.Info(StringCipher.DecryptString(Module.blz.iln, Module.dh.dux, Module.dg.duv) + StringCipher.DecryptString(Module.bma.ilp, Module.dh.dux, Module.dg.duv) + elementId + StringCipher.DecryptString(Module.bmb.ilr, Module.dh.dux, Module.dg.duv) +
                 StringCipher.DecryptString(Module.bmc.ilt, Module.dh.dux, Module.dg.duv) + categoryName + StringCipher.DecryptString(Module.bmd.ilv, Module.dh.dux, Module.dg.duv) + familyName + StringCipher.DecryptString(Module.bme.ilx, Module.dh.dux, Module.dg.duv));
             throw new InvalidOperationException(StringCipher.DecryptString(Module.bmf.ilz, Module.dh.dux, Module.dg.duv) + familyName + StringCipher.DecryptString(Module.bmg.imb, Module.dh.dux, Module.dg.duv));
         }
@@ -72,14 +72,14 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
-                Logger.civ(StringCipher.DecryptString(Module.PayloadBlock042.Data, Module.dh.dux, Module.dg.duv));
+                Logger.Info(StringCipher.DecryptString(Module.PayloadBlock042.Data, Module.dh.dux, Module.dg.duv));
             }
             catch (InvalidOperationException ex)
             {
-                Logger.ciw(StringCipher.DecryptString(Module.PayloadBlock052.Data, Module.dh.dux, Module.dg.duv) + ex.Message);
+                Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock052.Data, Module.dh.dux, Module.dg.duv) + ex.Message);
             }
 
-            Logger.civ(StringCipher.DecryptString(Module.PayloadBlock062.Data, Module.dh.dux, Module.dg.duv) + selected.Count + StringCipher.DecryptString(Module.PayloadBlock072.Data, Module.dh.dux, Module.dg.duv));
+            Logger.Info(StringCipher.DecryptString(Module.PayloadBlock062.Data, Module.dh.dux, Module.dg.duv) + selected.Count + StringCipher.DecryptString(Module.PayloadBlock072.Data, Module.dh.dux, Module.dg.duv));
             return selected;
         }
 
@@ -160,7 +160,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             // Clearing here, before any mode runs, keeps the delete command tied to this run only.
             _trackedConduits.Clear();
             _trackedDocument = _document;
-            Logger.civ($"[Builder.Run] Mode: {options.BuilderMode}, Selection Count: {elements?.Count ?? 0}");
+            Logger.Info($"[Builder.Run] Mode: {options.BuilderMode}, Selection Count: {elements?.Count ?? 0}");
 
             switch (options.BuilderMode)
             {
@@ -179,7 +179,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                     break;
 
                 default:
-                    Logger.ciw($"Modo desconhecido para Builder.Run: {options.BuilderMode}. Usando 'Straight' por padrão.");
+                    Logger.Warn($"Modo desconhecido para Builder.Run: {options.BuilderMode}. Usando 'Straight' por padrão.");
                     break;
             }
         }
@@ -401,7 +401,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             // The second figure is the selection count minus the ceiling risers planned. It counts
             // elements, not conduits, and it can be negative when one element yields several
             // connectors.
-            Logger.civ($"Criados {allTrayCables.Count} conduítes para as bandejas e {elements.Count - allTrayCables.Count} conduítes para os demais cabos.");
+            Logger.Info($"Criados {allTrayCables.Count} conduítes para as bandejas e {elements.Count - allTrayCables.Count} conduítes para os demais cabos.");
         }
     }
 

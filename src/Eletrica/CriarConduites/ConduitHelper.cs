@@ -70,8 +70,8 @@ public static class ConduitHelper
         var cmDest=source.ConnectorManager;if(cmDest is null)return;
         var unused=cmDest.UnusedConnectors;if(unused is null)return;
         var unusedConns=unused.Cast<Autodesk.Revit.DB.Connector>().ToList();if(unusedConns.Count==0)return;
-        long destId=destinationElement?.Id is not null?ElementIdConverter.GetId64(destinationElement.Id):long.MinValue;
-        long sourceElementId=source?.Id is not null?ElementIdConverter.GetId64(source.Id):long.MinValue;
+        long destId=destinationElement?.Id is not null?ElementIdConverter.GetIdValue(destinationElement.Id):long.MinValue;
+        long sourceElementId=source?.Id is not null?ElementIdConverter.GetIdValue(source.Id):long.MinValue;
         var destConns=GetConnectors(destinationElement).Where(c=>c.ConnectorType==ConnectorType.Logical).ToList();if(destConns.Count==0)return;
         // Average of all logical connector origins, e.g. origins (0,0,0) and (2,0,0) give a center
         // of (1,0,0).
@@ -143,7 +143,7 @@ public static class ConduitHelper
         long ownerId=long.MinValue;
         var ownerIdRevit=c?.Owner?.Id;
         if(ownerIdRevit!=ElementId.InvalidElementId&&ownerIdRevit is not null)
-            ownerId=ElementIdConverter.GetId64(ownerIdRevit);
+            ownerId=ElementIdConverter.GetIdValue(ownerIdRevit);
         
         var origin=c?.Origin;
         var basisZ=c?.CoordinateSystem?.BasisZ;

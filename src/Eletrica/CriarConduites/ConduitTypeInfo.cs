@@ -190,7 +190,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception ex)
             {
-                Logger.LogError("Error_RoutingPreferenceManager_for" + conduitType.Name + "Error_Falling_back_to_graveyards", ex);
+                Logger.Error("Error_RoutingPreferenceManager_for" + conduitType.Name + "Error_Falling_back_to_graveyards", ex);
             }
 
             // Method 2 (fallback): ConduitSizeSettings
@@ -254,7 +254,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception ex)
             {
-                Logger.LogError("Error_ConduitSizeSettings_for" + conduitType.Name + "Error_Falling_back_to_building", ex);
+                Logger.Error("Error_ConduitSizeSettings_for" + conduitType.Name + "Error_Falling_back_to_building", ex);
             }
 
             // Method 3 (last resort): all conduit sizes of the project
@@ -286,7 +286,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception ex)
             {
-                Logger.LogError("Error_ConduitSizeSettings_for_fallback", ex);
+                Logger.Error("Error_ConduitSizeSettings_for_fallback", ex);
             }
 
             // Standard fallback customary conduit sizes in feet

@@ -138,7 +138,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception ex)
             {
-                ElviRel.Utils.Logger.cix(StringCipher.DecryptString(Module.PayloadBlock192.Data, Module.dh.dux, Module.dg.duv), ex);
+                ElviRel.Utils.Logger.Error(StringCipher.DecryptString(Module.PayloadBlock192.Data, Module.dh.dux, Module.dg.duv), ex);
                 conduitTypes = new List<ConduitTypeInfo>();
             }
 
@@ -304,11 +304,11 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                         savedBuilderMode = parsedMode;
                 }
 
-                ElviRel.Utils.Logger.civ(StringCipher.DecryptString(Module.PayloadBlock232.Data, Module.dh.dux, Module.dg.duv) + path + StringCipher.DecryptString(Module.PayloadBlock242.Data, Module.dh.dux, Module.dg.duv));
+                ElviRel.Utils.Logger.Info(StringCipher.DecryptString(Module.PayloadBlock232.Data, Module.dh.dux, Module.dg.duv) + path + StringCipher.DecryptString(Module.PayloadBlock242.Data, Module.dh.dux, Module.dg.duv));
             }
             catch (Exception arg)
             {
-                ElviRel.Utils.Logger.ciw(StringCipher.DecryptString(Module.PayloadBlock252.Data, Module.dh.dux, Module.dg.duv) + arg.Message);
+                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock252.Data, Module.dh.dux, Module.dg.duv) + arg.Message);
             }
         }
 
@@ -336,7 +336,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception arg)
             {
-                ElviRel.Utils.Logger.ciw(StringCipher.DecryptString(Module.PayloadBlock272.Data, Module.dh.dux, Module.dg.duv) + arg.Message);
+                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock272.Data, Module.dh.dux, Module.dg.duv) + arg.Message);
             }
         }
 
@@ -573,7 +573,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception ex)
             {
-                ElviRel.Utils.Logger.ciw(StringCipher.DecryptString(Module.PayloadBlock282.Data, Module.dh.dux, Module.dg.duv) + ex.Message);
+                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock282.Data, Module.dh.dux, Module.dg.duv) + ex.Message);
                 return Autodesk.Revit.DB.UnitTypeId.Meters;
             }
         }

@@ -216,7 +216,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception exc)
             {
-                Logger.Warning($"[CLUSTER] Erro ao buscar quadros fisicos: {exc.Message}");
+                Logger.Warn($"[CLUSTER] Erro ao buscar quadros fisicos: {exc.Message}");
             }
 
             // The centre uses only the tied highest connectors and ignores Z, so selection is by

@@ -36,7 +36,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
             catch (Exception ex)
             {
-                Logger.LogError("Erro ao abrir a ferramenta Criar Conduítes.", ex);
+                Logger.Error("Erro ao abrir a ferramenta Criar Conduítes.", ex);
                 message = ex.Message;
                 return Result.Failed;
             }

@@ -58,7 +58,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
             }
             catch (Exception ex)
             {
-                Logger.Logar("DiagramaMultifilarCmd", ex);
+                Logger.Error("DiagramaMultifilarCmd", ex);
                 message = $"{ex.Message}{Environment.NewLine}{ex.StackTrace}";
                 return Result.Failed;
             }
@@ -345,7 +345,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
             }
             catch (Exception ex)
             {
-                Logger.Logar("DiagramaMultifilarCmd", ex);
+                Logger.Error("DiagramaMultifilarCmd", ex);
                 // Revit shows this message to the user when Failed is returned, so the stack trace
                 // reaches the user as well as the log.
                 message = $"{ex.Message}{Environment.NewLine}{ex.StackTrace}";

@@ -78,7 +78,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
             }
             catch (Exception ex)
             {
-                ElviRel.Utils.Logger.Erro("Erro ao carregar ConfiguracaoUnifilar", ex);
+                ElviRel.Utils.Logger.Error("Erro ao carregar ConfiguracaoUnifilar", ex);
             }
             // A missing file is not an error; the defaults are returned without being written to
             // disk.
@@ -99,7 +99,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
             }
             catch (Exception ex)
             {
-                ElviRel.Utils.Logger.Erro("Erro ao salvar ConfiguracaoUnifilar", ex);
+                ElviRel.Utils.Logger.Error("Erro ao salvar ConfiguracaoUnifilar", ex);
             }
         }
 

@@ -312,7 +312,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
             }
             catch (Exception ex)
             {
-                Utils.Logger.Warning("Erro ao obter estilo de linha " + ex.Message);
+                Utils.Logger.Warn("Erro ao obter estilo de linha " + ex.Message);
             }
             return null;
         }
@@ -364,7 +364,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
             }
             catch (Exception ex)
             {
-                Utils.Logger.Warning($"Erro param '{p}': {ex.Message}");
+                Utils.Logger.Warn($"Erro param '{p}': {ex.Message}");
             }
         }
 

@@ -71,7 +71,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             }
             catch (Exception ex)
             {
-                Logger.Erro("Erro no dimensionamento de circuitos", ex);
+                Logger.Error("Erro no dimensionamento de circuitos", ex);
                 message = ex.Message;
                 return Result.Failed;
             }

@@ -77,7 +77,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 }
                 catch (Exception ex)
                 {
-                    Logger.Erro("Erro ao localizar elemento: " + ex.Message);
+                    Logger.Error("Erro ao localizar elemento: " + ex.Message);
                 }
             }
         }

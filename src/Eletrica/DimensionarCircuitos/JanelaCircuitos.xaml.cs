@@ -92,7 +92,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                     {
                         // Selection failures are only logged, so one bad element id never breaks
                         // browsing in the grid.
-                        Logger.Erro($"{LanguageManager.T(Translations.DimensionarCircuitos.Logger.AutoSelectError)}{ex.Message}");
+                        Logger.Error($"{LanguageManager.T(Translations.DimensionarCircuitos.Logger.AutoSelectError)}{ex.Message}");
                     }
                 }
             }
@@ -114,7 +114,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 }
                 catch (System.Exception ex)
                 {
-                    Logger.Erro($"{LanguageManager.T(Translations.DimensionarCircuitos.Logger.PreciseSelectError)}{ex.Message}");
+                    Logger.Error($"{LanguageManager.T(Translations.DimensionarCircuitos.Logger.PreciseSelectError)}{ex.Message}");
                 }
             }
         }

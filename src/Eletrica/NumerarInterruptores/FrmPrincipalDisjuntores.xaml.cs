@@ -54,7 +54,7 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
 
                     lista.Add(new SwitchRow
                     {
-                        ElementIdValue = (int)ElementIdConverter.GetLongId(disjuntor.Id),
+                        ElementIdValue = (int)ElementIdConverter.GetIdValue(disjuntor.Id),
                         Nome = disjuntor.Name,
                         ValorAtual = valor,
                         ElementIdRef = disjuntor.Id
@@ -65,7 +65,7 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
             catch (Exception ex)
             {
                 // Failures only log a warning, leaving the previous grid content on screen.
-                Logger.LogarAviso(StringCipher.DecryptString(Module.Blob17.Data17, Module.KeyBlob.Key, Module.IvBlob.Iv) + ex.Message);
+                Logger.Warn(StringCipher.DecryptString(Module.Blob17.Data17, Module.KeyBlob.Key, Module.IvBlob.Iv) + ex.Message);
             }
         }
 

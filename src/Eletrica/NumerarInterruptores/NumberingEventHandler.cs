@@ -56,7 +56,7 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
             }
             catch (Exception ex)
             {
-                Logger.LogarErro(StringCipher.DecryptString(Module.Blob03.Data03, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
+                Logger.Error(StringCipher.DecryptString(Module.Blob03.Data03, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
                 TaskDialog.Show(StringCipher.DecryptString(Module.Blob04.Data04, Module.KeyBlob.Key, Module.IvBlob.Iv), StringCipher.DecryptString(Module.Blob05.Data05, Module.KeyBlob.Key, Module.IvBlob.Iv) + ex.Message);
             }
         }
@@ -97,7 +97,7 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
                 t.Start();
                 // Orders by level id, then by name, so repeated runs on an unchanged model give
                 // the same letters.
-                var lista = todosDisjuntores.OrderBy(x => ElementIdConverter.GetLongId(x.LevelId)).ThenBy(x => x.Name, new ElementNameComparer());
+                var lista = todosDisjuntores.OrderBy(x => ElementIdConverter.GetIdValue(x.LevelId)).ThenBy(x => x.Name, new ElementNameComparer());
 
                 foreach (Element disjuntor in lista)
                 {

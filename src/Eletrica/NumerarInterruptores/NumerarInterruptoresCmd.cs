@@ -58,7 +58,7 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
             }
             catch (Exception ex)
             {
-                Logger.LogarErro(StringCipher.DecryptString(Module.Blob02.Data02, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
+                Logger.Error(StringCipher.DecryptString(Module.Blob02.Data02, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
                 message = ex.Message;
                 return Result.Failed;
             }

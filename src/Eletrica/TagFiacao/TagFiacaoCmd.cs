@@ -119,7 +119,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
                 }
                 catch (Exception ex)
                 {
-                    Utils.Logger.Log("Erro na operação de tag", ex);
+                    Utils.Logger.Error("Erro na operação de tag", ex);
                     TaskDialog.Show(Strings.runtimeError_title, ex.Message);
                 }
             }
@@ -281,7 +281,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
                  }
                  catch(Exception ex)
                  {
-                     Logger.Add($"Warning: Failed to add/move leader for tag {tag?.Id} - {ex.Message}");
+                     Logger.Info($"Warning: Failed to add/move leader for tag {tag?.Id} - {ex.Message}");
                  }
              }
         }
@@ -484,7 +484,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              }
              catch (Exception ex)
              {
-                  Utils.Logger.Log("Erro ao carregar dados JSON de tags", ex);
+                  Utils.Logger.Error("Erro ao carregar dados JSON de tags", ex);
                  return new Dictionary<long, List<Circuit>>(); // Return empty dict on error
              }
         }

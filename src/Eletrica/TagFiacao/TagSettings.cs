@@ -30,7 +30,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             {
                 // Errors are only logged; a corrupt file silently falls back to defaults instead
                 // of blocking the command.
-                Logger.LogarErro(StringCipher.DecryptString(Module.ByteBlob41.Bytes41, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
+                Logger.Error(StringCipher.DecryptString(Module.ByteBlob41.Bytes41, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
             }
             // Missing file, unreadable JSON or a JSON null all end here, so callers always get an
             // instance with the property defaults.
@@ -53,7 +53,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             catch (Exception ex)
             {
                 // A failed save is logged and returns false, so the caller can tell the user.
-                Logger.LogarErro(StringCipher.DecryptString(Module.ByteBlob42.Bytes42, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
+                Logger.Error(StringCipher.DecryptString(Module.ByteBlob42.Bytes42, Module.KeyBlob.Key, Module.IvBlob.Iv), ex);
                 return false;
             }
         }

@@ -42,7 +42,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
             catch (Exception ex)
             {
                 // trace de falha fatal
-                ElviRel.Utils.Logger.WriteLine("[TagInterruptores] falha ao iniciar joanela", ex);
+                ElviRel.Utils.Logger.Error("[TagInterruptores] falha ao iniciar joanela", ex);
                 // Revit shows this message to the user because Failed is returned.
                 message = ex.Message;
                 return Result.Failed;

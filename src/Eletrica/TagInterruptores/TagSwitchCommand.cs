@@ -156,7 +156,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
                             {
                                 // One failing switch is logged and skipped without rolling back
                                 // the tags already placed.
-                                Logger.Log("Erro no elemento " + f.Id + ": " + ex.Message);
+                                Logger.Info("Erro no elemento " + f.Id + ": " + ex.Message);
                             }
                         }
                     }

@@ -67,7 +67,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
             if (File.Exists(caminho))
             {
                 try { string json = File.ReadAllText(caminho); cfg = JsonSerializer.Deserialize<LightingSettings>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); }
-                catch (Exception ex) { Logger.Log("Erro ao ler perfil: " + caminho + " - " + ex.Message); cfg = null; }
+                catch (Exception ex) { Logger.Info("Erro ao ler perfil: " + caminho + " - " + ex.Message); cfg = null; }
             }
             // The "teste" profile never falls back to the base file, so a missing one always
             // starts empty.
@@ -77,7 +77,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
                 if (File.Exists(jsonBasePath))
                 {
                     try { string json = File.ReadAllText(jsonBasePath); cfg = JsonSerializer.Deserialize<LightingSettings>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); if (cfg != null) cfg.descricao = "CARREGADO DE BASE (Perfil Antigo)"; }
-                    catch (Exception ex) { Logger.Log("Erro ao ler base: " + ex.Message); cfg = null; }
+                    catch (Exception ex) { Logger.Info("Erro ao ler base: " + ex.Message); cfg = null; }
                 }
             }
             // Every offset and increment object is filled in so the handler can read them without
@@ -109,7 +109,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
         {
             // The default profile saves to config_tags.json, others to config_tags_<name>.json.
             try { string nomeArquivo = _perfilAtual == "padrao" ? "config_tags.json" : "config_tags_" + _perfilAtual + ".json"; string json = JsonSerializer.Serialize(_configAtual, new JsonSerializerOptions { WriteIndented = true }); File.WriteAllText(Path.Combine(_pastaJson, nomeArquivo), json); return true; }
-            catch (Exception ex) { Logger.Log("Erro salver: " + ex.Message); return false; }
+            catch (Exception ex) { Logger.Info("Erro salver: " + ex.Message); return false; }
         }
 
         private void AtualizarStatus(string texto, string tipo)

@@ -95,7 +95,7 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
                 }
                 catch (Exception ex)
                 {
-                    Logger.WriteLine("Erro ao ler config: " + caminhoCompleto + " " + ex.Message);
+                    Logger.Error("Erro ao ler config: " + caminhoCompleto + " " + ex.Message);
                 }
             }
 
@@ -157,7 +157,7 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
             }
             catch (Exception ex)
             {
-                Logger.WriteLine("Erro ao salvar: " + ex.Message);
+                Logger.Error("Erro ao salvar: " + ex.Message);
                 return false;
             }
         }

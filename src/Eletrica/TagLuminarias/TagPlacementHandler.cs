@@ -91,7 +91,7 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
                             novaTag.TagHeadPosition = posicaoOffset;
                             tagsCriados++;
                         }
-                        catch (Exception ex) { Logger.WriteLine($"[TagLuminaria] Erro inesperado em {luminaria.Id}: {ex.Message}"); }
+                        catch (Exception ex) { Logger.Error($"[TagLuminaria] Erro inesperado em {luminaria.Id}: {ex.Message}"); }
                     }
 
                     // Only tags created in this run are counted, not the ones deleted in "todas"
@@ -102,7 +102,7 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
                 catch (Exception ex)
                 {
                     t.RollBack();
-                    Logger.WriteLine("[TagLuminaria] Erro fatal na transação", ex);
+                    Logger.Error("[TagLuminaria] Erro fatal na transação", ex);
                     UpdateStatusAction?.Invoke($"Erro: {ex.Message}", "error");
                 }
             }

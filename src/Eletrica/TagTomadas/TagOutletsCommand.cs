@@ -304,7 +304,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                             }
                             catch (Exception ex)
                             {
-                                Logger.Log($"   Error Creating IndependentTag: {ex.Message}");
+                                Logger.Info($"   Error Creating IndependentTag: {ex.Message}");
                             }
                         }
                     }
@@ -324,7 +324,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         
                         if (scaleFactor != 1.0)
                         {
-                            Logger.Log($"📏 Fator de Escala Detectado: {scaleFactor} para Tag '{sampleContent}'");
+                            Logger.Info($"📏 Fator de Escala Detectado: {scaleFactor} para Tag '{sampleContent}'");
                         }
                     }
 

@@ -112,7 +112,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                 }
                 catch (Exception ex)
                 {
-                    Logger.Log($"Erro ao ler o arquivo {caminhoCompleto}. Usando padrão.\n" + ex.Message);
+                    Logger.Info($"Erro ao ler o arquivo {caminhoCompleto}. Usando padrão.\n" + ex.Message);
                     novaConfig = null;
                 }
             }
@@ -137,7 +137,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                     }
                     catch (Exception ex)
                     {
-                        Logger.Log($"Erro ao ler o arquivo {_nomeArquivoPadrao}. Criando novo config.\n" + ex.Message);
+                        Logger.Info($"Erro ao ler o arquivo {_nomeArquivoPadrao}. Criando novo config.\n" + ex.Message);
                         novaConfig = null;
                     }
                 }
@@ -207,7 +207,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
             }
             catch (Exception ex)
             {
-                Logger.Log("Erro ao salvar config: " + ex.Message);
+                Logger.Info("Erro ao salvar config: " + ex.Message);
                 return false;
             }
         }

@@ -128,14 +128,14 @@ namespace ElviRel.Auth
                 };
 
                 string dir = Path.GetDirectoryName(CredentialsPath);
-                Utils.Logger.civ(StringCipher.DecryptString(Module.bud.jbw, Module.dh.dux, Module.dg.duv) + CredentialsPath);
+                Utils.Logger.Info(StringCipher.DecryptString(Module.bud.jbw, Module.dh.dux, Module.dg.duv) + CredentialsPath);
                 Directory.CreateDirectory(dir);
                 File.WriteAllText(CredentialsPath, JsonSerializer.Serialize(data));
-                Utils.Logger.civ(StringCipher.DecryptString(Module.bue.jby, Module.dh.dux, Module.dg.duv) + File.Exists(CredentialsPath));
+                Utils.Logger.Info(StringCipher.DecryptString(Module.bue.jby, Module.dh.dux, Module.dg.duv) + File.Exists(CredentialsPath));
             }
             catch (Exception ex)
             {
-                Utils.Logger.cix(StringCipher.DecryptString(Module.buf.jca, Module.dh.dux, Module.dg.duv), ex);
+                Utils.Logger.Error(StringCipher.DecryptString(Module.buf.jca, Module.dh.dux, Module.dg.duv), ex);
             }
         }
 
@@ -147,10 +147,10 @@ namespace ElviRel.Auth
         {
             try
             {
-                Utils.Logger.civ(StringCipher.DecryptString(Module.bug.jcc, Module.dh.dux, Module.dg.duv) + CredentialsPath);
+                Utils.Logger.Info(StringCipher.DecryptString(Module.bug.jcc, Module.dh.dux, Module.dg.duv) + CredentialsPath);
                 if (!File.Exists(CredentialsPath))
                 {
-                    Utils.Logger.civ(StringCipher.DecryptString(Module.buh.jce, Module.dh.dux, Module.dg.duv));
+                    Utils.Logger.Info(StringCipher.DecryptString(Module.buh.jce, Module.dh.dux, Module.dg.duv));
                     return;
                 }
 
@@ -165,11 +165,11 @@ namespace ElviRel.Auth
                 PasswordBox.Password = password;
                 RememberMeCheckBox.IsChecked = true;
 
-                Utils.Logger.civ(StringCipher.DecryptString(Module.buk.jck, Module.dh.dux, Module.dg.duv) + email);
+                Utils.Logger.Info(StringCipher.DecryptString(Module.buk.jck, Module.dh.dux, Module.dg.duv) + email);
             }
             catch (Exception ex)
             {
-                Utils.Logger.cix(StringCipher.DecryptString(Module.bul.jcm, Module.dh.dux, Module.dg.duv), ex);
+                Utils.Logger.Error(StringCipher.DecryptString(Module.bul.jcm, Module.dh.dux, Module.dg.duv), ex);
                 DeleteCredentials();
             }
         }
@@ -207,12 +207,12 @@ namespace ElviRel.Auth
                 if (File.Exists(CredentialsPath))
                 {
                     File.Delete(CredentialsPath);
-                    Utils.Logger.civ(StringCipher.DecryptString(Module.bum.jco, Module.dh.dux, Module.dg.duv));
+                    Utils.Logger.Info(StringCipher.DecryptString(Module.bum.jco, Module.dh.dux, Module.dg.duv));
                 }
             }
             catch (Exception ex)
             {
-                Utils.Logger.cix(StringCipher.DecryptString(Module.bun.jcq, Module.dh.dux, Module.dg.duv), ex);
+                Utils.Logger.Error(StringCipher.DecryptString(Module.bun.jcq, Module.dh.dux, Module.dg.duv), ex);
             }
         }
 
@@ -231,7 +231,7 @@ namespace ElviRel.Auth
             }
             catch (Exception ex)
             {
-                Utils.Logger.ciw(StringCipher.DecryptString(Module.buo.jcs, Module.dh.dux, Module.dg.duv) + ex.Message);
+                Utils.Logger.Warn(StringCipher.DecryptString(Module.buo.jcs, Module.dh.dux, Module.dg.duv) + ex.Message);
             }
         }
     }

@@ -38,7 +38,7 @@ namespace ElviRel.Auth
             }
             catch (Exception ex)
             {
-                Utils.Logger.ciw(StringCipher.DecryptString(Module.btn.jaq, Module.dh.dux, Module.dg.duv) + ex.Message);
+                Utils.Logger.Warn(StringCipher.DecryptString(Module.btn.jaq, Module.dh.dux, Module.dg.duv) + ex.Message);
             }
 
             // Second source, consulted only when the first left the id empty.
@@ -63,7 +63,7 @@ namespace ElviRel.Auth
                 }
                 catch (Exception ex)
                 {
-                    Utils.Logger.ciw(StringCipher.DecryptString(Module.bts.jba, Module.dh.dux, Module.dg.duv) + ex.Message);
+                    Utils.Logger.Warn(StringCipher.DecryptString(Module.bts.jba, Module.dh.dux, Module.dg.duv) + ex.Message);
                 }
             }
 

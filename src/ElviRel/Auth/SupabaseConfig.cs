@@ -31,7 +31,7 @@ namespace ElviRel.Auth
             }
             catch (Exception ex)
             {
-                Utils.Logger.cix(StringCipher.DecryptString(Module.bus.jda, Module.dh.dux, Module.dg.duv), ex);
+                Utils.Logger.Error(StringCipher.DecryptString(Module.bus.jda, Module.dh.dux, Module.dg.duv), ex);
                 return StringCipher.DecryptString(Module.but.jdc, Module.dh.dux, Module.dg.duv);
             }
         }

@@ -5,8 +5,8 @@ using Autodesk.Revit.UI;
 namespace ElviRel.Utils
 {
     /// <summary>
-    /// One log for the whole add-in: each call appends a line to %TEMP%\ElviRel.log. The add-in's
-    /// files call it under several names; each name writes at the level it says.
+    /// One log for the whole add-in: each call appends a line to %TEMP%\ElviRel.log at the level
+    /// its name says.
     /// </summary>
     public static class Logger
     {
@@ -15,16 +15,10 @@ namespace ElviRel.Utils
         public static string LogPath => Path.Combine(Path.GetTempPath(), "ElviRel.log");
 
         // Information.
-        public static void civ(string message) => Write("INFO", message, null);
         public static void Info(string message) => Write("INFO", message, null);
-        public static void Log(string message, Exception ex = null) => Write(ex == null ? "INFO" : "ERRO", message, ex);
-        public static void Add(string message) => Write("INFO", message, null);
 
         // Warnings.
-        public static void ciw(string message) => Write("AVISO", message, null);
         public static void Warn(string message) => Write("AVISO", message, null);
-        public static void Warning(string message) => Write("AVISO", message, null);
-        public static void LogarAviso(string message) => Write("AVISO", message, null);
 
         /// <summary>Logs a warning and tells the user.</summary>
         public static void Avisar(string message)
@@ -34,15 +28,7 @@ namespace ElviRel.Utils
         }
 
         // Errors.
-        public static void cix(string message, Exception ex) => Write("ERRO", message, ex);
         public static void Error(string message, Exception ex = null) => Write("ERRO", message, ex);
-        public static void Erro(string message, Exception ex = null) => Write("ERRO", message, ex);
-        public static void ErrorItem(string message, Exception ex) => Write("ERRO", message, ex);
-        public static void Append(string message, Exception ex) => Write("ERRO", message, ex);
-        public static void LogError(string message, Exception ex) => Write("ERRO", message, ex);
-        public static void LogarErro(string message, Exception ex) => Write("ERRO", message, ex);
-        public static void Logar(string message, Exception ex) => Write("ERRO", message, ex);
-        public static void WriteLine(string message, Exception ex = null) => Write("ERRO", message, ex);
 
         /// <summary>Logs an error and tells the user.</summary>
         public static void ExibirErroBug(string message, Exception ex)

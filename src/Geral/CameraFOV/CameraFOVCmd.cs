@@ -41,7 +41,7 @@ namespace ElviRel.Comandos.Geral.CameraFOV
             }
             catch (Exception ex)
             {
-                Logger.cix("Falha ao abrir a janela, verifique se respectivamente esta telec foi fechada", ex);
+                Logger.Error("Falha ao abrir a janela, verifique se respectivamente esta telec foi fechada", ex);
                 message = ex.Message;
                 return Result.Failed;
             }

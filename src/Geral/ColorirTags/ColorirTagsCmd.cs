@@ -43,7 +43,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
             }
             catch (Exception ex)
             {
-                Logger.Append(Module.FluxoClassificador.FalhaAoAbrirPainel, ex);
+                Logger.Error(Module.FluxoClassificador.FalhaAoAbrirPainel, ex);
                 message = ex.Message;
                 return Result.Failed;
             }

@@ -127,7 +127,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
             }
             catch (Exception ex)
             {
-                ElviRel.Utils.Logger.cix(StringCipher.DecryptString(Module.nr.epj, Module.dh.dux, Module.dg.duv), ex);
+                ElviRel.Utils.Logger.Error(StringCipher.DecryptString(Module.nr.epj, Module.dh.dux, Module.dg.duv), ex);
                 if (JanelaPrincipal != null) JanelaPrincipal.Dispatcher.Invoke(() => JanelaPrincipal.StatusText.Text = StringCipher.DecryptString(Module.bwe.jfy, Module.dh.dux, Module.dg.duv) + ex.Message);
             }
         }

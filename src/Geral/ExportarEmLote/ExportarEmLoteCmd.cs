@@ -35,7 +35,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             }
             catch (Exception ex)
             {
-                Logger.ErrorItem("Erro ao abrir janela Exportar em Lote", ex);
+                Logger.Error("Erro ao abrir janela Exportar em Lote", ex);
                 message = ex.Message;
                 return Result.Failed;
             }

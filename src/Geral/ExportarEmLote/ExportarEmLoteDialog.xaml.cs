@@ -80,7 +80,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             }
             catch (System.Exception ex)
             {
-                Logger.Append(Module.FluxoColorirTags.FalhaAoCarregarPlanilha, ex);
+                Logger.Error(Module.FluxoColorirTags.FalhaAoCarregarPlanilha, ex);
             }
         }
 
@@ -356,7 +356,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             }
             catch (System.Exception ex)
             {
-                Logger.Append(Module.FluxoColorirTags.FalhaAoAbrirPastaExportada, ex);
+                Logger.Error(Module.FluxoColorirTags.FalhaAoAbrirPastaExportada, ex);
             }
         }
 

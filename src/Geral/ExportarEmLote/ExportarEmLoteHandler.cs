@@ -97,7 +97,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             {
                 resultado.Success = false;
                 resultado.ErrorMessage = ex.Message;
-                Logger.ErrorItem("Exportar DWG da prancha " + sheet.SheetNumber, ex);
+                Logger.Error("Exportar DWG da prancha " + sheet.SheetNumber, ex);
             }
             return resultado;
         }
@@ -136,7 +136,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             {
                 resultado.Success = false;
                 resultado.ErrorMessage = ex.Message;
-                Logger.ErrorItem("Exportar PDF da prancha " + sheet.SheetNumber, ex);
+                Logger.Error("Exportar PDF da prancha " + sheet.SheetNumber, ex);
             }
             return resultado;
         }

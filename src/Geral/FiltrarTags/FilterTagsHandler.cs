@@ -69,7 +69,7 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
             }
             catch (Exception ex)
             {
-                Logger.ErrorItem("Falha no filtro de tags", ex);
+                Logger.Error("Falha no filtro de tags", ex);
                 
                 if (JanelaPrincipal != null)
                 {

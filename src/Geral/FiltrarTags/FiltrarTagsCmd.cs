@@ -33,7 +33,7 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
             }
             catch (Exception ex)
             {
-                Logger.ErrorItem("Erro ao abrir janela Filtrar Tags", ex);
+                Logger.Error("Erro ao abrir janela Filtrar Tags", ex);
                 message = ex.Message;
                 return Result.Failed;
             }
