@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 #pragma warning disable CA1416 // Validate platform compatibility
 
-public struct StringCipher
+public static class StringCipher
 {
 
     /// <summary>

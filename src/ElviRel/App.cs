@@ -76,7 +76,7 @@ namespace ElviRel
         /// </summary>
         public Result OnShutdown(UIControlledApplication application) => Result.Succeeded;
 
-        // ── Helpers Duplos ────────────────────────────────────────────────────
+        // ── Helpers ───────────────────────────────────────────────────────────
 
         private void CriarBotaoEntrar(RibbonPanel panel, string path)
         {

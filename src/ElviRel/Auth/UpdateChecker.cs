@@ -61,7 +61,7 @@ namespace ElviRel.Auth
                                 if (!Uri.TryCreate(remote.LinkDownload, UriKind.Absolute, out Uri downloadUri) ||
                                     (downloadUri.Scheme != Uri.UriSchemeHttp && downloadUri.Scheme != Uri.UriSchemeHttps))
                                 {
-                                    Utils.Logger.Error(StringCipher.DecryptString(Module.bvf.jea, Module.dh.dux, Module.dg.duv) + remote.LinkDownload, null);
+                                    Utils.Logger.Error(StringCipher.DecryptString(Module.bvf.jea, Module.dh.dux, Module.dg.duv) + remote.LinkDownload);
                                     MessageBox.Show(StringCipher.DecryptString(Module.bvg.jec, Module.dh.dux, Module.dg.duv), StringCipher.DecryptString(Module.bvh.jee, Module.dh.dux, Module.dg.duv), MessageBoxButton.OK, MessageBoxImage.Error);
                                     return;
                                 }
@@ -70,7 +70,7 @@ namespace ElviRel.Auth
                                 // Each listed host or one of its subdomains.
                                 if (!allowedHosts.Any(host => downloadUri.Host.Equals(host, StringComparison.OrdinalIgnoreCase) || downloadUri.Host.EndsWith("." + host, StringComparison.OrdinalIgnoreCase)))
                                 {
-                                    Utils.Logger.Error(StringCipher.DecryptString(Module.bvl.jem, Module.dh.dux, Module.dg.duv) + downloadUri.Host, null);
+                                    Utils.Logger.Error(StringCipher.DecryptString(Module.bvl.jem, Module.dh.dux, Module.dg.duv) + downloadUri.Host);
                                     MessageBox.Show(StringCipher.DecryptString(Module.bvm.jeo, Module.dh.dux, Module.dg.duv), StringCipher.DecryptString(Module.bvn.jeq, Module.dh.dux, Module.dg.duv), MessageBoxButton.OK, MessageBoxImage.Error);
                                     return;
                                 }
