@@ -175,9 +175,9 @@ namespace ElviRel.Comandos.Geral.CameraFOV
         public Color CorWPF { get; set; }
         public Autodesk.Revit.DB.Color CorRevit { get; set; }
 
-        public ColorOption(string n, Color wpf, Autodesk.Revit.DB.Color revit)
+        public ColorOption(string nome, Color wpf, Autodesk.Revit.DB.Color revit)
         {
-            Nome = n;
+            Nome = nome;
             CorWPF = wpf;
             CorRevit = revit;
         }

@@ -57,7 +57,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
             PaletteBox.SelectedIndex = 0;
         }
 
-        void ApplyClick(object e, RoutedEventArgs f)
+        void ApplyClick(object sender, RoutedEventArgs e)
         {
             // LookupParameter matches names exactly, so the text goes to it without surrounding spaces.
             if (string.IsNullOrWhiteSpace(ParameterBox.Text)) { StatusText.Text = StringCipher.DecryptString(Module.oh.eqp, Module.dh.dux, Module.dg.duv); return; }
@@ -77,7 +77,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
             externalEvent.Raise();
         }
 
-        void ClearClick(object e, RoutedEventArgs f)
+        void ClearClick(object sender, RoutedEventArgs e)
         {
             StatusText.Text = StringCipher.DecryptString(Module.oj.eqt, Module.dh.dux, Module.dg.duv);
             // Clear leaves the parameter, mode and palette as they were; Execute ignores them
@@ -87,7 +87,7 @@ namespace ElviRel.Comandos.Geral.ColorirTags
         }
 
         // Evento vazio ligado ao SelectionChanged do XAML
-        void PaletteSelectionChanged(object e, SelectionChangedEventArgs f) { }
+        void PaletteSelectionChanged(object sender, SelectionChangedEventArgs e) { }
 
         // Helper para criar o degradê visual
         System.Windows.Media.Brush CreateGradient(System.Windows.Media.Color c1, System.Windows.Media.Color c2, System.Windows.Media.Color c3)

@@ -84,10 +84,10 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             }
         }
 
-        private Dictionary<string, string> GetSheetParameters(ViewSheet e)
+        private Dictionary<string, string> GetSheetParameters(ViewSheet sheet)
         {
             Dictionary<string, string> dict = new Dictionary<string, string>();
-            foreach (Parameter p in e.Parameters)
+            foreach (Parameter p in sheet.Parameters)
             {
                 // Only writable, non-empty text parameters become template keys. If two parameters
                 // share a definition name, the last one read wins.
