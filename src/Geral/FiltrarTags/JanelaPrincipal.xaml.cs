@@ -10,7 +10,7 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
 {
     public partial class FilterTagsWindow : Window
     {
-        private FilterTagsHandler evento;
+        private FilterTagsHandler handler;
         private ExternalEvent externalEvent;
 
         public FilterTagsWindow(Document doc)
@@ -19,9 +19,9 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
             // click.
             InitializeComponent();
             
-            evento = new FilterTagsHandler();
-            evento.JanelaPrincipal = this;
-            externalEvent = ExternalEvent.Create(evento);
+            handler = new FilterTagsHandler();
+            handler.JanelaPrincipal = this;
+            externalEvent = ExternalEvent.Create(handler);
             
             CarregarCategorias(doc);
         }
@@ -57,13 +57,13 @@ namespace ElviRel.Comandos.Geral.FiltrarTags
             statusText.Text = "Aguardando o Revit...";
             statusText.Foreground = Brushes.Gray;
 
-            evento.TextoBusca = searchTextBox.Text;
-            evento.CategoriaEscolhida = categoryBox.SelectedValue as string;
+            handler.TextoBusca = searchTextBox.Text;
+            handler.CategoriaEscolhida = categoryBox.SelectedValue as string;
             
             // Pega a regra que o usuário escolheu na caixinha de seleção
             var regraSelecionada = ruleBox.SelectedItem as ComboBoxItem;
             // With no rule selected the search falls back to "Contém".
-            evento.Regra = regraSelecionada != null ? regraSelecionada.Content.ToString() : "Contém";
+            handler.Regra = regraSelecionada != null ? regraSelecionada.Content.ToString() : "Contém";
             
             // Raise only queues the request; Revit runs the handler when it is idle, so the status
             // text here is provisional.
