@@ -65,10 +65,9 @@ namespace ElviRel.Comandos.Geral.CameraFOV
             ActiveWindow = new CameraFovWindow();
 
             // Configura o dono da janela (para não sumir atrás do Revit)
-            var helper = new WindowInteropHelper(ActiveWindow);
             // Owning the window by Revit's main handle keeps it above Revit and minimises it
             // along with Revit.
-            helper.Owner = commandData.Application.MainWindowHandle;
+            new WindowInteropHelper(ActiveWindow).Owner = commandData.Application.MainWindowHandle;
 
             // Abre sem travar o Revit (Show em vez de ShowDialog)
             ActiveWindow.Show();

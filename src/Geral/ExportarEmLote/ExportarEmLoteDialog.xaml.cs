@@ -330,7 +330,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             foreach (var r in results)
             {
                 string status = r.Success ? Module.Concessionaria.ExportarEmLoteSucessoMarcador : Module.Concessionaria.ExportarEmLoteFalhaMarcador;
-                string prefix = r.Success ? $"[{status}]" : $"[{status}]";
+                string prefix = $"[{status}]";
                 string msg = r.Success
                     ? $"{prefix} {Module.Concessionaria.ExportarEmLoteAbreColchete}{r.Format}{Module.Concessionaria.ExportarEmLoteFechaColchetes}{r.FileName}"
                     : $"{prefix} {Module.Concessionaria.ExportarEmLoteAbreColchete}{r.Format}{Module.Concessionaria.ExportarEmLoteFechaColchetes}{r.FileName}{Module.Concessionaria.ExportarEmLoteSeparadorErro}{r.ErrorMessage}";
