@@ -84,10 +84,10 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             }
         }
 
-        private Dictionary<string, string> GetSheetParameters(ViewSheet e)
+        private Dictionary<string, string> GetSheetParameters(ViewSheet sheet)
         {
             Dictionary<string, string> dict = new Dictionary<string, string>();
-            foreach (Parameter p in e.Parameters)
+            foreach (Parameter p in sheet.Parameters)
             {
                 // Only writable, non-empty text parameters become template keys. If two parameters
                 // share a definition name, the last one read wins.
@@ -330,7 +330,7 @@ namespace ElviRel.Comandos.Geral.ExportarEmLote
             foreach (var r in results)
             {
                 string status = r.Success ? Module.Concessionaria.ExportarEmLoteSucessoMarcador : Module.Concessionaria.ExportarEmLoteFalhaMarcador;
-                string prefix = r.Success ? $"[{status}]" : $"[{status}]";
+                string prefix = $"[{status}]";
                 string msg = r.Success
                     ? $"{prefix} {Module.Concessionaria.ExportarEmLoteAbreColchete}{r.Format}{Module.Concessionaria.ExportarEmLoteFechaColchetes}{r.FileName}"
                     : $"{prefix} {Module.Concessionaria.ExportarEmLoteAbreColchete}{r.Format}{Module.Concessionaria.ExportarEmLoteFechaColchetes}{r.FileName}{Module.Concessionaria.ExportarEmLoteSeparadorErro}{r.ErrorMessage}";
