@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using ElviRel.Comandos.Eletrica.DimensionarCircuitos;
 
 namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 {
@@ -59,7 +58,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             {
                 return Result.Cancelled;
             }
-            if ((object)panel == null)
+            if (panel == null)
             {
                 return Result.Failed;
             }
@@ -69,8 +68,8 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             // whichever the collector returns first.
             PanelScheduleView panelScheduleView = (from v in new FilteredElementCollector(doc).OfClass(typeof(PanelScheduleView)).Cast<PanelScheduleView>()
                 where v.GetPanel() == panel.Id
-                select v).FirstOrDefault<PanelScheduleView>();
-            if ((object)panelScheduleView == null)
+                select v).FirstOrDefault();
+            if (panelScheduleView == null)
             {
                 TaskDialog.Show(StringCipher.DecryptString(Module.ConstantBlock17.Bytes, Module.dh.dux, Module.dg.duv), 
                     StringCipher.DecryptString(Module.ConstantBlock18.Bytes, Module.dh.dux, Module.dg.duv));
@@ -113,7 +112,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             // being listed once per cell.
             HashSet<ElementId> hashSet = new HashSet<ElementId>();
             TableSectionData sectionData = view.GetSectionData(SectionType.Body);
-            if ((object)sectionData == null)
+            if (sectionData == null)
             {
                 return list;
             }
@@ -127,7 +126,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                         if (!view.IsSpace(i, j) && !view.IsSpare(i, j) && !view.IsSlotLocked(i, j))
                         {
                             ElectricalSystem electricalSystem = view.GetCircuitByCell(i, j);
-                            if ((object)electricalSystem != null && !hashSet.Contains(electricalSystem.Id))
+                            if (electricalSystem != null && !hashSet.Contains(electricalSystem.Id))
                             {
                                 hashSet.Add(electricalSystem.Id);
                                 int numberOfPoles = electricalSystem.PolesNumber;
@@ -165,7 +164,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
         {
             foreach (CircuitBalancer.CircuitLoad circuit in circuits)
             {
-                if (targetPhases.TryGetValue(circuit.Id, out var fasesTarget) && !(fasesTarget == circuit.FaseAtual))
+                if (targetPhases.TryGetValue(circuit.Id, out var fasesTarget) && fasesTarget != circuit.FaseAtual)
                 {
                     // SwitchPhases moves a circuit one step at a time, so the distance from the
                     // current to the target combination is how many times it must be called.
