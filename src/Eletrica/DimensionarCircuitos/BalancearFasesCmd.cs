@@ -76,8 +76,8 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 return Result.Failed;
             }
 
-            List<CircuitBalancer.CircuitLoad> list = CollectCircuits(panelScheduleView, doc);
-            if (list.Count == 0)
+            List<CircuitBalancer.CircuitLoad> circuits = CollectCircuits(panelScheduleView, doc);
+            if (circuits.Count == 0)
             {
                 TaskDialog.Show(StringCipher.DecryptString(Module.ConstantBlock19.Bytes, Module.dh.dux, Module.dg.duv), 
                     StringCipher.DecryptString(Module.ConstantBlock20.Bytes, Module.dh.dux, Module.dg.duv));
@@ -86,13 +86,13 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 
             // Balancing works only on the collected list; nothing is written to the model until
             // the transaction below.
-            CircuitBalancer.BalanceResult result = CircuitBalancer.Balance(list);
+            CircuitBalancer.BalanceResult result = CircuitBalancer.Balance(circuits);
             using (Autodesk.Revit.DB.Transaction transaction = new Autodesk.Revit.DB.Transaction(doc, StringCipher.DecryptString(Module.ConstantBlock21.Bytes, Module.dh.dux, Module.dg.duv)))
             {
                 transaction.Start();
                 // The report below shows the balancer's computed loads, not values re-read from
                 // the model after switching.
-                ApplyPhases(panelScheduleView, list, result.FasesTarget);
+                ApplyPhases(panelScheduleView, circuits, result.FasesTarget);
                 transaction.Commit();
             }
 
@@ -107,14 +107,14 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
         /// </summary>
         private List<CircuitBalancer.CircuitLoad> CollectCircuits(PanelScheduleView view, Document doc)
         {
-            List<CircuitBalancer.CircuitLoad> list = new List<CircuitBalancer.CircuitLoad>();
+            List<CircuitBalancer.CircuitLoad> circuits = new List<CircuitBalancer.CircuitLoad>();
             // A multi-pole circuit spans several cells, so its id is remembered to keep it from
             // being listed once per cell.
-            HashSet<ElementId> hashSet = new HashSet<ElementId>();
+            HashSet<ElementId> seen = new HashSet<ElementId>();
             TableSectionData sectionData = view.GetSectionData(SectionType.Body);
             if (sectionData == null)
             {
-                return list;
+                return circuits;
             }
 
             for (int i = sectionData.FirstRowNumber; i <= sectionData.LastRowNumber; i++)
@@ -126,9 +126,9 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                         if (!view.IsSpace(i, j) && !view.IsSpare(i, j) && !view.IsSlotLocked(i, j))
                         {
                             ElectricalSystem electricalSystem = view.GetCircuitByCell(i, j);
-                            if (electricalSystem != null && !hashSet.Contains(electricalSystem.Id))
+                            if (electricalSystem != null && !seen.Contains(electricalSystem.Id))
                             {
-                                hashSet.Add(electricalSystem.Id);
+                                seen.Add(electricalSystem.Id);
                                 int numberOfPoles = electricalSystem.PolesNumber;
                                 // Three-pole circuits already sit on all phases and cannot be
                                 // moved, so they are left out.
@@ -146,7 +146,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                                         double valorVA = UnitUtils.ConvertFromInternalUnits(electricalSystem.ApparentLoadPhaseA + electricalSystem.ApparentLoadPhaseB + electricalSystem.ApparentLoadPhaseC, UnitTypeId.VoltAmperes);
                                         // Row and column are kept because SwitchPhases addresses a
                                         // circuit by the cell it was found in.
-                                        list.Add(new CircuitBalancer.CircuitLoad(electricalSystem.Id.ToString(), i, j, faseAtual, numberOfPoles, valorVA));
+                                        circuits.Add(new CircuitBalancer.CircuitLoad(electricalSystem.Id.ToString(), i, j, faseAtual, numberOfPoles, valorVA));
                                     }
                                 }
                             }
@@ -154,7 +154,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                     }
                 }
             }
-            return list;
+            return circuits;
         }
 
         /// <summary>
@@ -168,8 +168,8 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 {
                     // SwitchPhases moves a circuit one step at a time, so the distance from the
                     // current to the target combination is how many times it must be called.
-                    int num = CircuitBalancer.GetPhaseDistance(circuit.FaseAtual, fasesTarget, circuit.Polos);
-                    for (int i = 0; i < num; i++)
+                    int steps = CircuitBalancer.GetPhaseDistance(circuit.FaseAtual, fasesTarget, circuit.Polos);
+                    for (int i = 0; i < steps; i++)
                     {
                         view.SwitchPhases(circuit.Row, circuit.Col);
                     }
