@@ -48,7 +48,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 // exception here maps to Cancelled rather than Failed.
                 Reference reference = uidoc.Selection.PickObject(
                     ObjectType.Element,
-                    new ElementCategoryFilter(), 
+                    new PanelSelectionFilter(), 
                     StringCipher.DecryptString(Module.ConstantBlock16.Bytes, Module.dh.dux, Module.dg.duv));
                 // The picked element may not be a FamilyInstance, in which case the cast yields
                 // null and the command fails.

@@ -49,7 +49,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             FamilyInstance quadro;
             try
             {
-                Reference reference = uidoc.Selection.PickObject(ObjectType.Element, new ElementCategoryFilter(), "Selecione o quadro de distribuição");
+                Reference reference = uidoc.Selection.PickObject(ObjectType.Element, new PanelSelectionFilter(), "Selecione o quadro de distribuição");
                 quadro = doc.GetElement(reference) as FamilyInstance;
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)

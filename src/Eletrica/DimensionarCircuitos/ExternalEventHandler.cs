@@ -71,7 +71,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
     /// Lets picking accept only electrical equipment elements; references such as faces or edges
     /// are always rejected.
     /// </summary>
-    public class ElementCategoryFilter : ISelectionFilter
+    public class PanelSelectionFilter : ISelectionFilter
     {
         public bool AllowElement(Element e) => e.Category?.Id.Value == (long)BuiltInCategory.OST_ElectricalEquipment;
         public bool AllowReference(Reference r, XYZ p) => false;
