@@ -139,7 +139,7 @@ namespace ElviRel.Tests
         }
 
         [Fact]
-        public void FilterValidCircuitsKeepsTheFailingOnes()
+        public void FilterFailingCircuitsKeepsTheFailingOnes()
         {
             var solta = Caixa(BuiltInCategory.OST_ElectricalFixtures, "T2");
             Circuito("3", 8, solta);
@@ -147,12 +147,12 @@ namespace ElviRel.Tests
             List<CircuitSizing> dados = cmd.LoadCircuits(_quadro, _doc);
 
             // The outlet with no conduit to the panel is flagged; Localizar goes to it.
-            CircuitSizing semRota = Assert.Single(cmd.FilterValidCircuits(dados, _doc));
+            CircuitSizing semRota = Assert.Single(cmd.FilterFailingCircuits(dados, _doc));
             Assert.Equal("3", semRota.Numero);
             Assert.Equal(solta.Id, semRota.FalhaId);
 
             dados[1].SecaoAdotada = 1.5;
-            Assert.Equal(new[] { "2", "3" }, cmd.FilterValidCircuits(dados, _doc).Select(c => c.Numero));
+            Assert.Equal(new[] { "2", "3" }, cmd.FilterFailingCircuits(dados, _doc).Select(c => c.Numero));
         }
 
         [Fact]

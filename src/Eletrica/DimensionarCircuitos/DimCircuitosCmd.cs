@@ -86,7 +86,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             CircuitDetailsWindow janela = new CircuitDetailsWindow(uidoc, dados);
             if (janela.ShowDialog() != true) return Result.Cancelled;
 
-            List<CircuitSizing> erros = FilterValidCircuits(dados, doc);
+            List<CircuitSizing> erros = FilterFailingCircuits(dados, doc);
             if (erros.Count == 0)
             {
                 ApplyCircuitSettings(uidoc, doc, dados, quadro);
@@ -181,7 +181,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
         /// The circuits that do not pass: a failing check (breaker, capacity, socket section or
         /// voltage drop) or an element with no conduit route to the panel.
         /// </summary>
-        public List<CircuitSizing> FilterValidCircuits(List<CircuitSizing> dados, Document doc)
+        public List<CircuitSizing> FilterFailingCircuits(List<CircuitSizing> dados, Document doc)
         {
             return dados.Where(c => c.StatusCor != "Verde" || c.AlertasIntegridade.Count > 0).ToList();
         }

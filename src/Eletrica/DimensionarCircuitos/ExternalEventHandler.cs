@@ -46,7 +46,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             var todosDados = cmd.LoadCircuits(quadro, doc);
             // Circuits are reloaded from the model on every recheck, so fixes made while the
             // window was open are picked up.
-            var erros = cmd.FilterValidCircuits(todosDados, doc);
+            var erros = cmd.FilterFailingCircuits(todosDados, doc);
 
             if (erros.Count > 0)
             {
