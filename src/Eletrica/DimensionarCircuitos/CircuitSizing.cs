@@ -134,9 +134,9 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
         public List<ElementId> FittingsIds { get; set; } = new List<ElementId>();
         public List<ConduitSizing> ConduitesDoCircuito { get; set; } = new List<ConduitSizing>();
 
-        private bool _PassaReadInterno = true;
-        public string MemoryBgColor => _PassaReadInterno ? SizingSettings.CorFundoPainelOk : SizingSettings.CorFundoPainelErro;
-        public string RowBgColor => _PassaReadInterno ? SizingSettings.CorLinhaTabelaOk : SizingSettings.CorLinhaTabelaErro;
+        private bool _PassaVerificacao = true;
+        public string MemoryBgColor => _PassaVerificacao ? SizingSettings.CorFundoPainelOk : SizingSettings.CorFundoPainelErro;
+        public string RowBgColor => _PassaVerificacao ? SizingSettings.CorLinhaTabelaOk : SizingSettings.CorLinhaTabelaErro;
 
         public CircuitSizing()
         {
@@ -404,7 +404,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             return FatoresFca[nca];
         }
 
-        private double BuscarIzTabela(double s, string isolacao, string metodo, int fases, string tipoCabo)
+        private double BuscarIzTabela(double s, string isolacao, string metodo, int condutores, string tipoCabo)
         {
             bool isPvc = isolacao == "PVC";
             bool isUnipolar = tipoCabo == "Unipolares (grupo II)";
@@ -417,14 +417,14 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             {
                 if (isPvc)
                 {
-                    if (metodo == "A1") return ObterIz(tablePvc_A1, s, fases);
-                    if (metodo == "A2") return ObterIz(tablePvc_A2, s, fases);
-                    if (metodo == "E") return ObterIz(tablePvc_E, s, fases);
-                    return ObterIz(tablePvc_A1, s, fases);
+                    if (metodo == "A1") return ObterIz(tablePvc_A1, s, condutores);
+                    if (metodo == "A2") return ObterIz(tablePvc_A2, s, condutores);
+                    if (metodo == "E") return ObterIz(tablePvc_E, s, condutores);
+                    return ObterIz(tablePvc_A1, s, condutores);
                 }
-                if (metodo == "A1") return ObterIz(tableXlpe_A1, s, fases);
-                if (metodo == "A2") return ObterIz(tableXlpe_A2, s, fases);
-                return ObterIz(tableXlpe_A1, s, fases);
+                if (metodo == "A1") return ObterIz(tableXlpe_A1, s, condutores);
+                if (metodo == "A2") return ObterIz(tableXlpe_A2, s, condutores);
+                return ObterIz(tableXlpe_A1, s, condutores);
             }
 
             string[] metodosBCD = { "B1", "B2", "C", "D" };
@@ -432,13 +432,13 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             {
                 if (isPvc)
                 {
-                    if (isUnipolar) return ObterIz(tablePvc_B1_Unipolar, s, fases);
-                    return ObterIz(tablePvc_B1, s, fases);
+                    if (isUnipolar) return ObterIz(tablePvc_B1_Unipolar, s, condutores);
+                    return ObterIz(tablePvc_B1, s, condutores);
                 }
                 else
                 {
-                    if (!isUnipolar) return ObterIz(tableXlpe_B1, s, fases);
-                    else return ObterIz(tableXlpe_B1_Unipolar, s, fases);
+                    if (!isUnipolar) return ObterIz(tableXlpe_B1, s, condutores);
+                    else return ObterIz(tableXlpe_B1_Unipolar, s, condutores);
                 }
             }
 
@@ -447,14 +447,14 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             return 0;
         }
 
-        private double ObterIz(Dictionary<double, double[]> tabela, double s, int fases)
+        private double ObterIz(Dictionary<double, double[]> tabela, double s, int condutores)
         {
             // Lookup uses an exact match on the double key. A section missing from the chosen
             // table returns 0, so sections above a table's range never pass the capacity check.
             if (tabela.ContainsKey(s))
             {
                 // Condutores carregados: 3 -> Indice 1, 2 -> Indice 0
-                int idxTabela = (fases == 3) ? 1 : 0;
+                int idxTabela = (condutores == 3) ? 1 : 0;
                 return tabela[s][idxTabela];
             }
             return 0;
@@ -484,23 +484,23 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             RatioIpIz = izReal > 0 ? ((DisjuntorAdotado > 0 ? DisjuntorAdotado : CorrenteIb) / izReal) : 0;
 
             // 6. Verificacao de Protecao (Ip)
-            double disjApi = DisjuntorAdotado > 0 ? DisjuntorAdotado : CorrenteIb;
-            bool ipPass = disjApi >= CorrenteIb;
-            bool izPass = izReal >= disjApi;
+            double disjuntorIp = DisjuntorAdotado > 0 ? DisjuntorAdotado : CorrenteIb;
+            bool ipPass = disjuntorIp >= CorrenteIb;
+            bool izPass = izReal >= disjuntorIp;
             bool thermalPass = ipPass && izPass;
 
             // 7. Queda de Tensao
             double voltage = Tensao > 0 ? Tensao : (Fases == 1 ? 127 : 220);
             // k is 1.732 for three-phase and 2 for the other cases, covering the out-and-return
             // path.
-            double raizTres = Fases == 3 ? 1.732 : 2;
+            double fatorK = Fases == 3 ? 1.732 : 2;
             double rho = 0.0178;
 
             if (secaoTermicaRef > 0 && voltage > 0)
             {
                 // Worked example: k = 2, L = 12 m, I = 10 A, rho = 0.0178, S = 2.5 mm². That gives
                 // 2*12*10*0.0178/2.5 = 1.709 V. At 127 V this is 1.35%.
-                double deltaV = raizTres * Comprimento * CorrenteIb * rho / secaoTermicaRef;
+                double deltaV = fatorK * Comprimento * CorrenteIb * rho / secaoTermicaRef;
                 QuedaTensao = (deltaV / voltage) * 100;
                 MemDu = $"{QuedaTensao:F2}%";
             }
@@ -522,7 +522,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             bool isPass = thermalPass && duPass && tomadaRiskPass;
             // The panel and row colours read this flag. It starts true, so before the first
             // recalculation they show the passing colours.
-            _PassaReadInterno = isPass;
+            _PassaVerificacao = isPass;
             OnPropertyChanged(nameof(MemoryBgColor));
             OnPropertyChanged(nameof(RowBgColor));
 
@@ -557,16 +557,16 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             // Composicao dos dados de Memoria Isolada
             MemAgrupamento = $"{NcaExibido} cc x {FCA:F2}";
             MemCapacidade = $"{izReal:F1} A (Iz)";
-            MemVerificacao = $"Ip: {disjApi} A";
+            MemVerificacao = $"Ip: {disjuntorIp} A";
             OnPropertyChanged(nameof(MemAgrupamento)); OnPropertyChanged(nameof(MemCapacidade));
             OnPropertyChanged(nameof(MemVerificacao)); OnPropertyChanged(nameof(MemDu));
 
             // Buscar Seccoes Calculadas
-            double[] secoesPadraoList = new double[] { 10, 16, 20, 25, 32, 40, 50, 63, 70, 80, 100, 125, 150, 175, 200, 225, 250, 315, 400 };
+            double[] disjuntoresPadrao = new double[] { 10, 16, 20, 25, 32, 40, 50, 63, 70, 80, 100, 125, 150, 175, 200, 225, 250, 315, 400 };
             // Picks the first standard rating at or above Ib, so 18 A becomes 20 A. Above 400 A,
             // FirstOrDefault returns 0, and the last rating, 400, is used.
-            double disjCalc = secoesPadraoList.FirstOrDefault(d => d >= CorrenteIb);
-            if (disjCalc == 0) disjCalc = secoesPadraoList.Last();
+            double disjCalc = disjuntoresPadrao.FirstOrDefault(d => d >= CorrenteIb);
+            if (disjCalc == 0) disjCalc = disjuntoresPadrao.Last();
             DisjuntorCalc = disjCalc;
 
             double[] secoesList = ListasPadrao.Secoes.ToArray();
@@ -586,7 +586,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 // decides.
                 if (voltage > 0)
                 {
-                    duTeo = (raizTres * Comprimento * CorrenteIb * rho / s) / voltage * 100;
+                    duTeo = (fatorK * Comprimento * CorrenteIb * rho / s) / voltage * 100;
                 }
                 if ((capaTeo * FCA * FCT >= disjCalc) && (duTeo <= 4.0))
                 {
@@ -596,62 +596,62 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             }
 
             // Display Content Generation (Relatorio Grande)
-            StringBuilder html = new StringBuilder();
-            html.AppendLine($"RELATÓRIO DE MEMÓRIA DE CÁLCULO - {Numero}");
-            html.AppendLine(new string('=', 70));
-            html.AppendLine($"Função: {Descricao}");
-            html.AppendLine($"Potência Construída: {PotenciaVA:F0} VA @ {voltage:F0}V");
+            StringBuilder relatorio = new StringBuilder();
+            relatorio.AppendLine($"RELATÓRIO DE MEMÓRIA DE CÁLCULO - {Numero}");
+            relatorio.AppendLine(new string('=', 70));
+            relatorio.AppendLine($"Função: {Descricao}");
+            relatorio.AppendLine($"Potência Construída: {PotenciaVA:F0} VA @ {voltage:F0}V");
             // Prints the raw setting. When the setting is zero or less, the length above still
             // used 1.2.
-            html.AppendLine($"Comprimento Efetivo: {Comprimento:F1}m (Bruto: {ComprimentoBruto:F1}m x Fator: {SizingSettings.FatorComprimento:F2})");
-            html.AppendLine($"Circuito Específico: {(TemTomada ? "SIM" : "NÃO")}");
-            html.AppendLine();
-            html.AppendLine("1. DIMENSIONAMENTO POR CAPACIDADE DE CONDUÇÃO (IZ)");
-            html.AppendLine(new string('-', 70));
-            html.AppendLine($"• Iz Base: {CorrenteIb:F1} A | Caso: {Metodo} / {Isolacao}");
-            html.AppendLine($"• Seção: {secaoTermicaRef} mm² | Fases: {condutoresCarregados}");
-            html.AppendLine();
-            html.AppendLine($"• FCA: {currentNca} cond. (Nca) -> {FCA:F2} | FCT: {SizingSettings.TemperaturaAmbiente}°C (Ta) -> {FCT:F2}");
-            html.AppendLine();
-            html.AppendLine($"• Capacidade: {izTabela:F1} A (Nominal) x {FCA:F2} x {FCT:F2} = {izReal:F1} A Calculados");
-            html.AppendLine();
-            html.AppendLine("2. DIMENSIONAMENTO DE PROTEÇÃO (NBR 5410 - 5.4.4.1)");
-            html.AppendLine(new string('-', 70));
-            html.AppendLine($"• Ip Adotado: {disjApi} A");
-            html.AppendLine();
-            html.AppendLine($"• Condição: {CorrenteIb:F1} ≤ {disjApi} ≤ {izReal:F1} -> {(thermalPass ? "OK" : "FALHA")}");
-            html.AppendLine($"• Iz Mínima Presumida (dentro dos fatores): {(thermalPass ? "OK" : "FALHA")}");
-            html.AppendLine();
-            html.AppendLine("3. QUEDA DE TENSÃO (ΔU - NBR 5410 - 6.2.7.1)");
-            html.AppendLine(new string('-', 70));
+            relatorio.AppendLine($"Comprimento Efetivo: {Comprimento:F1}m (Bruto: {ComprimentoBruto:F1}m x Fator: {SizingSettings.FatorComprimento:F2})");
+            relatorio.AppendLine($"Circuito Específico: {(TemTomada ? "SIM" : "NÃO")}");
+            relatorio.AppendLine();
+            relatorio.AppendLine("1. DIMENSIONAMENTO POR CAPACIDADE DE CONDUÇÃO (IZ)");
+            relatorio.AppendLine(new string('-', 70));
+            relatorio.AppendLine($"• Iz Base: {CorrenteIb:F1} A | Caso: {Metodo} / {Isolacao}");
+            relatorio.AppendLine($"• Seção: {secaoTermicaRef} mm² | Fases: {condutoresCarregados}");
+            relatorio.AppendLine();
+            relatorio.AppendLine($"• FCA: {currentNca} cond. (Nca) -> {FCA:F2} | FCT: {SizingSettings.TemperaturaAmbiente}°C (Ta) -> {FCT:F2}");
+            relatorio.AppendLine();
+            relatorio.AppendLine($"• Capacidade: {izTabela:F1} A (Nominal) x {FCA:F2} x {FCT:F2} = {izReal:F1} A Calculados");
+            relatorio.AppendLine();
+            relatorio.AppendLine("2. DIMENSIONAMENTO DE PROTEÇÃO (NBR 5410 - 5.4.4.1)");
+            relatorio.AppendLine(new string('-', 70));
+            relatorio.AppendLine($"• Ip Adotado: {disjuntorIp} A");
+            relatorio.AppendLine();
+            relatorio.AppendLine($"• Condição: {CorrenteIb:F1} ≤ {disjuntorIp} ≤ {izReal:F1} -> {(thermalPass ? "OK" : "FALHA")}");
+            relatorio.AppendLine($"• Iz Mínima Presumida (dentro dos fatores): {(thermalPass ? "OK" : "FALHA")}");
+            relatorio.AppendLine();
+            relatorio.AppendLine("3. QUEDA DE TENSÃO (ΔU - NBR 5410 - 6.2.7.1)");
+            relatorio.AppendLine(new string('-', 70));
             if (secaoTermicaRef > 0 && voltage > 0)
             {
-                html.AppendLine("• Fórmula: ΔU = k * L * I * ρ / S");
-                html.AppendLine($"• Variáveis: k={raizTres:F3}, L={Comprimento:F1}m, I={CorrenteIb:F1}A");
-                html.AppendLine($"• ρ={rho} (Cobre 20°C), S={secaoTermicaRef}mm² (Seção Adotada), V={voltage:F0}V");
-                html.AppendLine($"• Cálculo: ΔU = {raizTres:F3} * {Comprimento:F1} * {CorrenteIb:F1} * {rho} / {secaoTermicaRef} / {voltage:F0} * 100");
-                html.AppendLine($"• Cálculo Final: ΔU = {QuedaTensao:F2}% [{(QuedaTensao <= 4.0 ? "OK" : "FALHA")}]");
+                relatorio.AppendLine("• Fórmula: ΔU = k * L * I * ρ / S");
+                relatorio.AppendLine($"• Variáveis: k={fatorK:F3}, L={Comprimento:F1}m, I={CorrenteIb:F1}A");
+                relatorio.AppendLine($"• ρ={rho} (Cobre 20°C), S={secaoTermicaRef}mm² (Seção Adotada), V={voltage:F0}V");
+                relatorio.AppendLine($"• Cálculo: ΔU = {fatorK:F3} * {Comprimento:F1} * {CorrenteIb:F1} * {rho} / {secaoTermicaRef} / {voltage:F0} * 100");
+                relatorio.AppendLine($"• Cálculo Final: ΔU = {QuedaTensao:F2}% [{(QuedaTensao <= 4.0 ? "OK" : "FALHA")}]");
             }
             else
             {
-                html.AppendLine("• Cálculo impossível (Tensão ou Seção nula)");
+                relatorio.AppendLine("• Cálculo impossível (Tensão ou Seção nula)");
             }
-            html.AppendLine();
+            relatorio.AppendLine();
 
             if (TemTomada)
             {
-                html.AppendLine("4. RESTRIÇÃO ESPECÍFICA: CIRCUITO DE TOMADAS");
-                html.AppendLine(new string('-', 70));
-                html.AppendLine($"• Seção Adotada: {secaoTermicaRef} mm² (Mínimo exigido p/ Tomadas: 2.5 mm²) -> {(tomadaRiskPass ? "OK" : "FALHA")}");
-                html.AppendLine();
+                relatorio.AppendLine("4. RESTRIÇÃO ESPECÍFICA: CIRCUITO DE TOMADAS");
+                relatorio.AppendLine(new string('-', 70));
+                relatorio.AppendLine($"• Seção Adotada: {secaoTermicaRef} mm² (Mínimo exigido p/ Tomadas: 2.5 mm²) -> {(tomadaRiskPass ? "OK" : "FALHA")}");
+                relatorio.AppendLine();
             }
 
-            html.AppendLine(new string('=', 70));
+            relatorio.AppendLine(new string('=', 70));
             // msgErro holds the same text shown in StatusTexto, but without the status prefix.
-            html.AppendLine($"RESULTADO TÉCNICO FINAL: {msgErro}");
-            html.AppendLine(new string('=', 70));
+            relatorio.AppendLine($"RESULTADO TÉCNICO FINAL: {msgErro}");
+            relatorio.AppendLine(new string('=', 70));
 
-            RelatorioCompleto = html.ToString();
+            RelatorioCompleto = relatorio.ToString();
 
         }
 
