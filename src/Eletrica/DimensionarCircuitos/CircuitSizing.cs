@@ -148,7 +148,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 
         private void AtualizarOpcoesTipoCabo()
         {
-            if (Isolacao == "PVC")
+            if (Isolacao == SizingSettings.PVC)
             {
                 OpcoesTipoCabo = new System.Collections.ObjectModel.ObservableCollection<string> { "Uni ou multipolares", "Cabos Isolados no Solo" };
             }
@@ -406,7 +406,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 
         private double BuscarIzTabela(double s, string isolacao, string metodo, int condutores, string tipoCabo)
         {
-            bool isPvc = isolacao == "PVC";
+            bool isPvc = isolacao == SizingSettings.PVC;
             bool isUnipolar = tipoCabo == "Unipolares (grupo II)";
             // A1 blocks, A2 blocks and F fall through to the A1 table. For XLPE, E also falls
             // through to A1.
@@ -527,7 +527,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             OnPropertyChanged(nameof(RowBgColor));
 
             // 8. Status Visual
-            string msgErro = "DIMENSIONAMENTO PASSOU";
+            string msgErro = SizingSettings.VerOk;
 
             if (isPass)
             {
