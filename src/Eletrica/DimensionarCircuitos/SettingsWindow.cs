@@ -58,12 +58,12 @@ internal class SettingsWindow : Window
 		{
 			VerticalScrollBarVisibility = ScrollBarVisibility.Auto
 		};
-		StackPanel stackPanel = new StackPanel
+		StackPanel mainPanel = new StackPanel
 		{
 			Margin = new Thickness(15.0)
 		};
-		scrollViewer.Content = stackPanel;
-		stackPanel.Children.Add(new TextBlock
+		scrollViewer.Content = mainPanel;
+		mainPanel.Children.Add(new TextBlock
 		{
 			Text = StringCipher.DecryptString(Module.ConstantBlock45.Bytes, Module.dh.dux, Module.dg.duv),
 			FontSize = 18.0,
@@ -73,14 +73,14 @@ internal class SettingsWindow : Window
 			Margin = new Thickness(0.0, 0.0, 0.0, 15.0)
 		});
 		GroupBox sizingGroup = CreateGroup(StringCipher.DecryptString(Module.ConstantBlock46.Bytes, Module.dh.dux, Module.dg.duv));
-		StackPanel stackPanel2 = new StackPanel
+		StackPanel sizingPanel = new StackPanel
 		{
 			Margin = new Thickness(10.0)
 		};
-		stackPanel2.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock47.Bytes, Module.dh.dux, Module.dg.duv)));
+		sizingPanel.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock47.Bytes, Module.dh.dux, Module.dg.duv)));
 		sectionParameterBox = CreateTextBox(SizingSettings.ParametroSecao, StringCipher.DecryptString(Module.ConstantBlock48.Bytes, Module.dh.dux, Module.dg.duv));
-		stackPanel2.Children.Add(sectionParameterBox);
-		stackPanel2.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock49.Bytes, Module.dh.dux, Module.dg.duv)));
+		sizingPanel.Children.Add(sectionParameterBox);
+		sizingPanel.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock49.Bytes, Module.dh.dux, Module.dg.duv)));
 		temperatureCombo = new ComboBox
 		{
 			Height = 28.0,
@@ -88,7 +88,7 @@ internal class SettingsWindow : Window
 		};
 		// Only these ambient temperatures are offered; a stored value outside the list leaves the
 		// combo with no selection.
-		int[] array = new int[]
+		int[] temperatures = new int[]
 		{
 			20,
 			25,
@@ -100,25 +100,25 @@ internal class SettingsWindow : Window
 			55,
 			60
 		};
-		foreach (int item in array)
+		foreach (int item in temperatures)
 		{
 			temperatureCombo.Items.Add(item);
 		}
 		// The items are boxed ints, so the stored setting matches by value and selects the right
 		// entry.
 		temperatureCombo.SelectedItem = SizingSettings.TemperaturaAmbiente;
-		stackPanel2.Children.Add(temperatureCombo);
-		stackPanel2.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock50.Bytes, Module.dh.dux, Module.dg.duv)));
+		sizingPanel.Children.Add(temperatureCombo);
+		sizingPanel.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock50.Bytes, Module.dh.dux, Module.dg.duv)));
 		lengthFactorBox = CreateTextBox(SizingSettings.FatorComprimento.ToString(StringCipher.DecryptString(Module.ConstantBlock51.Bytes, Module.dh.dux, Module.dg.duv)), StringCipher.DecryptString(Module.ConstantBlock52.Bytes, Module.dh.dux, Module.dg.duv));
-		stackPanel2.Children.Add(lengthFactorBox);
-		sizingGroup.Content	= stackPanel2;
-		stackPanel.Children.Add(sizingGroup);
+		sizingPanel.Children.Add(lengthFactorBox);
+		sizingGroup.Content	= sizingPanel;
+		mainPanel.Children.Add(sizingGroup);
 		GroupBox conductorGroup = CreateGroup(StringCipher.DecryptString(Module.ConstantBlock53.Bytes, Module.dh.dux, Module.dg.duv));
-		StackPanel stackPanel3 = new StackPanel
+		StackPanel conductorPanel = new StackPanel
 		{
 			Margin = new Thickness(10.0)
 		};
-		stackPanel3.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock54.Bytes, Module.dh.dux, Module.dg.duv), true));
+		conductorPanel.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock54.Bytes, Module.dh.dux, Module.dg.duv), true));
 		// This pair shares one group name, so checking one unchecks the other; only the grouped
 		// option is read back on Apply.
 		this.separateGroundRadio = new RadioButton
@@ -135,29 +135,29 @@ internal class SettingsWindow : Window
 			IsChecked = new bool?(SizingSettings.AgruparTerra),
 			Margin = new Thickness(0.0, 3.0, 0.0, 10.0)
 		};
-		stackPanel3.Children.Add(separateGroundRadio);
-		stackPanel3.Children.Add(groupGroundRadio);
-		stackPanel3.Children.Add(new Separator
+		conductorPanel.Children.Add(separateGroundRadio);
+		conductorPanel.Children.Add(groupGroundRadio);
+		conductorPanel.Children.Add(new Separator
 		{
 			Margin = new Thickness(0.0, 5.0, 0.0, 5.0)
 		});
-		stackPanel3.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock59.Bytes, Module.dh.dux, Module.dg.duv), true));
-		stackPanel3.Children.Add(CreateLabel(StringCipher.DecryptString(Module.afo.fyu, Module.dh.dux, Module.dg.duv)));
+		conductorPanel.Children.Add(CreateLabel(StringCipher.DecryptString(Module.ConstantBlock59.Bytes, Module.dh.dux, Module.dg.duv), true));
+		conductorPanel.Children.Add(CreateLabel(StringCipher.DecryptString(Module.afo.fyu, Module.dh.dux, Module.dg.duv)));
 		this.fixtureGroundCheck = CreateCheckBox(StringCipher.DecryptString(Module.afp.fyw, Module.dh.dux, Module.dg.duv), SizingSettings.LuminariaRecebeTerra, StringCipher.DecryptString(Module.afq.fyy, Module.dh.dux, Module.dg.duv));
-		stackPanel3.Children.Add(fixtureGroundCheck);
-		stackPanel3.Children.Add(CreateLabel(StringCipher.DecryptString(Module.afr.fza, Module.dh.dux, Module.dg.duv)));
+		conductorPanel.Children.Add(fixtureGroundCheck);
+		conductorPanel.Children.Add(CreateLabel(StringCipher.DecryptString(Module.afr.fza, Module.dh.dux, Module.dg.duv)));
 		this.switchNeutralCheck = CreateCheckBox(StringCipher.DecryptString(Module.afs.fzc, Module.dh.dux, Module.dg.duv), SizingSettings.InterruptorRecebeNeutro, StringCipher.DecryptString(Module.aft.fze, Module.dh.dux, Module.dg.duv));
 		this.switchGroundCheck = CreateCheckBox(StringCipher.DecryptString(Module.afu.fzg, Module.dh.dux, Module.dg.duv), SizingSettings.InterruptorRecebeTerra, StringCipher.DecryptString(Module.afv.fzi, Module.dh.dux, Module.dg.duv));
-		stackPanel3.Children.Add(switchNeutralCheck);
-		stackPanel3.Children.Add(switchGroundCheck);
-		conductorGroup.Content = stackPanel3;
-		stackPanel.Children.Add(conductorGroup);
-		GroupBox groupBox = CreateGroup(StringCipher.DecryptString(Module.afw.fzk, Module.dh.dux, Module.dg.duv));
-		StackPanel stackPanel4 = new StackPanel
+		conductorPanel.Children.Add(switchNeutralCheck);
+		conductorPanel.Children.Add(switchGroundCheck);
+		conductorGroup.Content = conductorPanel;
+		mainPanel.Children.Add(conductorGroup);
+		GroupBox returnGroup = CreateGroup(StringCipher.DecryptString(Module.afw.fzk, Module.dh.dux, Module.dg.duv));
+		StackPanel returnPanel = new StackPanel
 		{
 			Margin = new Thickness(10.0)
 		};
-		stackPanel4.Children.Add(CreateLabel(StringCipher.DecryptString(Module.afx.fzm, Module.dh.dux, Module.dg.duv), true));
+		returnPanel.Children.Add(CreateLabel(StringCipher.DecryptString(Module.afx.fzm, Module.dh.dux, Module.dg.duv), true));
 		// As with the ground pair, Apply reads only the fixed option and the sized option is its
 		// complement.
 		fixedReturnRadio = new RadioButton
@@ -174,11 +174,11 @@ internal class SettingsWindow : Window
 			IsChecked = new bool?(!SizingSettings.SecaoRetornoFixa15),
 			Margin = new Thickness(0.0, 3.0, 0.0, 3.0)
 		};
-		stackPanel4.Children.Add(fixedReturnRadio);
-		stackPanel4.Children.Add(sizedReturnRadio);
-		groupBox.Content = stackPanel4;
-		stackPanel.Children.Add(groupBox);
-		Button button = new Button
+		returnPanel.Children.Add(fixedReturnRadio);
+		returnPanel.Children.Add(sizedReturnRadio);
+		returnGroup.Content = returnPanel;
+		mainPanel.Children.Add(returnGroup);
+		Button applyButton = new Button
 		{
 			Content = StringCipher.DecryptString(Module.agc.fzw, Module.dh.dux, Module.dg.duv),
 			Height = 45.0,
@@ -194,8 +194,8 @@ internal class SettingsWindow : Window
 				Opacity = 0.3
 			}
 		};
-		button.Click += OnApplyClick;
-		stackPanel.Children.Add(button);
+		applyButton.Click += OnApplyClick;
+		mainPanel.Children.Add(applyButton);
 		base.Content = scrollViewer;
 	}
 
