@@ -125,14 +125,14 @@ internal class SettingsWindow : Window
 		{
 			Content = StringCipher.DecryptString(Module.ConstantBlock55.Bytes, Module.dh.dux, Module.dg.duv),
 			GroupName = StringCipher.DecryptString(Module.ConstantBlock56.Bytes, Module.dh.dux, Module.dg.duv),
-			IsChecked = new bool?(!SizingSettings.AgruparTerra),
+			IsChecked = !SizingSettings.AgruparTerra,
 			Margin = new Thickness(0.0, 3.0, 0.0, 3.0)
 		};
 		this.groupGroundRadio = new RadioButton
 		{
 			Content = StringCipher.DecryptString(Module.ConstantBlock57.Bytes, Module.dh.dux, Module.dg.duv),
 			GroupName = StringCipher.DecryptString(Module.ConstantBlock58.Bytes, Module.dh.dux, Module.dg.duv),
-			IsChecked = new bool?(SizingSettings.AgruparTerra),
+			IsChecked = SizingSettings.AgruparTerra,
 			Margin = new Thickness(0.0, 3.0, 0.0, 10.0)
 		};
 		conductorPanel.Children.Add(separateGroundRadio);
@@ -164,14 +164,14 @@ internal class SettingsWindow : Window
 		{
 			Content = StringCipher.DecryptString(Module.afy.fzo, Module.dh.dux, Module.dg.duv),
 			GroupName = StringCipher.DecryptString(Module.afz.fzq, Module.dh.dux, Module.dg.duv),
-			IsChecked = new bool?(SizingSettings.SecaoRetornoFixa15),
+			IsChecked = SizingSettings.SecaoRetornoFixa15,
 			Margin = new Thickness(0.0, 3.0, 0.0, 3.0)
 		};
 		this.sizedReturnRadio = new RadioButton
 		{
 			Content = StringCipher.DecryptString(Module.aga.fzs, Module.dh.dux, Module.dg.duv),
 			GroupName = StringCipher.DecryptString(Module.agb.fzu, Module.dh.dux, Module.dg.duv),
-			IsChecked = new bool?(!SizingSettings.SecaoRetornoFixa15),
+			IsChecked = !SizingSettings.SecaoRetornoFixa15,
 			Margin = new Thickness(0.0, 3.0, 0.0, 3.0)
 		};
 		returnPanel.Children.Add(fixedReturnRadio);
@@ -239,7 +239,7 @@ internal class SettingsWindow : Window
 		return new CheckBox
 		{
 			Content = content,
-			IsChecked = new bool?(isChecked),
+			IsChecked = isChecked,
 			Margin = new Thickness(5.0, 2.0, 0.0, 2.0),
 			ToolTip = toolTip
 		};
@@ -271,7 +271,7 @@ internal class SettingsWindow : Window
 		// Not exposed in the dialog; every Apply forces this back to true.
 		SizingSettings.LuminariaRecebeNeutro = true;
 		SizingSettings.SecaoRetornoFixa15 = fixedReturnRadio.IsChecked.GetValueOrDefault();
-		base.DialogResult = new bool?(true);
+		base.DialogResult = true;
 		base.Close();
 	}
 }
