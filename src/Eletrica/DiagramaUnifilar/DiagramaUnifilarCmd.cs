@@ -32,15 +32,15 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
             try
             {
-                var painеis = ObterPaineisEletricos(doc);
-                if (painеis.Count == 0)
+                var paineis = ObterPaineisEletricos(doc);
+                if (paineis.Count == 0)
                 {
                     TaskDialog.Show("Aviso", "Nenhum painel com circuitos elétricos encontrado.");
                     return Result.Cancelled;
                 }
 
                 // The windows open in a method of their own, so this one names no WPF type.
-                Result? escolha = EscolherNasJanelas(doc, painеis, out FamilyInstance painelSel, out bool usarDrGeral, out var resultadoAgrupado);
+                Result? escolha = EscolherNasJanelas(doc, paineis, out FamilyInstance painelSel, out bool usarDrGeral, out var resultadoAgrupado);
                 if (escolha.HasValue) return escolha.Value;
 
                 return GerarDiagrama(uiDoc, painelSel, usarDrGeral, resultadoAgrupado, ref message);
@@ -57,10 +57,10 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
         /// The panel picker (its Configurar opens the settings) and the grouping under
         /// residual-current devices. Null when both were confirmed.
         /// </summary>
-        private Result? EscolherNasJanelas(Document doc, List<FamilyInstance> painеis, out FamilyInstance painelSel, out bool usarDrGeral, out Dictionary<string, List<ElectricalSystem>> resultadoAgrupado)
+        private Result? EscolherNasJanelas(Document doc, List<FamilyInstance> paineis, out FamilyInstance painelSel, out bool usarDrGeral, out Dictionary<string, List<ElectricalSystem>> resultadoAgrupado)
         {
             painelSel = null; usarDrGeral = false; resultadoAgrupado = null;
-            var sel = new PanelPickerWindow(painеis, () => {
+            var sel = new PanelPickerWindow(paineis, () => {
                 // Callback para configs
                 new SingleLineDiagramWindow(doc).ShowDialog();
             });
@@ -72,11 +72,11 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
             // Circuits are ordered numerically by number. Non-numeric numbers sort last, as
             // 9999.
-            var wAgsp = new AgrupamentoDRWindow(painelEE.GetAssignedElectricalSystems().OrderBy(c => ObterNumeroCircuito(c.CircuitNumber)).ToList());
-            if (wAgsp.ShowDialog() != true) return Result.Cancelled;
+            var janelaAgrupamento = new AgrupamentoDRWindow(painelEE.GetAssignedElectricalSystems().OrderBy(c => ObterNumeroCircuito(c.CircuitNumber)).ToList());
+            if (janelaAgrupamento.ShowDialog() != true) return Result.Cancelled;
 
-            usarDrGeral = wAgsp.UsarDRGeral;
-            resultadoAgrupado = wAgsp.ResultadoAgrupado;
+            usarDrGeral = janelaAgrupamento.UsarDRGeral;
+            resultadoAgrupado = janelaAgrupamento.ResultadoAgrupado;
             return null;
         }
 
@@ -234,13 +234,13 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                     // "Iestimada", and then to 100 A. It is never left below the general
                     // residual-current rating, so for example a 40 A maximum gives a 40 A breaker
                     // and a 40 A device.
-                    double iDR_Dim = maxDis > 0 ? GetDisj(maxDis) : GetParamValor(painelSel, "Iestimada");
-                    if (iDR_Dim == 0) iDR_Dim = 100;
+                    double iDisjGeral = maxDis > 0 ? GetDisj(maxDis) : GetParamValor(painelSel, "Iestimada");
+                    if (iDisjGeral == 0) iDisjGeral = 100;
                     double iDR_Cat = CalcDRCorrente(maxDis);
                     DefinirParam(iB, settings.P_Painel_CorrDR, iDR_Cat); // CONFIGURÁVEL
-                    if (iDR_Dim < iDR_Cat) iDR_Dim = iDR_Cat;
+                    if (iDisjGeral < iDR_Cat) iDisjGeral = iDR_Cat;
 
-                    DefinirParam(iB, settings.P_Painel_CorrDisj, iDR_Dim); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_CorrDisj, iDisjGeral); // CONFIGURÁVEL
                     DefinirParam(iB, settings.P_Painel_TemDR, usarDrGeral ? 1 : 0); // CONFIGURÁVEL
                     DefinirParam(iB, settings.P_Painel_Medidor, 0); // CONFIGURÁVEL
                     DefinirParam(iB, settings.P_Painel_TemDisjGeral, 1);
@@ -267,7 +267,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                         // The meter symbol's breaker is rounded up again from the panel's main
                         // breaker. Since that value is already a standard rating, this normally
                         // keeps it unchanged.
-                        double iMed_Disj = GetDisj(iDR_Dim);
+                        double iMed_Disj = GetDisj(iDisjGeral);
                         DefinirParam(iMed, settings.P_Painel_CorrDisj, iMed_Disj);
                         DefinirParam(iMed, settings.P_Painel_Medidor, 1);
                         DefinirParam(iMed, settings.P_Painel_TemDR, 0);
@@ -374,17 +374,17 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
         /// </summary>
         private List<FamilyInstance> ObterPaineisEletricos(Document doc)
         {
-            var l = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_ElectricalEquipment).WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
-            var r = new List<FamilyInstance>();
-            foreach (var f in l)
+            var instancias = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_ElectricalEquipment).WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
+            var paineis = new List<FamilyInstance>();
+            foreach (var fi in instancias)
             {
-                if (f.MEPModel is ElectricalEquipment ee)
+                if (fi.MEPModel is ElectricalEquipment ee)
                 {
                     if (ee.GetAssignedElectricalSystems()?.Count > 0)
-                        r.Add(f);
+                        paineis.Add(fi);
                 }
             }
-            return r;
+            return paineis;
         }
 
         private int ObterNumeroCircuito(string s) => int.TryParse(s, out int r) ? r : 9999;
@@ -403,7 +403,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
         private class CircuitData { public string CircuitName; public int PoleCount; public double PowerWatts; public double BreakerAmps; public bool HasNeutral, HasEarth, HasPhaseR, HasPhaseS, HasPhaseT; public string CableSection; public string CableType; }
 
-        private CircuitData ObterDadosCircuito(ElectricalSystem c, int dummy)
+        private CircuitData ObterDadosCircuito(ElectricalSystem c, int contador)
         {
             var d = new CircuitData();
             d.HasNeutral = GetParamValor(c, "Neutro") > 0;
@@ -426,7 +426,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
             d.CircuitName = GetParamTexto(c, "Usar Nome do Painel de Origem");
             // If the circuit has no name either, a numbered fallback built from the running
             // counter is used.
-            if (string.IsNullOrEmpty(d.CircuitName)) d.CircuitName = c.Name ?? $"Circuito {dummy}";
+            if (string.IsNullOrEmpty(d.CircuitName)) d.CircuitName = c.Name ?? $"Circuito {contador}";
 
             d.CableSection = GetParamTexto(c, "Tamanho"); d.CableType = GetParamTexto(c, "Type");
             // A zero protection rating falls back to the "Current" parameter. This value drives
