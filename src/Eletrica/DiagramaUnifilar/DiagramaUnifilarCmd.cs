@@ -184,12 +184,11 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
                         if (temDrNoGrupo && symG != null)
                         {
-                            double yO = y;
                             // The group device sits halfway between the group's first and last
                             // circuit, e.g. a first circuit at 0 and a last at -3 steps gives -1.5
                             // steps. Its rating comes from the largest breaker inside that group
                             // only.
-                            double yDR = (yIn + yO) / 2;
+                            double yDR = (yIn + y) / 2;
                             FamilyInstance iDR = doc.Create.NewFamilyInstance(new XYZ(x, yDR, 0), symG, nv);
                             double corDR = CalcDRCorrente(maxG);
                             DefinirParam(iDR, settings.P_GrupoDR_Corrente, corDR); // CONFIGURÁVEL
