@@ -94,7 +94,6 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                 using (Transaction t = new Transaction(doc, "Gerar Diagrama"))
                 {
                     t.Start();
-                    // Usando os nomes de Família configuráveis!
                     FamilySymbol symC = ObterSimbolo(doc, settings.NomeFamiliaCircuito);
                     FamilySymbol symB = ObterSimbolo(doc, settings.NomeFamiliaCorpo);
                     FamilySymbol symG = ObterSimbolo(doc, settings.NomeFamiliaGrupoDR);
@@ -113,18 +112,17 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                     if (!symB.IsActive) symB.Activate();
                     if (symG != null && !symG.IsActive) symG.Activate();
 
-                    // --- USO DO NOME DA VISTA CONFIGURÁVEL ---
                     ViewFamilyType vt = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().FirstOrDefault(v => v.ViewFamily == ViewFamily.Drafting);
                     if (vt == null) throw new Exception("Tipo de vista 'Detalhamento' não encontrado.");
 
                     ViewDrafting nv = ViewDrafting.Create(doc, vt.Id);
-                    nv.Scale = settings.Escala; // CONFIGURÁVEL
+                    nv.Scale = settings.Escala;
                     // The panel's own name: an instance's Name is its type's.
                     string nomePainel = painelSel.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME)?.AsString();
                     nv.Name = GetUniqueViewName(doc, $"{settings.NomeVistaBase}_{nomePainel}");
 
                     double x = 0, y = 0;
-                    double offV = UnitUtils.ConvertToInternalUnits(settings.OffsetVerticalCm, UnitTypeId.Centimeters); // CONFIGURÁVEL
+                    double offV = UnitUtils.ConvertToInternalUnits(settings.OffsetVerticalCm, UnitTypeId.Centimeters);
                     double offVGrupo = offV;
 
                     FamilyInstance iB = doc.Create.NewFamilyInstance(new XYZ(x, y, 0), symB, nv);
@@ -161,7 +159,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                                 if (dC.BreakerAmps > maxDis) maxDis = dC.BreakerAmps;
                                 if (dC.BreakerAmps > maxG) maxG = dC.BreakerAmps;
 
-                                DefinirParam(iC, settings.P_Circ_Numero, c.CircuitNumber); // CONFIGURÁVEL
+                                DefinirParam(iC, settings.P_Circ_Numero, c.CircuitNumber);
                                 DefinirParam(iC, settings.P_Circ_Nome, dC.CircuitName);
                                 DefinirParam(iC, settings.P_Circ_Fases, dC.PoleCount);
                                 DefinirParam(iC, settings.P_Circ_Potencia, dC.PowerWatts);
@@ -191,7 +189,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                             double yDR = (yIn + y) / 2;
                             FamilyInstance iDR = doc.Create.NewFamilyInstance(new XYZ(x, yDR, 0), symG, nv);
                             double corDR = CalcDRCorrente(maxG);
-                            DefinirParam(iDR, settings.P_GrupoDR_Corrente, corDR); // CONFIGURÁVEL
+                            DefinirParam(iDR, settings.P_GrupoDR_Corrente, corDR);
                         }
 
                         if (!usarDrGeral)
@@ -218,15 +216,15 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                     // circuits stands in for it.
                     if (pDem > 0) pDem /= 10.7639; else pDem = potOrigem;
 
-                    DefinirParam(iB, settings.P_Painel_Nome, nomePainel); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_QtdCirc, cont); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_PotInst, potInst); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_PotDem, pDem); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_Nome, nomePainel);
+                    DefinirParam(iB, settings.P_Painel_QtdCirc, cont);
+                    DefinirParam(iB, settings.P_Painel_PotInst, potInst);
+                    DefinirParam(iB, settings.P_Painel_PotDem, pDem);
 
                     Parameter pFas = painelSel.get_Parameter(BuiltInParameter.ELEC_PHASE_CONFIGURATION_PARAM);
                     // Assumes three phases when the panel has no phase configuration parameter.
                     int fas = pFas != null ? pFas.AsInteger() : 3;
-                    DefinirParam(iB, settings.P_Painel_NumFases, fas); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_NumFases, fas);
 
                     // The main breaker is sized from the largest circuit breaker, rounded up to a
                     // standard rating. With no breaker data it falls back to the panel's
@@ -236,12 +234,12 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                     double iDisjGeral = maxDis > 0 ? GetDisj(maxDis) : GetParamValor(painelSel, "Iestimada");
                     if (iDisjGeral == 0) iDisjGeral = 100;
                     double iDR_Cat = CalcDRCorrente(maxDis);
-                    DefinirParam(iB, settings.P_Painel_CorrDR, iDR_Cat); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_CorrDR, iDR_Cat);
                     if (iDisjGeral < iDR_Cat) iDisjGeral = iDR_Cat;
 
-                    DefinirParam(iB, settings.P_Painel_CorrDisj, iDisjGeral); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_TemDR, usarDrGeral ? 1 : 0); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_Medidor, 0); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_CorrDisj, iDisjGeral);
+                    DefinirParam(iB, settings.P_Painel_TemDR, usarDrGeral ? 1 : 0);
+                    DefinirParam(iB, settings.P_Painel_Medidor, 0);
                     DefinirParam(iB, settings.P_Painel_TemDisjGeral, 1);
                     DefinirParam(iB, settings.P_Painel_TemDPS, 1);
                     DefinirParam(iB, settings.P_Painel_TemDPSNeutro, 1);
