@@ -112,9 +112,9 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
                     // half-built view.
                     t.Start();
 
-                    FamilySymbol symCirc = GetSymbolByRoleOrName(doc, config.NomeFamiliaCircuito);
-                    FamilySymbol symCorpo = GetSymbolByRoleOrName(doc, config.NomeFamiliaCorpo);
-                    FamilySymbol symBus = GetSymbolByRoleOrName(doc, config.NomeFamiliaBarramento);
+                    FamilySymbol symCirc = GetSymbolByName(doc, config.NomeFamiliaCircuito);
+                    FamilySymbol symCorpo = GetSymbolByName(doc, config.NomeFamiliaCorpo);
+                    FamilySymbol symBus = GetSymbolByName(doc, config.NomeFamiliaBarramento);
 
                     if (symCirc == null)
                     {
@@ -353,7 +353,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
             }
         }
 
-		private FamilySymbol GetSymbolByRoleOrName(Document doc, string name)
+		private FamilySymbol GetSymbolByName(Document doc, string name)
 		{
 			if (string.IsNullOrEmpty(name)) return null;
 			// Matching ignores case, surrounding spaces and a ".rfa" suffix, and checks the type
@@ -485,10 +485,10 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
 				var elecModel = fi.MEPModel as ElectricalEquipment;
 				if (elecModel != null)
 				{
-					var syslength = elecModel.GetAssignedElectricalSystems()?.Count;
-					// syslength is a nullable int, and null > 0 is false, so panels whose system
+					var qtdSistemas = elecModel.GetAssignedElectricalSystems()?.Count;
+					// qtdSistemas is a nullable int, and null > 0 is false, so panels whose system
 					// set comes back null are left out.
-					if (syslength > 0)
+					if (qtdSistemas > 0)
 					{
 						quadros.Add(fi);
 					}
@@ -528,29 +528,29 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
 			return $"{nomeBase} ({DateTime.Now.Ticks})"; // fallback quase impossivel colidir
 		}
 
-		private double ArredondarDisjuntor(double e)
+		private double ArredondarDisjuntor(double corrente)
 		{
-			// Picks the first standard breaker rating at or above e: 37 gives 40, and 10 or less
+			// Picks the first standard breaker rating at or above corrente: 37 gives 40, and 10 or less
 			// gives 10. Every entry is positive, so FirstOrDefault returning 0 means no entry was
 			// big enough, and anything above 500 is capped at 500.
-			double[] n = new double[]{10, 13, 16, 20, 25, 32, 40, 50, 63, 80, 100, 125, 160, 200, 250, 315, 400, 500};
-			double r = n.FirstOrDefault(s => s >= e);
+			double[] padroes = new double[]{10, 13, 16, 20, 25, 32, 40, 50, 63, 80, 100, 125, 160, 200, 250, 315, 400, 500};
+			double r = padroes.FirstOrDefault(s => s >= corrente);
 			if(r>0) {
 				return r;
 			}
-			return n.Last();
+			return padroes.Last();
 		}
 
-		private double ArredondarDR(double e)
+		private double ArredondarDR(double corrente)
 		{
-			// Picks the first residual-current rating at or above e: 20 gives 25, 63 gives 63, 70
+			// Picks the first residual-current rating at or above corrente: 20 gives 25, 63 gives 63, 70
 			// gives 80, and anything above 100 is capped at 100. A panel whose largest breaker is
 			// 0 still gets 25.
-			double[] n = new double[]{25, 40, 63, 80, 100};
-			if(n.FirstOrDefault(s => s >= e) > 0) {
-				return n.FirstOrDefault(s => s >= e);
+			double[] padroes = new double[]{25, 40, 63, 80, 100};
+			if(padroes.FirstOrDefault(s => s >= corrente) > 0) {
+				return padroes.FirstOrDefault(s => s >= corrente);
 			}
-			return n.Last();
+			return padroes.Last();
 		}
 
 		private class CircuitInfo
