@@ -31,7 +31,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
             // popula as listas de Famílias (FamilySymbol) de itens de detalhe encontradas no projeto
             var familyNames = new FilteredElementCollector(document).OfClass(typeof(FamilySymbol)).OfCategory(
-                BuiltInCategory.OST_DetailComponents).Cast<FamilySymbol>().Select(ef => ef.FamilyName).Distinct().OrderBy(ef => ef).ToList();
+                BuiltInCategory.OST_DetailComponents).Cast<FamilySymbol>().Select(fs => fs.FamilyName).Distinct().OrderBy(n => n).ToList();
 
             circuitFamilyCombo.ItemsSource = familyNames;
             bodyFamilyCombo.ItemsSource = familyNames;
@@ -80,28 +80,28 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
         private void FillParameterCombos(string familyName, List<ComboBox> combos)
         {
             if (string.IsNullOrEmpty(familyName)) return;
-            var g = new List<string>();
+            var nomes = new List<string>();
 
             // tenta pegar via instância primeiro
-            var h = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_DetailComponents).OfClass(typeof(FamilyInstance))
-                .WhereElementIsNotElementType().Cast<FamilyInstance>().FirstOrDefault(ex => ex.Symbol.FamilyName == familyName);
+            var instancia = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_DetailComponents).OfClass(typeof(FamilyInstance))
+                .WhereElementIsNotElementType().Cast<FamilyInstance>().FirstOrDefault(fi => fi.Symbol.FamilyName == familyName);
             // Instance parameters skip read-only ones and ElementId-typed ones, since a diagram
             // parameter is set from text or numbers; type parameters below only skip ElementId, so
             // read-only type parameters can show up in the fallback list.
-            if (h != null) { foreach (Parameter ei in h.Parameters) { if (!ei.IsReadOnly && ei.StorageType != StorageType.ElementId) g.Add(ei.Definition.Name); } }
+            if (instancia != null) { foreach (Parameter p in instancia.Parameters) { if (!p.IsReadOnly && p.StorageType != StorageType.ElementId) nomes.Add(p.Definition.Name); } }
             else
             {
                 // fallback no Símbolo/Tipo (busca os tipos configurados)
-                var ftype = new FilteredElementCollector(document).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_DetailComponents).Cast<FamilySymbol>().FirstOrDefault(ex => ex.FamilyName == familyName);
-                if (ftype != null) { foreach (Parameter ep in ftype.Parameters) { if (ep.StorageType != StorageType.ElementId) g.Add(ep.Definition.Name); } }
+                var tipo = new FilteredElementCollector(document).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_DetailComponents).Cast<FamilySymbol>().FirstOrDefault(fs => fs.FamilyName == familyName);
+                if (tipo != null) { foreach (Parameter p in tipo.Parameters) { if (p.StorageType != StorageType.ElementId) nomes.Add(p.Definition.Name); } }
             }
 
             // Instance and type parameters can share a name, so Distinct keeps each name once
             // before the alphabetical sort.
-            g = g.Distinct().OrderBy(ex => ex).ToList();
+            nomes = nomes.Distinct().OrderBy(n => n).ToList();
             // All combos in the group share one list instance; the user can still type a name not
             // in the list because these combos are editable.
-            foreach (ComboBox combo in combos) { combo.ItemsSource = g; }
+            foreach (ComboBox combo in combos) { combo.ItemsSource = nomes; }
         }
 
         private void SaveButton_Click(object sender, RoutedEventArgs args)
@@ -118,10 +118,10 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
             // Unparsable scale or offset text keeps the default of the new DiagramSettings instead
             // of the value that was loaded, so a typo silently resets that field.
-            if (int.TryParse(scaleTextBox.Text, out int s)) config.Escala = s;
+            if (int.TryParse(scaleTextBox.Text, out int escala)) config.Escala = escala;
             // double.TryParse uses the current culture, so the decimal separator the user must
             // type follows the Windows locale.
-            if (double.TryParse(verticalOffsetTextBox.Text, out double _d)) config.OffsetVerticalCm = _d;
+            if (double.TryParse(verticalOffsetTextBox.Text, out double offset)) config.OffsetVerticalCm = offset;
 
             config.P_Painel_Medidor = panelMeterCombo.Text;
             config.P_Painel_TemDR = panelHasDRCombo.Text;
