@@ -38,8 +38,8 @@ namespace ElviRel.Comandos.Eletrica.DiagramaMultifilar
             _carregando = true;
             // Circuit families are detail components, while body and busbar families are generic
             // annotations, so the two lists differ.
-            var tipos = new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_DetailComponents).Cast<FamilySymbol>().Select(s => s.FamilyName).Distinct().OrderBy(n => n).ToList();
-            var annot = new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_GenericAnnotation).Cast<FamilySymbol>().Select(s => s.FamilyName).Distinct().OrderBy(n => n).ToList();
+            var tipos = new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_DetailComponents).Cast<FamilySymbol>().Select(fs => fs.FamilyName).Distinct().OrderBy(n => n).ToList();
+            var annot = new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol)).OfCategory(BuiltInCategory.OST_GenericAnnotation).Cast<FamilySymbol>().Select(fs => fs.FamilyName).Distinct().OrderBy(n => n).ToList();
 
             circuitFamilyCombo.ItemsSource = tipos; bodyFamilyCombo.ItemsSource = annot; busbarFamilyCombo.ItemsSource = annot;
             
