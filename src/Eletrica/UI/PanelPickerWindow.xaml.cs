@@ -44,10 +44,10 @@ namespace ElviRel.Comandos.Eletrica.UI
         /// </summary>
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
-            var s = lstQuadros.SelectedItem as FamilyInstance;
-            if (s != null)
+            var quadro = lstQuadros.SelectedItem as FamilyInstance;
+            if (quadro != null)
             {
-                QuadroSelecionado = s;
+                QuadroSelecionado = quadro;
                 this.DialogResult = true;
                 this.Close();
             }
