@@ -32,15 +32,15 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
             try
             {
-                var painеis = ObterPaineisEletricos(doc);
-                if (painеis.Count == 0)
+                var paineis = ObterPaineisEletricos(doc);
+                if (paineis.Count == 0)
                 {
                     TaskDialog.Show("Aviso", "Nenhum painel com circuitos elétricos encontrado.");
                     return Result.Cancelled;
                 }
 
                 // The windows open in a method of their own, so this one names no WPF type.
-                Result? escolha = EscolherNasJanelas(doc, painеis, out FamilyInstance painelSel, out bool usarDrGeral, out var resultadoAgrupado);
+                Result? escolha = EscolherNasJanelas(doc, paineis, out FamilyInstance painelSel, out bool usarDrGeral, out var resultadoAgrupado);
                 if (escolha.HasValue) return escolha.Value;
 
                 return GerarDiagrama(uiDoc, painelSel, usarDrGeral, resultadoAgrupado, ref message);
@@ -57,10 +57,10 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
         /// The panel picker (its Configurar opens the settings) and the grouping under
         /// residual-current devices. Null when both were confirmed.
         /// </summary>
-        private Result? EscolherNasJanelas(Document doc, List<FamilyInstance> painеis, out FamilyInstance painelSel, out bool usarDrGeral, out Dictionary<string, List<ElectricalSystem>> resultadoAgrupado)
+        private Result? EscolherNasJanelas(Document doc, List<FamilyInstance> paineis, out FamilyInstance painelSel, out bool usarDrGeral, out Dictionary<string, List<ElectricalSystem>> resultadoAgrupado)
         {
             painelSel = null; usarDrGeral = false; resultadoAgrupado = null;
-            var sel = new PanelPickerWindow(painеis, () => {
+            var sel = new PanelPickerWindow(paineis, () => {
                 // Callback para configs
                 new SingleLineDiagramWindow(doc).ShowDialog();
             });
@@ -72,11 +72,11 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
             // Circuits are ordered numerically by number. Non-numeric numbers sort last, as
             // 9999.
-            var wAgsp = new AgrupamentoDRWindow(painelEE.GetAssignedElectricalSystems().OrderBy(c => ObterNumeroCircuito(c.CircuitNumber)).ToList());
-            if (wAgsp.ShowDialog() != true) return Result.Cancelled;
+            var janelaAgrupamento = new AgrupamentoDRWindow(painelEE.GetAssignedElectricalSystems().OrderBy(c => ObterNumeroCircuito(c.CircuitNumber)).ToList());
+            if (janelaAgrupamento.ShowDialog() != true) return Result.Cancelled;
 
-            usarDrGeral = wAgsp.UsarDRGeral;
-            resultadoAgrupado = wAgsp.ResultadoAgrupado;
+            usarDrGeral = janelaAgrupamento.UsarDRGeral;
+            resultadoAgrupado = janelaAgrupamento.ResultadoAgrupado;
             return null;
         }
 
@@ -94,7 +94,6 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                 using (Transaction t = new Transaction(doc, "Gerar Diagrama"))
                 {
                     t.Start();
-                    // Usando os nomes de Família configuráveis!
                     FamilySymbol symC = ObterSimbolo(doc, settings.NomeFamiliaCircuito);
                     FamilySymbol symB = ObterSimbolo(doc, settings.NomeFamiliaCorpo);
                     FamilySymbol symG = ObterSimbolo(doc, settings.NomeFamiliaGrupoDR);
@@ -113,18 +112,17 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                     if (!symB.IsActive) symB.Activate();
                     if (symG != null && !symG.IsActive) symG.Activate();
 
-                    // --- USO DO NOME DA VISTA CONFIGURÁVEL ---
                     ViewFamilyType vt = new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().FirstOrDefault(v => v.ViewFamily == ViewFamily.Drafting);
                     if (vt == null) throw new Exception("Tipo de vista 'Detalhamento' não encontrado.");
 
                     ViewDrafting nv = ViewDrafting.Create(doc, vt.Id);
-                    nv.Scale = settings.Escala; // CONFIGURÁVEL
+                    nv.Scale = settings.Escala;
                     // The panel's own name: an instance's Name is its type's.
                     string nomePainel = painelSel.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME)?.AsString();
                     nv.Name = GetUniqueViewName(doc, $"{settings.NomeVistaBase}_{nomePainel}");
 
                     double x = 0, y = 0;
-                    double offV = UnitUtils.ConvertToInternalUnits(settings.OffsetVerticalCm, UnitTypeId.Centimeters); // CONFIGURÁVEL
+                    double offV = UnitUtils.ConvertToInternalUnits(settings.OffsetVerticalCm, UnitTypeId.Centimeters);
                     double offVGrupo = offV;
 
                     FamilyInstance iB = doc.Create.NewFamilyInstance(new XYZ(x, y, 0), symB, nv);
@@ -161,7 +159,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                                 if (dC.BreakerAmps > maxDis) maxDis = dC.BreakerAmps;
                                 if (dC.BreakerAmps > maxG) maxG = dC.BreakerAmps;
 
-                                DefinirParam(iC, settings.P_Circ_Numero, c.CircuitNumber); // CONFIGURÁVEL
+                                DefinirParam(iC, settings.P_Circ_Numero, c.CircuitNumber);
                                 DefinirParam(iC, settings.P_Circ_Nome, dC.CircuitName);
                                 DefinirParam(iC, settings.P_Circ_Fases, dC.PoleCount);
                                 DefinirParam(iC, settings.P_Circ_Potencia, dC.PowerWatts);
@@ -184,15 +182,14 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
                         if (temDrNoGrupo && symG != null)
                         {
-                            double yO = y;
                             // The group device sits halfway between the group's first and last
                             // circuit, e.g. a first circuit at 0 and a last at -3 steps gives -1.5
                             // steps. Its rating comes from the largest breaker inside that group
                             // only.
-                            double yDR = (yIn + yO) / 2;
+                            double yDR = (yIn + y) / 2;
                             FamilyInstance iDR = doc.Create.NewFamilyInstance(new XYZ(x, yDR, 0), symG, nv);
                             double corDR = CalcDRCorrente(maxG);
-                            DefinirParam(iDR, settings.P_GrupoDR_Corrente, corDR); // CONFIGURÁVEL
+                            DefinirParam(iDR, settings.P_GrupoDR_Corrente, corDR);
                         }
 
                         if (!usarDrGeral)
@@ -219,30 +216,30 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                     // circuits stands in for it.
                     if (pDem > 0) pDem /= 10.7639; else pDem = potOrigem;
 
-                    DefinirParam(iB, settings.P_Painel_Nome, nomePainel); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_QtdCirc, cont); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_PotInst, potInst); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_PotDem, pDem); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_Nome, nomePainel);
+                    DefinirParam(iB, settings.P_Painel_QtdCirc, cont);
+                    DefinirParam(iB, settings.P_Painel_PotInst, potInst);
+                    DefinirParam(iB, settings.P_Painel_PotDem, pDem);
 
                     Parameter pFas = painelSel.get_Parameter(BuiltInParameter.ELEC_PHASE_CONFIGURATION_PARAM);
                     // Assumes three phases when the panel has no phase configuration parameter.
                     int fas = pFas != null ? pFas.AsInteger() : 3;
-                    DefinirParam(iB, settings.P_Painel_NumFases, fas); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_NumFases, fas);
 
                     // The main breaker is sized from the largest circuit breaker, rounded up to a
                     // standard rating. With no breaker data it falls back to the panel's
                     // "Iestimada", and then to 100 A. It is never left below the general
                     // residual-current rating, so for example a 40 A maximum gives a 40 A breaker
                     // and a 40 A device.
-                    double iDR_Dim = maxDis > 0 ? GetDisj(maxDis) : GetParamValor(painelSel, "Iestimada");
-                    if (iDR_Dim == 0) iDR_Dim = 100;
+                    double iDisjGeral = maxDis > 0 ? GetDisj(maxDis) : GetParamValor(painelSel, "Iestimada");
+                    if (iDisjGeral == 0) iDisjGeral = 100;
                     double iDR_Cat = CalcDRCorrente(maxDis);
-                    DefinirParam(iB, settings.P_Painel_CorrDR, iDR_Cat); // CONFIGURÁVEL
-                    if (iDR_Dim < iDR_Cat) iDR_Dim = iDR_Cat;
+                    DefinirParam(iB, settings.P_Painel_CorrDR, iDR_Cat);
+                    if (iDisjGeral < iDR_Cat) iDisjGeral = iDR_Cat;
 
-                    DefinirParam(iB, settings.P_Painel_CorrDisj, iDR_Dim); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_TemDR, usarDrGeral ? 1 : 0); // CONFIGURÁVEL
-                    DefinirParam(iB, settings.P_Painel_Medidor, 0); // CONFIGURÁVEL
+                    DefinirParam(iB, settings.P_Painel_CorrDisj, iDisjGeral);
+                    DefinirParam(iB, settings.P_Painel_TemDR, usarDrGeral ? 1 : 0);
+                    DefinirParam(iB, settings.P_Painel_Medidor, 0);
                     DefinirParam(iB, settings.P_Painel_TemDisjGeral, 1);
                     DefinirParam(iB, settings.P_Painel_TemDPS, 1);
                     DefinirParam(iB, settings.P_Painel_TemDPSNeutro, 1);
@@ -267,7 +264,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
                         // The meter symbol's breaker is rounded up again from the panel's main
                         // breaker. Since that value is already a standard rating, this normally
                         // keeps it unchanged.
-                        double iMed_Disj = GetDisj(iDR_Dim);
+                        double iMed_Disj = GetDisj(iDisjGeral);
                         DefinirParam(iMed, settings.P_Painel_CorrDisj, iMed_Disj);
                         DefinirParam(iMed, settings.P_Painel_Medidor, 1);
                         DefinirParam(iMed, settings.P_Painel_TemDR, 0);
@@ -374,17 +371,17 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
         /// </summary>
         private List<FamilyInstance> ObterPaineisEletricos(Document doc)
         {
-            var l = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_ElectricalEquipment).WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
-            var r = new List<FamilyInstance>();
-            foreach (var f in l)
+            var instancias = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_ElectricalEquipment).WhereElementIsNotElementType().Cast<FamilyInstance>().ToList();
+            var paineis = new List<FamilyInstance>();
+            foreach (var fi in instancias)
             {
-                if (f.MEPModel is ElectricalEquipment ee)
+                if (fi.MEPModel is ElectricalEquipment ee)
                 {
                     if (ee.GetAssignedElectricalSystems()?.Count > 0)
-                        r.Add(f);
+                        paineis.Add(fi);
                 }
             }
-            return r;
+            return paineis;
         }
 
         private int ObterNumeroCircuito(string s) => int.TryParse(s, out int r) ? r : 9999;
@@ -403,7 +400,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
 
         private class CircuitData { public string CircuitName; public int PoleCount; public double PowerWatts; public double BreakerAmps; public bool HasNeutral, HasEarth, HasPhaseR, HasPhaseS, HasPhaseT; public string CableSection; public string CableType; }
 
-        private CircuitData ObterDadosCircuito(ElectricalSystem c, int dummy)
+        private CircuitData ObterDadosCircuito(ElectricalSystem c, int contador)
         {
             var d = new CircuitData();
             d.HasNeutral = GetParamValor(c, "Neutro") > 0;
@@ -426,7 +423,7 @@ namespace ElviRel.Comandos.Eletrica.DiagramaUnifilar
             d.CircuitName = GetParamTexto(c, "Usar Nome do Painel de Origem");
             // If the circuit has no name either, a numbered fallback built from the running
             // counter is used.
-            if (string.IsNullOrEmpty(d.CircuitName)) d.CircuitName = c.Name ?? $"Circuito {dummy}";
+            if (string.IsNullOrEmpty(d.CircuitName)) d.CircuitName = c.Name ?? $"Circuito {contador}";
 
             d.CableSection = GetParamTexto(c, "Tamanho"); d.CableType = GetParamTexto(c, "Type");
             // A zero protection rating falls back to the "Current" parameter. This value drives

@@ -46,7 +46,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             var todosDados = cmd.LoadCircuits(quadro, doc);
             // Circuits are reloaded from the model on every recheck, so fixes made while the
             // window was open are picked up.
-            var erros = cmd.FilterValidCircuits(todosDados, doc);
+            var erros = cmd.FilterFailingCircuits(todosDados, doc);
 
             if (erros.Count > 0)
             {
@@ -71,7 +71,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
     /// Lets picking accept only electrical equipment elements; references such as faces or edges
     /// are always rejected.
     /// </summary>
-    public class ElementCategoryFilter : ISelectionFilter
+    public class PanelSelectionFilter : ISelectionFilter
     {
         public bool AllowElement(Element e) => e.Category?.Id.Value == (long)BuiltInCategory.OST_ElectricalEquipment;
         public bool AllowReference(Reference r, XYZ p) => false;

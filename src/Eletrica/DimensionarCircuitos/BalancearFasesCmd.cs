@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using ElviRel.Comandos.Eletrica.DimensionarCircuitos;
 
 namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 {
@@ -49,7 +48,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                 // exception here maps to Cancelled rather than Failed.
                 Reference reference = uidoc.Selection.PickObject(
                     ObjectType.Element,
-                    new ElementCategoryFilter(), 
+                    new PanelSelectionFilter(), 
                     StringCipher.DecryptString(Module.ConstantBlock16.Bytes, Module.dh.dux, Module.dg.duv));
                 // The picked element may not be a FamilyInstance, in which case the cast yields
                 // null and the command fails.
@@ -59,7 +58,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             {
                 return Result.Cancelled;
             }
-            if ((object)panel == null)
+            if (panel == null)
             {
                 return Result.Failed;
             }
@@ -69,16 +68,16 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
             // whichever the collector returns first.
             PanelScheduleView panelScheduleView = (from v in new FilteredElementCollector(doc).OfClass(typeof(PanelScheduleView)).Cast<PanelScheduleView>()
                 where v.GetPanel() == panel.Id
-                select v).FirstOrDefault<PanelScheduleView>();
-            if ((object)panelScheduleView == null)
+                select v).FirstOrDefault();
+            if (panelScheduleView == null)
             {
                 TaskDialog.Show(StringCipher.DecryptString(Module.ConstantBlock17.Bytes, Module.dh.dux, Module.dg.duv), 
                     StringCipher.DecryptString(Module.ConstantBlock18.Bytes, Module.dh.dux, Module.dg.duv));
                 return Result.Failed;
             }
 
-            List<CircuitBalancer.CircuitLoad> list = CollectCircuits(panelScheduleView, doc);
-            if (list.Count == 0)
+            List<CircuitBalancer.CircuitLoad> circuits = CollectCircuits(panelScheduleView, doc);
+            if (circuits.Count == 0)
             {
                 TaskDialog.Show(StringCipher.DecryptString(Module.ConstantBlock19.Bytes, Module.dh.dux, Module.dg.duv), 
                     StringCipher.DecryptString(Module.ConstantBlock20.Bytes, Module.dh.dux, Module.dg.duv));
@@ -87,13 +86,13 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
 
             // Balancing works only on the collected list; nothing is written to the model until
             // the transaction below.
-            CircuitBalancer.BalanceResult result = CircuitBalancer.Balance(list);
+            CircuitBalancer.BalanceResult result = CircuitBalancer.Balance(circuits);
             using (Autodesk.Revit.DB.Transaction transaction = new Autodesk.Revit.DB.Transaction(doc, StringCipher.DecryptString(Module.ConstantBlock21.Bytes, Module.dh.dux, Module.dg.duv)))
             {
                 transaction.Start();
                 // The report below shows the balancer's computed loads, not values re-read from
                 // the model after switching.
-                ApplyPhases(panelScheduleView, list, result.FasesTarget);
+                ApplyPhases(panelScheduleView, circuits, result.FasesTarget);
                 transaction.Commit();
             }
 
@@ -108,14 +107,14 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
         /// </summary>
         private List<CircuitBalancer.CircuitLoad> CollectCircuits(PanelScheduleView view, Document doc)
         {
-            List<CircuitBalancer.CircuitLoad> list = new List<CircuitBalancer.CircuitLoad>();
+            List<CircuitBalancer.CircuitLoad> circuits = new List<CircuitBalancer.CircuitLoad>();
             // A multi-pole circuit spans several cells, so its id is remembered to keep it from
             // being listed once per cell.
-            HashSet<ElementId> hashSet = new HashSet<ElementId>();
+            HashSet<ElementId> seen = new HashSet<ElementId>();
             TableSectionData sectionData = view.GetSectionData(SectionType.Body);
-            if ((object)sectionData == null)
+            if (sectionData == null)
             {
-                return list;
+                return circuits;
             }
 
             for (int i = sectionData.FirstRowNumber; i <= sectionData.LastRowNumber; i++)
@@ -127,9 +126,9 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                         if (!view.IsSpace(i, j) && !view.IsSpare(i, j) && !view.IsSlotLocked(i, j))
                         {
                             ElectricalSystem electricalSystem = view.GetCircuitByCell(i, j);
-                            if ((object)electricalSystem != null && !hashSet.Contains(electricalSystem.Id))
+                            if (electricalSystem != null && !seen.Contains(electricalSystem.Id))
                             {
-                                hashSet.Add(electricalSystem.Id);
+                                seen.Add(electricalSystem.Id);
                                 int numberOfPoles = electricalSystem.PolesNumber;
                                 // Three-pole circuits already sit on all phases and cannot be
                                 // moved, so they are left out.
@@ -147,7 +146,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                                         double valorVA = UnitUtils.ConvertFromInternalUnits(electricalSystem.ApparentLoadPhaseA + electricalSystem.ApparentLoadPhaseB + electricalSystem.ApparentLoadPhaseC, UnitTypeId.VoltAmperes);
                                         // Row and column are kept because SwitchPhases addresses a
                                         // circuit by the cell it was found in.
-                                        list.Add(new CircuitBalancer.CircuitLoad(electricalSystem.Id.ToString(), i, j, faseAtual, numberOfPoles, valorVA));
+                                        circuits.Add(new CircuitBalancer.CircuitLoad(electricalSystem.Id.ToString(), i, j, faseAtual, numberOfPoles, valorVA));
                                     }
                                 }
                             }
@@ -155,7 +154,7 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
                     }
                 }
             }
-            return list;
+            return circuits;
         }
 
         /// <summary>
@@ -165,12 +164,12 @@ namespace ElviRel.Comandos.Eletrica.DimensionarCircuitos
         {
             foreach (CircuitBalancer.CircuitLoad circuit in circuits)
             {
-                if (targetPhases.TryGetValue(circuit.Id, out var fasesTarget) && !(fasesTarget == circuit.FaseAtual))
+                if (targetPhases.TryGetValue(circuit.Id, out var fasesTarget) && fasesTarget != circuit.FaseAtual)
                 {
                     // SwitchPhases moves a circuit one step at a time, so the distance from the
                     // current to the target combination is how many times it must be called.
-                    int num = CircuitBalancer.GetPhaseDistance(circuit.FaseAtual, fasesTarget, circuit.Polos);
-                    for (int i = 0; i < num; i++)
+                    int steps = CircuitBalancer.GetPhaseDistance(circuit.FaseAtual, fasesTarget, circuit.Polos);
+                    for (int i = 0; i < steps; i++)
                     {
                         view.SwitchPhases(circuit.Row, circuit.Col);
                     }
