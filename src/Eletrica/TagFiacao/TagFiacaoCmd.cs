@@ -126,15 +126,15 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             return Result.Succeeded;
         }
 
-        private void SetParametros(FamilyInstance tag, Circuit it, string customNumero = null)
+        private void SetParametros(FamilyInstance tag, Circuit circuito, string customNumero = null)
         {
-            string numero = customNumero ?? it.NumeroCircuito;
+            string numero = customNumero ?? circuito.NumeroCircuito;
             SetValor(tag, _configuracao.Param_Numero, numero);
-            SetValor(tag, _configuracao.Param_Bitola, it.BitolaFase);
-            SetValor(tag, _configuracao.Param_Fase, it.QtdFases);
-            SetValor(tag, _configuracao.Param_Neutro, it.QtdNeutros);
-            SetValor(tag, _configuracao.Param_Terra, it.QtdTerras);
-            SetValor(tag, _configuracao.Param_Retorno, it.QtdRetornos);
+            SetValor(tag, _configuracao.Param_Bitola, circuito.BitolaFase);
+            SetValor(tag, _configuracao.Param_Fase, circuito.QtdFases);
+            SetValor(tag, _configuracao.Param_Neutro, circuito.QtdNeutros);
+            SetValor(tag, _configuracao.Param_Terra, circuito.QtdTerras);
+            SetValor(tag, _configuracao.Param_Retorno, circuito.QtdRetornos);
         }
 
         private void ColocarTudo()
@@ -161,8 +161,8 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
 
                     if (_dadosJson.ContainsKey(conduit.Id.Value))
                     {
-                        var conduitIts = _dadosJson[conduit.Id.Value];
-                        CriarTagsHorizontal(_doc, conduit, conduitIts, GetMidPoint(conduit), tagType);
+                        var circuitosConduite = _dadosJson[conduit.Id.Value];
+                        CriarTagsHorizontal(_doc, conduit, circuitosConduite, GetMidPoint(conduit), tagType);
                     }
                 }
                 t.Commit();
@@ -214,14 +214,14 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              }
         }
 
-        private void CriarTags(Document doc, Conduit conduit, List<Circuit> conduitIts, XYZ pontoInicial, FamilySymbol tagType)
+        private void CriarTags(Document doc, Conduit conduit, List<Circuit> circuitosConduite, XYZ pontoInicial, FamilySymbol tagType)
         {
             if (tagType == null) return;
             if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-            var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+            var circuitosValidos = circuitosConduite.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
-            if (validIts.Count == 0) return;
+            if (circuitosValidos.Count == 0) return;
 
             int escala = doc.ActiveView.Scale;
             double tagLength = UnitUtils.ConvertToInternalUnits(2.5, UnitTypeId.Millimeters) * escala;
@@ -230,14 +230,14 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             var createdTags = new List<FamilyInstance>();
             double shift = 0;
 
-            foreach (var it in validIts)
+            foreach (var circuito in circuitosValidos)
             {
                 XYZ ponto = pontoInicial + dirH * shift;
                 FamilyInstance tag = doc.Create.NewFamilyInstance(ponto, tagType, doc.ActiveView);
 
                 SetValor(tag, _configuracao.NomeParametroIdConduite, conduit.Id.ToString());
                 SetValor(tag, "DF_Amarrado_Particular_Tag", "Amarrado_" + conduit.Id.ToString());
-                SetParametros(tag, it, it.NumeroCircuito);
+                SetParametros(tag, circuito, circuito.NumeroCircuito);
                 createdTags.Add(tag);
                 doc.Regenerate();
 
@@ -286,14 +286,14 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              }
         }
 
-        private void CriarTagsHorizontal(Document doc, Conduit conduit, List<Circuit> conduitIts, XYZ pontoInicial, FamilySymbol tagType)
+        private void CriarTagsHorizontal(Document doc, Conduit conduit, List<Circuit> circuitosConduite, XYZ pontoInicial, FamilySymbol tagType)
         {
             if (tagType == null) return;
             if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-            var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+            var circuitosValidos = circuitosConduite.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
-             if (validIts.Count == 0) return;
+             if (circuitosValidos.Count == 0) return;
 
              int escala = doc.ActiveView.Scale;
              double tamTag = UnitUtils.ConvertToInternalUnits(2.5, UnitTypeId.Millimeters) * escala;
@@ -301,7 +301,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              double shift = 0;
              var createdTags = new List<FamilyInstance>();
 
-            foreach (var it in validIts)
+            foreach (var circuito in circuitosValidos)
             {
                 XYZ pos = pontoInicial + dirH * shift;
                 FamilyInstance tag = doc.Create.NewFamilyInstance(pos, tagType, doc.ActiveView);
@@ -309,7 +309,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
                 SetValor(tag, _configuracao.NomeParametroIdConduite, conduit.Id.ToString());
                  SetValor(tag, "DF_Amarrado_Particular_Tag", "Amarrado_" + conduit.Id.ToString()); 
 
-                SetParametros(tag, it);
+                SetParametros(tag, circuito);
                 createdTags.Add(tag);
                 doc.Regenerate();
                 double w = GetValor(tag, "DF_Comprimento");
@@ -323,14 +323,14 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
         }
 
 
-        private void CriarTagsHorizontalAlinhadasCentro(Document doc, Conduit conduit, List<Circuit> conduitIts, FamilySymbol tagType)
+        private void CriarTagsHorizontalAlinhadasCentro(Document doc, Conduit conduit, List<Circuit> circuitosConduite, FamilySymbol tagType)
         {
              if (tagType == null) return;
              if (!tagType.IsActive) { tagType.Activate(); doc.Regenerate(); }
 
-             var validIts = conduitIts.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
+             var circuitosValidos = circuitosConduite.Where(c => c.NumeroCircuito?.Contains("TAG_REPASSE") != true && (!string.IsNullOrEmpty(c.NumeroCircuito) || c.BitolaFase > 0))
                                  .OrderBy(c => c.NumeroCircuito, new ElementNameComparer()).ToList();
-             if (validIts.Count == 0) return;
+             if (circuitosValidos.Count == 0) return;
 
              var locationCurve = conduit.Location as LocationCurve;
              if (locationCurve == null) return;
@@ -379,12 +379,12 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
              double totalOffsetLength = 0;
              var createdTags = new List<FamilyInstance>();
 
-             for (int i = 0; i < validIts.Count; i++)
+             for (int i = 0; i < circuitosValidos.Count; i++)
              {
                  FamilyInstance tag = doc.Create.NewFamilyInstance(pontoMedio, tagType, doc.ActiveView);
                  SetValor(tag, _configuracao.NomeParametroIdConduite, conduit.Id.ToString());
                  SetValor(tag, "DF_Amarrado_Particular_Tag", "Amarrado_" + conduit.Id.ToString());
-                 SetParametros(tag, validIts[i]);
+                 SetParametros(tag, circuitosValidos[i]);
                  doc.Regenerate(); // Regenerate needed before transformations
 
                  if (!conduitIsHorizontal)
