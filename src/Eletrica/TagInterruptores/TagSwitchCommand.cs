@@ -40,7 +40,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
                         .Cast<FamilyInstance>()
                         .ToList();
 
-                    int cursorX = 0;
+                    int tagsCriadas = 0;
                     // Switches sharing a location, rounded to three decimals in internal units,
                     // form one group; elements without a point location get a group of their own
                     // keyed by id.
@@ -94,7 +94,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
                         else if (direcao == "baixo") { offX = ExternalEventBase.ParseDecimal(ConfigAtual.offsets.baixo.x); offY = ExternalEventBase.ParseDecimal(ConfigAtual.offsets.baixo.y); }
                         else if (direcao == "esquerda") { offX = ExternalEventBase.ParseDecimal(ConfigAtual.offsets.esquerda.x); offY = ExternalEventBase.ParseDecimal(ConfigAtual.offsets.esquerda.y); }
                         else if (direcao == "direita") { offX = ExternalEventBase.ParseDecimal(ConfigAtual.offsets.direita.x); offY = ExternalEventBase.ParseDecimal(ConfigAtual.offsets.direita.y); }
-                        XYZ vOffSince = new XYZ(ExternalEventBase.ToInternalUnitsScaled(offX, view), ExternalEventBase.ToInternalUnitsScaled(offY, view), 0);
+                        XYZ vOffset = new XYZ(ExternalEventBase.ToInternalUnitsScaled(offX, view), ExternalEventBase.ToInternalUnitsScaled(offY, view), 0);
                         // The step runs along the facing vector, so switches facing up or down use
                         // the vertical increment.
                         double step = (direcao == "cima" || direcao == "baixo") ? ExternalEventBase.ParseDecimal(ConfigAtual.incrementos.vertical) : ExternalEventBase.ParseDecimal(ConfigAtual.incrementos.horizontal);
@@ -139,7 +139,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
                             // The second column restarts its step count at zero, so index 3 of 5
                             // is placed like index 0 plus the column shift.
                             double offsetPasso = isColSegundoLado ? (i - colunaSegundoLado) : i;
-                            XYZ pontoTag = pontoInterruptor + vOffSince + (vStep * offsetPasso);
+                            XYZ pontoTag = pontoInterruptor + vOffset + (vStep * offsetPasso);
                             if (isColSegundoLado) pontoTag += extraAdjValue;
                             pontoTag += extraWidthValue;
                             try
@@ -150,7 +150,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
                                 newTag.TagHeadPosition = pontoTag;
                                 // Only tags actually created are counted; skipped or failed
                                 // switches are left out of the status total.
-                                cursorX++;
+                                tagsCriadas++;
                             }
                             catch (Exception ex)
                             {
@@ -161,7 +161,7 @@ namespace ElviRel.Comandos.Eletrica.TagInterruptores
                         }
                     }
                     trans.Commit();
-                    UpdateStatusAction?.Invoke("Sucesso! Tags geradas: " + cursorX, "verde");
+                    UpdateStatusAction?.Invoke("Sucesso! Tags geradas: " + tagsCriadas, "verde");
                 }
                 catch (Exception ex) { trans.RollBack(); Logger.Error("Erro CS0246", ex); UpdateStatusAction?.Invoke("Erro: " + ex.Message, "vermelho"); }
             }
