@@ -16,7 +16,7 @@ namespace ElviRel.Tests
             new TagPlacementHandler
             {
                 ConfigAtual = TagInterruptoresTests.Config(),
-                MapFamiliaIdToTagId = mapa,
+                MapFamiliaToTagId = mapa,
                 Mode = modo,
                 UpdateStatusAction = (t, c) => status = t,
             }.Execute(cena.App);

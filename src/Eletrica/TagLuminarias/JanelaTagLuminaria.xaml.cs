@@ -173,15 +173,15 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
             _controlador.Mode = SecondModeRadio.IsChecked == true ? "apenas_novo" : "todas";
             
             // O dicionário reverso para achar o ID da tag pelo nome da família
-            _controlador.MapFamiliaIdToTagId = new Dictionary<string, ElementId>();
+            _controlador.MapFamiliaToTagId = new Dictionary<string, ElementId>();
             // A mapping whose TagName matches no tag type in this document is dropped; duplicate
             // family names keep the last match.
             foreach (var mapItem in _configCarregada.mapeamento_luminarias)
             {
-                var tagOpts = ListaTagsDisponiveis.FirstOrDefault(t => t.Name == mapItem.TagName);
-                if (tagOpts != null)
+                var tagItem = ListaTagsDisponiveis.FirstOrDefault(t => t.Name == mapItem.TagName);
+                if (tagItem != null)
                 {
-                    _controlador.MapFamiliaIdToTagId[mapItem.FamilyName] = tagOpts.Id;
+                    _controlador.MapFamiliaToTagId[mapItem.FamilyName] = tagItem.Id;
                 }
             }
 

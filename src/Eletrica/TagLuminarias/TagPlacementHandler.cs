@@ -15,7 +15,7 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
     public class TagPlacementHandler : ExternalEventBase
     {
         public LightingSettings ConfigAtual { get; set; }
-        public Dictionary<string, ElementId> MapFamiliaIdToTagId { get; set; }
+        public Dictionary<string, ElementId> MapFamiliaToTagId { get; set; }
         public string Mode { get; set; } // "apenas_novo" ou "todas"
         public Action<string, string> UpdateStatusAction { get; set; }
 
@@ -52,7 +52,7 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
                         string nomeFamilia = luminaria.Symbol.FamilyName;
                         // Fixtures whose family has no resolved tag type are skipped; a null map
                         // skips every fixture, so nothing is created.
-                        if (MapFamiliaIdToTagId == null || !MapFamiliaIdToTagId.ContainsKey(nomeFamilia)) continue;
+                        if (MapFamiliaToTagId == null || !MapFamiliaToTagId.ContainsKey(nomeFamilia)) continue;
 
                         if (Mode == "apenas_novo")
                         {
@@ -75,17 +75,17 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
 
                         // An orientation outside the four known values leaves both offsets at
                         // zero, so the tag sits on the fixture point.
-                        double offsetXpx = 0, offsetYpx = 0;
-                        if (orientacao == "cima") { offsetXpx = ParseDecimal(ConfigAtual.offsets.cima.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.cima.y); }
-                        else if (orientacao == "baixo") { offsetXpx = ParseDecimal(ConfigAtual.offsets.baixo.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.baixo.y); }
-                        else if (orientacao == "esquerda") { offsetXpx = ParseDecimal(ConfigAtual.offsets.esquerda.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.esquerda.y); }
-                        else if (orientacao == "direita") { offsetXpx = ParseDecimal(ConfigAtual.offsets.direita.x); offsetYpx = ParseDecimal(ConfigAtual.offsets.direita.y); }
+                        double offsetX = 0, offsetY = 0;
+                        if (orientacao == "cima") { offsetX = ParseDecimal(ConfigAtual.offsets.cima.x); offsetY = ParseDecimal(ConfigAtual.offsets.cima.y); }
+                        else if (orientacao == "baixo") { offsetX = ParseDecimal(ConfigAtual.offsets.baixo.x); offsetY = ParseDecimal(ConfigAtual.offsets.baixo.y); }
+                        else if (orientacao == "esquerda") { offsetX = ParseDecimal(ConfigAtual.offsets.esquerda.x); offsetY = ParseDecimal(ConfigAtual.offsets.esquerda.y); }
+                        else if (orientacao == "direita") { offsetX = ParseDecimal(ConfigAtual.offsets.direita.x); offsetY = ParseDecimal(ConfigAtual.offsets.direita.y); }
 
-                        XYZ posicaoOffset = origem + new XYZ(ToInternalUnitsScaled(offsetXpx, view), ToInternalUnitsScaled(offsetYpx, view), 0);
+                        XYZ posicaoOffset = origem + new XYZ(ToInternalUnitsScaled(offsetX, view), ToInternalUnitsScaled(offsetY, view), 0);
 
                         try
                         {
-                            var novaTag = IndependentTag.Create(doc, MapFamiliaIdToTagId[nomeFamilia], view.Id, new Reference(luminaria), false, TagOrientation.Horizontal, posicaoOffset);
+                            var novaTag = IndependentTag.Create(doc, MapFamiliaToTagId[nomeFamilia], view.Id, new Reference(luminaria), false, TagOrientation.Horizontal, posicaoOffset);
                             // Sets the head position again after creation so the tag head lands
                             // exactly on the offset point.
                             novaTag.TagHeadPosition = posicaoOffset;
