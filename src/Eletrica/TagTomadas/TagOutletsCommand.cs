@@ -37,7 +37,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
 
                     // Phase 0: Cleanup (Optional)
                     List<ElementId> tagsParaRemover = new List<ElementId>();
-                    HashSet<int> tagsEletricasExistentes = new HashSet<int>();
+                    HashSet<int> tomadasJaTagueadas = new HashSet<int>();
 
                     var tagsTomadaAtuais = new FilteredElementCollector(doc, view.Id)
                         .OfClass(typeof(IndependentTag))
@@ -58,7 +58,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         {
                             ElementId hostId = GetHostIdSafe(tagExistente);
                             if (hostId != null)
-                                tagsEletricasExistentes.Add((int)ElementIdConverter.GetIdValue(hostId));
+                                tomadasJaTagueadas.Add((int)ElementIdConverter.GetIdValue(hostId));
                         }
                     }
 
@@ -68,7 +68,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         UpdateStatusAction?.Invoke($"Removidas {tagsParaRemover.Count} tags existentes.", "Limpeza concluída");
                         // Once the old tags are gone no fixture counts as tagged, so the skip set
                         // is emptied.
-                        tagsEletricasExistentes.Clear();
+                        tomadasJaTagueadas.Clear();
                     }
 
                     // Phase 1: Analysis
@@ -80,7 +80,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         .ToList();
 
                     // Coleta posições das Tags existentes de Dispositivos de Iluminação
-                    var tagsTomadaExistentes = new FilteredElementCollector(doc, view.Id)
+                    var posicoesTagsDispositivos = new FilteredElementCollector(doc, view.Id)
                         .OfClass(typeof(IndependentTag))
                         .OfCategory(BuiltInCategory.OST_LightingDeviceTags)
                         .Cast<IndependentTag>()
@@ -114,7 +114,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                     int skipped = 0;
 
                     // Tuple to hold data for the final positioning: (Tag, Center, Step, Index, Delta)
-                    var tagsCriadasComInfo = new List<(IndependentTag Tag, XYZ CentroTarget, XYZ Passo, double Distancia, XYZ Delta)>();
+                    var tagsCriadasComInfo = new List<(IndependentTag Tag, XYZ CentroTarget, XYZ Passo, double Indice, XYZ Delta)>();
 
                     // Each group is every fixture whose location rounds to the same X/Y at three
                     // decimals; tags in a group are stacked along the facing direction.
@@ -126,16 +126,16 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         
                         // The group's direction, offsets and 4X4 status come only from this first
                         // fixture, even when it is later skipped as already tagged.
-                        var t1 = listaTomadas[0];
-                        string dirRaw = GetFacingDirection(t1).ToUpperInvariant();
+                        var tomadaBase = listaTomadas[0];
+                        string dirRaw = GetFacingDirection(tomadaBase).ToUpperInvariant();
                         XYZ direcaoVetor = GetDirectionVector(dirRaw.ToLowerInvariant());
 
                         // Verifica Metragem 4X4
                         bool is4x4 = false;
-                        if (t1.Symbol.FamilyName.Contains("4X4")) is4x4 = true;
+                        if (tomadaBase.Symbol.FamilyName.Contains("4X4")) is4x4 = true;
 
                         // Filtra as que devem ser puladas
-                        var tomadasValidas = listaTomadas.Where(t => !tagsEletricasExistentes.Contains((int)ElementIdConverter.GetIdValue(t.Id))).ToList();
+                        var tomadasValidas = listaTomadas.Where(t => !tomadasJaTagueadas.Contains((int)ElementIdConverter.GetIdValue(t.Id))).ToList();
                         
                         // Threshold para segunda coluna (apenas 4X4 com mais de uma tomada)
                         int threshold = 9999;
@@ -172,7 +172,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
 
                         // Offsets are given per facing direction and scaled by the view; an
                         // unrecognised direction leaves a zero offset.
-                        XYZ upwardsOffset = new XYZ(ToInternalUnitsScaled(rawOffsetX, view), ToInternalUnitsScaled(rawOffsetY, view), 0);
+                        XYZ offsetDirecao = new XYZ(ToInternalUnitsScaled(rawOffsetX, view), ToInternalUnitsScaled(rawOffsetY, view), 0);
 
                         double incRaw = (dirRaw == "CIMA" || dirRaw == "BAIXO") ? ParseDecimal(ConfigAtual.incrementos.vertical) : ParseDecimal(ConfigAtual.incrementos.horizontal);
                         XYZ stepVector = direcaoVetor * ToInternalUnitsScaled(incRaw, view);
@@ -220,7 +220,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                             var parentFixture = listaTomadas[j];
                             
                             // Verifica se já tem tag (Independente)
-                            if (tagsEletricasExistentes.Contains((int)ElementIdConverter.GetIdValue(parentFixture.Id)))
+                            if (tomadasJaTagueadas.Contains((int)ElementIdConverter.GetIdValue(parentFixture.Id)))
                             {
                                 skipped++;
                                 continue;
@@ -228,8 +228,8 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
 
                             // Sem o parâmetro TAGUEAMENTO_AT preenchido a tomada não recebe tag;
                             // pulada antes de criar, não ocupa posição na pilha nem entra na contagem.
-                            Parameter check = parentFixture.LookupParameter("TAGUEAMENTO_AT");
-                            if (check == null || !check.HasValue)
+                            Parameter paramTagueamento = parentFixture.LookupParameter("TAGUEAMENTO_AT");
+                            if (paramTagueamento == null || !paramTagueamento.HasValue)
                                 continue;
 
                             // Calculate Position
@@ -240,13 +240,13 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                             // Every fixture in a group shares the same rounded X/Y key, so the
                             // direct cast is safe: only LocationPoint fixtures were grouped.
                             XYZ pontoBase = ((LocationPoint)parentFixture.Location).Point;
-                            XYZ centroTeorico = pontoBase + upwardsOffset + (stepVector * colOffset);
+                            XYZ centroTeorico = pontoBase + offsetDirecao + (stepVector * colOffset);
                             if (goesToColumn2) centroTeorico = centroTeorico + ajusteInicial;
                             centroTeorico = centroTeorico + ajusteTextoLinear;
 
                             // 1. Collision Check (vs tags deste grupo, tags existentes e dispositivos)
                             bool hasCollisionTag = centrosUsados.Any(c => c.DistanceTo(centroTeorico) < espacamento);
-                            bool hasCollisionTagDB = tagsTomadaExistentes.Any(c => c.DistanceTo(centroTeorico) < espacamento);
+                            bool hasCollisionTagDB = posicoesTagsDispositivos.Any(c => c.DistanceTo(centroTeorico) < espacamento);
                             
                             double checkTol = ParseDecimal(ConfigAtual.tolerancia_alinhamento);
                             // A tolerance of zero or less in the configuration falls back to 20.
@@ -292,7 +292,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                                 );
                                 
                                 // DEFERRED: Store for final positioning
-                                XYZ targetTagCenter = pontoBase + upwardsOffset + ajusteTextoLinear;
+                                XYZ targetTagCenter = pontoBase + offsetDirecao + ajusteTextoLinear;
                                 // The stored target deliberately omits the step and any collision
                                 // shift; these are reapplied after regeneration as Step * Index *
                                 // scaleFactor + Delta.
@@ -335,7 +335,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         
                         // Recalculate position with correct scale
                         // NewPos = BasePos + (Step * Index * Scale) + Delta
-                        XYZ newCenter = item.CentroTarget + (item.Passo * item.Distancia * scaleFactor) + item.Delta;
+                        XYZ newCenter = item.CentroTarget + (item.Passo * item.Indice * scaleFactor) + item.Delta;
                         
                         // Update Tag Position
                         tag.TagHeadPosition = newCenter;
