@@ -43,21 +43,21 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
                 var coletor = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_LightingDevices).WhereElementIsNotElementType();
                 var lista = new List<SwitchRow>();
 
-                foreach (Element disjuntor in coletor)
+                foreach (Element interruptor in coletor)
                 {
                     // Every device is listed, numbered or not, so the automatic result can be
                     // checked and any device, on a circuit or not, numbered by hand.
-                    Parameter p = disjuntor.LookupParameter(StringCipher.DecryptString(Module.Blob15.Data15, Module.KeyBlob.Key, Module.IvBlob.Iv));
+                    Parameter p = interruptor.LookupParameter(StringCipher.DecryptString(Module.Blob15.Data15, Module.KeyBlob.Key, Module.IvBlob.Iv));
                     // A missing parameter shows a fallback text; an existing but unset one
                     // gives null from AsString and an empty cell.
                     string valor = p != null ? p.AsString() : StringCipher.DecryptString(Module.Blob16.Data16, Module.KeyBlob.Key, Module.IvBlob.Iv);
 
                     lista.Add(new SwitchRow
                     {
-                        ElementIdValue = (int)ElementIdConverter.GetIdValue(disjuntor.Id),
-                        Nome = disjuntor.Name,
+                        ElementIdValue = (int)ElementIdConverter.GetIdValue(interruptor.Id),
+                        Nome = interruptor.Name,
                         ValorAtual = valor,
-                        ElementIdRef = disjuntor.Id
+                        ElementIdRef = interruptor.Id
                     });
                 }
                 SwitchesGrid.ItemsSource = lista;
@@ -103,7 +103,7 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
             if (item != null) ManualValueTextBox.Text = item.ValorAtual;
         }
 
-        private void btnDeParaClick(object sender, RoutedEventArgs e)
+        private void btnMostrar_Click(object sender, RoutedEventArgs e)
         {
             var item = SwitchesGrid.SelectedItem as SwitchRow;
             if (item != null)

@@ -89,7 +89,7 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
 
             // Collected before the transaction; in view scope only elements visible in the active
             // view are numbered.
-            var todosDisjuntores = coletor.OfCategory(BuiltInCategory.OST_LightingDevices).WhereElementIsNotElementType().ToElements();
+            var todosInterruptores = coletor.OfCategory(BuiltInCategory.OST_LightingDevices).WhereElementIsNotElementType().ToElements();
 
             int contador = 0;
             using (Transaction t = new Transaction(doc, StringCipher.DecryptString(Module.Blob06.Data06, Module.KeyBlob.Key, Module.IvBlob.Iv)))
@@ -97,18 +97,18 @@ namespace ElviRel.Comandos.Eletrica.NumerarInterruptores
                 t.Start();
                 // Orders by level id, then by name, so repeated runs on an unchanged model give
                 // the same letters.
-                var lista = todosDisjuntores.OrderBy(x => ElementIdConverter.GetIdValue(x.LevelId)).ThenBy(x => x.Name, new ElementNameComparer());
+                var lista = todosInterruptores.OrderBy(x => ElementIdConverter.GetIdValue(x.LevelId)).ThenBy(x => x.Name, new ElementNameComparer());
 
-                foreach (Element disjuntor in lista)
+                foreach (Element interruptor in lista)
                 {
                     // Only elements with an origin type get letters; RefreshSwitchList lists every
                     // device, so the others can be numbered by hand.
-                    if (GetTipoOrigem(disjuntor) != null)
+                    if (GetTipoOrigem(interruptor) != null)
                     {
                         string sufixo = ConverterIndice(contador);
                         string novoValor = Prefixo + sufixo;
 
-                        Parameter p = disjuntor.LookupParameter(StringCipher.DecryptString(Module.Blob07.Data07, Module.KeyBlob.Key, Module.IvBlob.Iv));
+                        Parameter p = interruptor.LookupParameter(StringCipher.DecryptString(Module.Blob07.Data07, Module.KeyBlob.Key, Module.IvBlob.Iv));
                         if (p != null && !p.IsReadOnly)
                         {
                             p.Set(novoValor);
