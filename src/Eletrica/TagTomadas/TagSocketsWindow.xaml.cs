@@ -213,29 +213,29 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
         }
         
         private void UpdateStatus(string message, string type)
-    {
-        // Garante que a atualização da UI ocorra na thread correta, caso o evento
-        // externo seja levantado de uma thread de background.
-        this.Dispatcher.Invoke(() =>
         {
-            StatusText.Text = message;
-
-            // Define a cor com base no tipo de log.
-            StatusText.Foreground = type switch
+            // Garante que a atualização da UI ocorra na thread correta, caso o evento
+            // externo seja levantado de uma thread de background.
+            this.Dispatcher.Invoke(() =>
             {
-                "Warning" => System.Windows.Media.Brushes.DarkOrange,
-                "Error" => System.Windows.Media.Brushes.Red,
-                _ => System.Windows.Media.Brushes.Gray,
-            };
+                StatusText.Text = message;
 
-            // Se a execução foi bem-sucedida ou com erro, reativa o botão de execução.
-            if (message.StartsWith("Concluído") || message.StartsWith("Erro"))
-            {
-                ApplyButton.IsEnabled = true;
-            }
-        });
-    }
-    private void CommandExecutar_Click(object sender, RoutedEventArgs e)
+                // Define a cor com base no tipo de log.
+                StatusText.Foreground = type switch
+                {
+                    "Warning" => System.Windows.Media.Brushes.DarkOrange,
+                    "Error" => System.Windows.Media.Brushes.Red,
+                    _ => System.Windows.Media.Brushes.Gray,
+                };
+
+                // Se a execução foi bem-sucedida ou com erro, reativa o botão de execução.
+                if (message.StartsWith("Concluído") || message.StartsWith("Erro"))
+                {
+                    ApplyButton.IsEnabled = true;
+                }
+            });
+        }
+        private void CommandExecutar_Click(object sender, RoutedEventArgs e)
         {
             // Without a resolved tag type there is nothing to place, so the event is not raised.
             if (_tagGeralId == null)
