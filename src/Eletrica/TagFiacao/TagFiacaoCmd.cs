@@ -241,7 +241,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
                 createdTags.Add(tag);
                 doc.Regenerate();
 
-                double w = GetValor(tag, "DF_Comprimento"); // Check parameter name in RFA
+                double w = GetValor(tag, "DF_Comprimento");
                 shift += w > 0 ? w * escala * 2 : tagLength * 2;
             }
             XYZ centerAdjust = dirH * (-shift / 2);

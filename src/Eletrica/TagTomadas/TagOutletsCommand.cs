@@ -35,7 +35,6 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                 {
                     UpdateStatusAction?.Invoke("Tagueando Tomadas...", "Processing");
 
-                    // Phase 0: Cleanup (Optional)
                     List<ElementId> tagsParaRemover = new List<ElementId>();
                     HashSet<int> tomadasJaTagueadas = new HashSet<int>();
 
@@ -71,7 +70,6 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         tomadasJaTagueadas.Clear();
                     }
 
-                    // Phase 1: Analysis
                     // Coleta Dispositivos de Iluminação (obstáculos)
                     var dispositivos = new FilteredElementCollector(doc, view.Id)
                         .OfCategory(BuiltInCategory.OST_LightingDevices)
@@ -109,7 +107,6 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         }
                     }
 
-                    // Phase 2: Execution
                     int count = 0;
                     int skipped = 0;
 
@@ -244,7 +241,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                             if (goesToColumn2) centroTeorico = centroTeorico + ajusteInicial;
                             centroTeorico = centroTeorico + ajusteTextoLinear;
 
-                            // 1. Collision Check (vs tags deste grupo, tags existentes e dispositivos)
+                            // Collision Check (vs tags deste grupo, tags existentes e dispositivos)
                             bool hasCollisionTag = centrosUsados.Any(c => c.DistanceTo(centroTeorico) < espacamento);
                             bool hasCollisionTagDB = posicoesTagsDispositivos.Any(c => c.DistanceTo(centroTeorico) < espacamento);
                             
@@ -291,7 +288,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                                     centroTeorico
                                 );
                                 
-                                // DEFERRED: Store for final positioning
+                                // Store for final positioning
                                 XYZ targetTagCenter = pontoBase + offsetDirecao + ajusteTextoLinear;
                                 // The stored target deliberately omits the step and any collision
                                 // shift; these are reapplied after regeneration as Step * Index *
@@ -313,7 +310,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                     // sample below depends on it.
                     doc.Regenerate();
                     
-                    // 2. Calculate Scale Factor using sample tag
+                    // Calculate Scale Factor using sample tag
                     double scaleFactor = 1.0;
                     // One sample tag sets the factor for every tag created in this run, so all
                     // groups are spaced by the text length of the first tag.
@@ -328,7 +325,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         }
                     }
 
-                    // 3. Apply Scaled Movement
+                    // Apply Scaled Movement
                     foreach (var item in tagsCriadasComInfo)
                     {
                         IndependentTag tag = item.Tag;
