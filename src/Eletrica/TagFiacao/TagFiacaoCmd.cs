@@ -253,8 +253,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
             doc.Regenerate();
             if (createdTags.Count > 0)
             {
-                FamilyInstance tagParaLider;
-                tagParaLider = (pontoInicial - midPoint).DotProduct(doc.ActiveView.RightDirection) > 0 ? createdTags[0] : createdTags[createdTags.Count - 1];
+                FamilyInstance tagParaLider = (pontoInicial - midPoint).DotProduct(doc.ActiveView.RightDirection) > 0 ? createdTags[0] : createdTags[createdTags.Count - 1];
                 var tagsList = new List<FamilyInstance>() { tagParaLider };
                 CriarAnotacoesLider(doc, tagsList, midPoint);
             }
@@ -430,7 +429,7 @@ namespace ElviRel.Comandos.Eletrica.TagFiacao
                 var paramComentario = tag.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
                 bool porId = paramId != null && paramId.AsString() == idTexto;
                 bool porComentario = paramComentario != null && paramComentario.AsString() != null && Regex.IsMatch(paramComentario.AsString(), @"(?<!\d)" + idTexto + @"(?!\d)");
-                if (porId | porComentario)
+                if (porId || porComentario)
                     tagsParaDeletar.Add(tag.Id);
             }
 

@@ -35,7 +35,7 @@ namespace ElviRel.Comandos.Eletrica.TagLuminarias
             }
             catch (Exception ex)
             {
-                Logger.Error($"Erro ao abrir ferramenta Tag Luministas.", ex);
+                Logger.Error("Erro ao abrir ferramenta Tag Luministas.", ex);
                 message = ex.Message;
                 return Result.Failed;
             }

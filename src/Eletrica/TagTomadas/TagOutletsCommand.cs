@@ -82,7 +82,6 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         .OfClass(typeof(IndependentTag))
                         .OfCategory(BuiltInCategory.OST_LightingDeviceTags)
                         .Cast<IndependentTag>()
-                        .ToList()
                         .Select(t => t.TagHeadPosition)
                         .ToList();
 
@@ -232,14 +231,14 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                             // Calculate Position
                             bool goesToColumn2 = (i >= threshold);
                             int positionIndex = goesToColumn2 ? (i - threshold) : i;
-                            double colOffset = (double)positionIndex;
+                            double colOffset = positionIndex;
                             
                             // Every fixture in a group shares the same rounded X/Y key, so the
                             // direct cast is safe: only LocationPoint fixtures were grouped.
                             XYZ pontoBase = ((LocationPoint)parentFixture.Location).Point;
                             XYZ centroTeorico = pontoBase + offsetDirecao + (stepVector * colOffset);
-                            if (goesToColumn2) centroTeorico = centroTeorico + ajusteInicial;
-                            centroTeorico = centroTeorico + ajusteTextoLinear;
+                            if (goesToColumn2) centroTeorico += ajusteInicial;
+                            centroTeorico += ajusteTextoLinear;
 
                             // Collision Check (vs tags deste grupo, tags existentes e dispositivos)
                             bool hasCollisionTag = centrosUsados.Any(c => c.DistanceTo(centroTeorico) < espacamento);
@@ -256,7 +255,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                             XYZ stepExtra = XYZ.Zero;
                             // A collision moves the tag by one extra increment only; the new point
                             // is not checked again.
-                            if (hasCollisionTag | hasCollisionTagDB | hasCollisionDevice)
+                            if (hasCollisionTag || hasCollisionTagDB || hasCollisionDevice)
                             {
                                  double incV = ParseDecimal(ConfigAtual.incrementos.vertical);
                                  double incH = ParseDecimal(ConfigAtual.incrementos.horizontal);
@@ -267,7 +266,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                                  else
                                     stepExtra = direcaoVetor * ToInternalUnitsScaled(incH, view);
                                  
-                                 centroTeorico = centroTeorico + stepExtra;
+                                 centroTeorico += stepExtra;
                             }
                             
                             // The possibly shifted center is recorded before creation, so a failed
@@ -293,7 +292,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                                 // The stored target deliberately omits the step and any collision
                                 // shift; these are reapplied after regeneration as Step * Index *
                                 // scaleFactor + Delta.
-                                if (goesToColumn2) targetTagCenter = targetTagCenter + ajusteInicial;
+                                if (goesToColumn2) targetTagCenter += ajusteInicial;
                                 tagsCriadasComInfo.Add((tag, targetTagCenter, stepVector, colOffset, stepExtra));
 
                                 count++;
