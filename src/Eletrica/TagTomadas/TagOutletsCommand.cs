@@ -35,9 +35,8 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                 {
                     UpdateStatusAction?.Invoke("Tagueando Tomadas...", "Processing");
 
-                    // Phase 0: Cleanup (Optional)
                     List<ElementId> tagsParaRemover = new List<ElementId>();
-                    HashSet<int> tagsEletricasExistentes = new HashSet<int>();
+                    HashSet<int> tomadasJaTagueadas = new HashSet<int>();
 
                     var tagsTomadaAtuais = new FilteredElementCollector(doc, view.Id)
                         .OfClass(typeof(IndependentTag))
@@ -58,7 +57,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         {
                             ElementId hostId = GetHostIdSafe(tagExistente);
                             if (hostId != null)
-                                tagsEletricasExistentes.Add((int)ElementIdConverter.GetIdValue(hostId));
+                                tomadasJaTagueadas.Add((int)ElementIdConverter.GetIdValue(hostId));
                         }
                     }
 
@@ -68,10 +67,9 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         UpdateStatusAction?.Invoke($"Removidas {tagsParaRemover.Count} tags existentes.", "Limpeza concluída");
                         // Once the old tags are gone no fixture counts as tagged, so the skip set
                         // is emptied.
-                        tagsEletricasExistentes.Clear();
+                        tomadasJaTagueadas.Clear();
                     }
 
-                    // Phase 1: Analysis
                     // Coleta Dispositivos de Iluminação (obstáculos)
                     var dispositivos = new FilteredElementCollector(doc, view.Id)
                         .OfCategory(BuiltInCategory.OST_LightingDevices)
@@ -80,11 +78,10 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         .ToList();
 
                     // Coleta posições das Tags existentes de Dispositivos de Iluminação
-                    var tagsTomadaExistentes = new FilteredElementCollector(doc, view.Id)
+                    var posicoesTagsDispositivos = new FilteredElementCollector(doc, view.Id)
                         .OfClass(typeof(IndependentTag))
                         .OfCategory(BuiltInCategory.OST_LightingDeviceTags)
                         .Cast<IndependentTag>()
-                        .ToList()
                         .Select(t => t.TagHeadPosition)
                         .ToList();
 
@@ -109,12 +106,11 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         }
                     }
 
-                    // Phase 2: Execution
                     int count = 0;
                     int skipped = 0;
 
                     // Tuple to hold data for the final positioning: (Tag, Center, Step, Index, Delta)
-                    var tagsCriadasComInfo = new List<(IndependentTag Tag, XYZ CentroTarget, XYZ Passo, double Distancia, XYZ Delta)>();
+                    var tagsCriadasComInfo = new List<(IndependentTag Tag, XYZ CentroTarget, XYZ Passo, double Indice, XYZ Delta)>();
 
                     // Each group is every fixture whose location rounds to the same X/Y at three
                     // decimals; tags in a group are stacked along the facing direction.
@@ -126,16 +122,16 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         
                         // The group's direction, offsets and 4X4 status come only from this first
                         // fixture, even when it is later skipped as already tagged.
-                        var t1 = listaTomadas[0];
-                        string dirRaw = GetFacingDirection(t1).ToUpperInvariant();
+                        var tomadaBase = listaTomadas[0];
+                        string dirRaw = GetFacingDirection(tomadaBase).ToUpperInvariant();
                         XYZ direcaoVetor = GetDirectionVector(dirRaw.ToLowerInvariant());
 
                         // Verifica Metragem 4X4
                         bool is4x4 = false;
-                        if (t1.Symbol.FamilyName.Contains("4X4")) is4x4 = true;
+                        if (tomadaBase.Symbol.FamilyName.Contains("4X4")) is4x4 = true;
 
                         // Filtra as que devem ser puladas
-                        var tomadasValidas = listaTomadas.Where(t => !tagsEletricasExistentes.Contains((int)ElementIdConverter.GetIdValue(t.Id))).ToList();
+                        var tomadasValidas = listaTomadas.Where(t => !tomadasJaTagueadas.Contains((int)ElementIdConverter.GetIdValue(t.Id))).ToList();
                         
                         // Threshold para segunda coluna (apenas 4X4 com mais de uma tomada)
                         int threshold = 9999;
@@ -172,7 +168,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
 
                         // Offsets are given per facing direction and scaled by the view; an
                         // unrecognised direction leaves a zero offset.
-                        XYZ upwardsOffset = new XYZ(ToInternalUnitsScaled(rawOffsetX, view), ToInternalUnitsScaled(rawOffsetY, view), 0);
+                        XYZ offsetDirecao = new XYZ(ToInternalUnitsScaled(rawOffsetX, view), ToInternalUnitsScaled(rawOffsetY, view), 0);
 
                         double incRaw = (dirRaw == "CIMA" || dirRaw == "BAIXO") ? ParseDecimal(ConfigAtual.incrementos.vertical) : ParseDecimal(ConfigAtual.incrementos.horizontal);
                         XYZ stepVector = direcaoVetor * ToInternalUnitsScaled(incRaw, view);
@@ -220,7 +216,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                             var parentFixture = listaTomadas[j];
                             
                             // Verifica se já tem tag (Independente)
-                            if (tagsEletricasExistentes.Contains((int)ElementIdConverter.GetIdValue(parentFixture.Id)))
+                            if (tomadasJaTagueadas.Contains((int)ElementIdConverter.GetIdValue(parentFixture.Id)))
                             {
                                 skipped++;
                                 continue;
@@ -228,25 +224,25 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
 
                             // Sem o parâmetro TAGUEAMENTO_AT preenchido a tomada não recebe tag;
                             // pulada antes de criar, não ocupa posição na pilha nem entra na contagem.
-                            Parameter check = parentFixture.LookupParameter("TAGUEAMENTO_AT");
-                            if (check == null || !check.HasValue)
+                            Parameter paramTagueamento = parentFixture.LookupParameter("TAGUEAMENTO_AT");
+                            if (paramTagueamento == null || !paramTagueamento.HasValue)
                                 continue;
 
                             // Calculate Position
                             bool goesToColumn2 = (i >= threshold);
                             int positionIndex = goesToColumn2 ? (i - threshold) : i;
-                            double colOffset = (double)positionIndex;
+                            double colOffset = positionIndex;
                             
                             // Every fixture in a group shares the same rounded X/Y key, so the
                             // direct cast is safe: only LocationPoint fixtures were grouped.
                             XYZ pontoBase = ((LocationPoint)parentFixture.Location).Point;
-                            XYZ centroTeorico = pontoBase + upwardsOffset + (stepVector * colOffset);
-                            if (goesToColumn2) centroTeorico = centroTeorico + ajusteInicial;
-                            centroTeorico = centroTeorico + ajusteTextoLinear;
+                            XYZ centroTeorico = pontoBase + offsetDirecao + (stepVector * colOffset);
+                            if (goesToColumn2) centroTeorico += ajusteInicial;
+                            centroTeorico += ajusteTextoLinear;
 
-                            // 1. Collision Check (vs tags deste grupo, tags existentes e dispositivos)
+                            // Collision Check (vs tags deste grupo, tags existentes e dispositivos)
                             bool hasCollisionTag = centrosUsados.Any(c => c.DistanceTo(centroTeorico) < espacamento);
-                            bool hasCollisionTagDB = tagsTomadaExistentes.Any(c => c.DistanceTo(centroTeorico) < espacamento);
+                            bool hasCollisionTagDB = posicoesTagsDispositivos.Any(c => c.DistanceTo(centroTeorico) < espacamento);
                             
                             double checkTol = ParseDecimal(ConfigAtual.tolerancia_alinhamento);
                             // A tolerance of zero or less in the configuration falls back to 20.
@@ -259,7 +255,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                             XYZ stepExtra = XYZ.Zero;
                             // A collision moves the tag by one extra increment only; the new point
                             // is not checked again.
-                            if (hasCollisionTag | hasCollisionTagDB | hasCollisionDevice)
+                            if (hasCollisionTag || hasCollisionTagDB || hasCollisionDevice)
                             {
                                  double incV = ParseDecimal(ConfigAtual.incrementos.vertical);
                                  double incH = ParseDecimal(ConfigAtual.incrementos.horizontal);
@@ -270,7 +266,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                                  else
                                     stepExtra = direcaoVetor * ToInternalUnitsScaled(incH, view);
                                  
-                                 centroTeorico = centroTeorico + stepExtra;
+                                 centroTeorico += stepExtra;
                             }
                             
                             // The possibly shifted center is recorded before creation, so a failed
@@ -291,12 +287,12 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                                     centroTeorico
                                 );
                                 
-                                // DEFERRED: Store for final positioning
-                                XYZ targetTagCenter = pontoBase + upwardsOffset + ajusteTextoLinear;
+                                // Store for final positioning
+                                XYZ targetTagCenter = pontoBase + offsetDirecao + ajusteTextoLinear;
                                 // The stored target deliberately omits the step and any collision
                                 // shift; these are reapplied after regeneration as Step * Index *
                                 // scaleFactor + Delta.
-                                if (goesToColumn2) targetTagCenter = targetTagCenter + ajusteInicial;
+                                if (goesToColumn2) targetTagCenter += ajusteInicial;
                                 tagsCriadasComInfo.Add((tag, targetTagCenter, stepVector, colOffset, stepExtra));
 
                                 count++;
@@ -313,7 +309,7 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                     // sample below depends on it.
                     doc.Regenerate();
                     
-                    // 2. Calculate Scale Factor using sample tag
+                    // Calculate Scale Factor using sample tag
                     double scaleFactor = 1.0;
                     // One sample tag sets the factor for every tag created in this run, so all
                     // groups are spaced by the text length of the first tag.
@@ -328,14 +324,14 @@ namespace ElviRel.Comandos.Eletrica.TagTomadas
                         }
                     }
 
-                    // 3. Apply Scaled Movement
+                    // Apply Scaled Movement
                     foreach (var item in tagsCriadasComInfo)
                     {
                         IndependentTag tag = item.Tag;
                         
                         // Recalculate position with correct scale
                         // NewPos = BasePos + (Step * Index * Scale) + Delta
-                        XYZ newCenter = item.CentroTarget + (item.Passo * item.Distancia * scaleFactor) + item.Delta;
+                        XYZ newCenter = item.CentroTarget + (item.Passo * item.Indice * scaleFactor) + item.Delta;
                         
                         // Update Tag Position
                         tag.TagHeadPosition = newCenter;
