@@ -9,7 +9,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         /// The device's first free conduit connector, of the kind ConduitHelper.FindFirstConnector
         /// looks for (cable tray/conduit domain, logical); null when it has none.
         /// </summary>
-        internal static Connector dkc(Element element) =>
+        internal static Connector FindFreeConnector(Element element) =>
             ConduitHelper.GetConnectors(element).FirstOrDefault(c => c.ConnectorType == ConnectorType.Logical && !c.IsConnected);
     }
 }

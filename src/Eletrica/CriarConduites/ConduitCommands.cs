@@ -24,9 +24,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 throw new InvalidOperationException(StringCipher.DecryptString(Module.blw.ilh, Module.dh.dux, Module.dg.duv));
             }
 
-            // Any instance for which dkc returns non-null is accepted. Everything else is logged
-            // with its id, category and family, and then rejected.
-            if (dkc(instance) != null)
+            // Any instance for which FindFreeConnector returns non-null is accepted. Everything else
+            // is logged with its id, category and family, and then rejected.
+            if (FindFreeConnector(instance) != null)
                 return;
             long elementId = ElementIdConverter.GetIdValue(instance.Id);
             // The fallbacks keep the log line readable when the category or symbol is missing.
@@ -85,7 +85,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
         public static IList<Element> PickMultipleElements(UIDocument uiDocument) =>
             uiDocument.Selection.PickObjects(ObjectType.Element, new ConnectorSelectionFilter(), StringCipher.DecryptString(Module.PayloadBlock082.Data, Module.dh.dux, Module.dg.duv))
-                .Select(reference => uiDocument.Document.GetElement(reference)).Where(element => dkc(element) != null).ToList();
+                .Select(reference => uiDocument.Document.GetElement(reference)).Where(element => FindFreeConnector(element) != null).ToList();
 
         public static IList<Element> GetElementsInPickedSpace(UIDocument uiDocument, Document document)
         {
