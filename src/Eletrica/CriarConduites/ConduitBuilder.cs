@@ -72,23 +72,23 @@ public partial class ConduitBuilder
         if (plan == null || plan.Clusters == null || plan.Clusters.Count == 0)
         {
             return new ClusterSet(
-                Array.Empty<Cluster2>(),
+                Array.Empty<EndpointCluster>(),
                 Array.Empty<EndpointInfo>());
         }
 
-        List<Cluster2> orderedClusters = plan.Clusters
-            .OrderBy((Cluster2 cluster) => cluster?.ClusterOrdinal ?? int.MinValue)
-            .ThenBy((Cluster2 cluster) => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
+        List<EndpointCluster> orderedClusters = plan.Clusters
+            .OrderBy((EndpointCluster cluster) => cluster?.ClusterOrdinal ?? int.MinValue)
+            .ThenBy((EndpointCluster cluster) => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
             .ToList();
 
-        List<Cluster2> sortedClusters = new List<Cluster2>(orderedClusters.Count);
+        List<EndpointCluster> sortedClusters = new List<EndpointCluster>(orderedClusters.Count);
         List<EndpointInfo> flattened = new List<EndpointInfo>(plan.FlattenedEndpoints?.Count ?? 0);
-        foreach (Cluster2 cluster in orderedClusters)
+        foreach (EndpointCluster cluster in orderedClusters)
         {
             // Elevation-descending order decides the pairing: PairClusters pairs neighbours in
             // this order, so each pair joins endpoints at adjacent heights.
             IReadOnlyList<EndpointInfo> sortedEndpoints = EndpointOrdering.OrderByElevationDesc(cluster?.Endpoints);
-            sortedClusters.Add(new Cluster2(
+            sortedClusters.Add(new EndpointCluster(
                 cluster?.ClusterOrdinal ?? -1,
                 cluster?.ClusterStableKey ?? string.Empty,
                 sortedEndpoints));
@@ -111,7 +111,7 @@ public partial class ConduitBuilder
         IReadOnlyList<EndpointInfo> ordered = EndpointOrdering.OrderEndpoints(endpoints);
         if (ordered.Count == 0)
         {
-            return new RoutingPlan(Array.Empty<Cluster2>(), Array.Empty<EndpointInfo>(), thresholdFt);
+            return new RoutingPlan(Array.Empty<EndpointCluster>(), Array.Empty<EndpointInfo>(), thresholdFt);
         }
 
         int count = ordered.Count;
@@ -163,13 +163,13 @@ public partial class ConduitBuilder
             .OrderBy((IReadOnlyList<EndpointInfo> group) => group[0], Comparer<EndpointInfo>.Create(EndpointOrdering.CompareEndpoints))
             .ToList();
 
-        List<Cluster2> clusters = new List<Cluster2>(orderedGroups.Count);
+        List<EndpointCluster> clusters = new List<EndpointCluster>(orderedGroups.Count);
         List<EndpointInfo> flattened = new List<EndpointInfo>(count);
         for (int ordinal = 0; ordinal < orderedGroups.Count; ordinal++)
         {
             IReadOnlyList<EndpointInfo> group = orderedGroups[ordinal];
             string clusterKey = BuildClusterKey(ordinal, group);
-            clusters.Add(new Cluster2(ordinal, clusterKey, group));
+            clusters.Add(new EndpointCluster(ordinal, clusterKey, group));
             flattened.AddRange(group);
         }
 
@@ -1032,9 +1032,9 @@ public partial class ConduitBuilder
 
         // Re-sorted with the same keys as SortClusters, so the result does not depend on the
         // caller having sorted the clusters already.
-        List<Cluster2> orderedClusters = clusterSet.Clusters
-            .OrderBy((Cluster2 cluster) => cluster?.ClusterOrdinal ?? int.MinValue)
-            .ThenBy((Cluster2 cluster) => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
+        List<EndpointCluster> orderedClusters = clusterSet.Clusters
+            .OrderBy((EndpointCluster cluster) => cluster?.ClusterOrdinal ?? int.MinValue)
+            .ThenBy((EndpointCluster cluster) => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
             .ToList();
 
         List<PairedCluster> pairedClusters = new List<PairedCluster>(orderedClusters.Count);
@@ -1042,7 +1042,7 @@ public partial class ConduitBuilder
         List<EndpointInfo> pairedEndpoints = new List<EndpointInfo>();
         List<EndpointInfo> droppedEndpoints = new List<EndpointInfo>();
 
-        foreach (Cluster2 cluster in orderedClusters)
+        foreach (EndpointCluster cluster in orderedClusters)
         {
             int clusterOrdinal = cluster?.ClusterOrdinal ?? -1;
             string clusterKey = cluster?.ClusterStableKey ?? string.Empty;
@@ -2012,9 +2012,9 @@ public partial class ConduitBuilder
         }
     }
 
-    private sealed class Cluster2
+    private sealed class EndpointCluster
     {
-        public Cluster2(
+        public EndpointCluster(
             int clusterOrdinal,
             string clusterStableKey,
             IReadOnlyList<EndpointInfo> endpoints)
@@ -2038,16 +2038,16 @@ public partial class ConduitBuilder
     private sealed class RoutingPlan
     {
         public RoutingPlan(
-            IReadOnlyList<Cluster2>? clusters,
+            IReadOnlyList<EndpointCluster>? clusters,
             IReadOnlyList<EndpointInfo>? flattenedEndpoints,
             double manhattanThresholdFt)
         {
-            Clusters = clusters ?? Array.Empty<Cluster2>();
+            Clusters = clusters ?? Array.Empty<EndpointCluster>();
             FlattenedEndpoints = flattenedEndpoints ?? Array.Empty<EndpointInfo>();
             ManhattanThresholdFt = manhattanThresholdFt;
         }
 
-        public IReadOnlyList<Cluster2> Clusters { get; }
+        public IReadOnlyList<EndpointCluster> Clusters { get; }
 
         public IReadOnlyList<EndpointInfo> FlattenedEndpoints { get; }
 
@@ -2057,14 +2057,14 @@ public partial class ConduitBuilder
     private sealed class ClusterSet
     {
         public ClusterSet(
-            IReadOnlyList<Cluster2>? clusters,
+            IReadOnlyList<EndpointCluster>? clusters,
             IReadOnlyList<EndpointInfo>? flattenedEndpoints)
         {
-            Clusters = clusters ?? Array.Empty<Cluster2>();
+            Clusters = clusters ?? Array.Empty<EndpointCluster>();
             FlattenedEndpoints = flattenedEndpoints ?? Array.Empty<EndpointInfo>();
         }
 
-        public IReadOnlyList<Cluster2> Clusters { get; }
+        public IReadOnlyList<EndpointCluster> Clusters { get; }
 
         public IReadOnlyList<EndpointInfo> FlattenedEndpoints { get; }
     }

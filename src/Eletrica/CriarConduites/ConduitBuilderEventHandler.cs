@@ -37,7 +37,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                     PendingDeleteLastRoute = false;
                     try
                     {
-                        ConduitBuilder2.DeleteTrackedConduits(doc);
+                        ConduitRoutingManager.DeleteTrackedConduits(doc);
                         UpdateStatusAction?.Invoke(StringCipher.DecryptString(Module.bfc.hxt, Module.dh.dux, Module.dg.duv), StringCipher.DecryptString(Module.bfd.hxv, Module.dh.dux, Module.dg.duv));
                     }
                     catch (Exception ex)
@@ -96,7 +96,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
                 try
                 {
-                    ConduitBuilder2 routingMng = new ConduitBuilder2(doc);
+                    ConduitRoutingManager routingMng = new ConduitRoutingManager(doc);
                     ElviRel.Utils.Logger.Info($"{StringCipher.DecryptString(Module.bft.hzb, Module.dh.dux, Module.dg.duv)}{Settings.BuilderMode}{StringCipher.DecryptString(Module.bfu.hzd, Module.dh.dux, Module.dg.duv)}{selElems.Count}");
 
                     // All conduits of one run are made in a single transaction. If CreateConduits

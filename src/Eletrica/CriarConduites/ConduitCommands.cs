@@ -114,7 +114,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 .Where(instance => instance.get_Parameter(BuiltInParameter.ROOM_ELEMENT_ID)?.AsInteger() == space.Id.IntegerValue).Cast<Element>().ToList();
     }
 
-    public class ConduitBuilder2
+    public class ConduitRoutingManager
     {
         private readonly Document _document;
 
@@ -146,7 +146,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
         public string LastRunStatusMessage { get; private set; }
 
-        public ConduitBuilder2(Document document)
+        public ConduitRoutingManager(Document document)
         {
             _document = document;
             // Levels are sorted highest first so that GetLevelAtElevation can take the first match
