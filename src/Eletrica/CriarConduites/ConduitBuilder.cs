@@ -11,9 +11,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites;
 
 public partial class ConduitBuilder
 {
-    private readonly Autodesk.Revit.DB.Document _document;
+    private readonly Document _document;
     private readonly ConduitOptions _settings;
-    private readonly Func<double, Autodesk.Revit.DB.Level> _levelResolver;
+    private readonly Func<double, Level> _levelResolver;
 
     public string? LastRunStatusMessage { get; private set; }
 
@@ -21,14 +21,14 @@ public partial class ConduitBuilder
     /// Conduits are recorded as they are created, so CreatedConduits also lists those from pairs
     /// that fail later.
     /// </summary>
-    private void RegisterCreatedConduit(Autodesk.Revit.DB.ElementId elementId)
+    private void RegisterCreatedConduit(ElementId elementId)
     {
         CreatedConduits.Add(elementId);
     }
 
-    public List<Autodesk.Revit.DB.ElementId> CreatedConduits { get; } = new List<Autodesk.Revit.DB.ElementId>();
+    public List<ElementId> CreatedConduits { get; } = new List<ElementId>();
 
-    public ConduitBuilder(Autodesk.Revit.DB.Document document, ConduitOptions settings, Func<double, Autodesk.Revit.DB.Level> levelResolver)
+    public ConduitBuilder(Document document, ConduitOptions settings, Func<double, Level> levelResolver)
     {
         _document = document;
         _settings = settings;

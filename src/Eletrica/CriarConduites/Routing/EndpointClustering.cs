@@ -23,16 +23,16 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// threshold. With a threshold of 4, points at (0,0), (3,0) and (6,0) form one cluster even
         /// though the outer two are 6 apart. The cost is O(n²) distance checks.
         /// </summary>
-        public static ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusteringResult ClusterEndpoints(IEnumerable<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> endpoints, double manhattanThresholdFt)
+        public static ClusteringResult ClusterEndpoints(IEnumerable<ConduitEndpoint> endpoints, double manhattanThresholdFt)
         {
             // Sorting first fixes each endpoint's union-find index, so roots and grouping do not
             // depend on the caller's enumeration order.
-            IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> sorted = ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.SortEndpoints(endpoints);
+            IReadOnlyList<ConduitEndpoint> sorted = SortEndpoints(endpoints);
             if (sorted.Count == 0)
             {
-                return new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusteringResult(
-                    Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster>(),
-                    Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>(),
+                return new ClusteringResult(
+                    Array.Empty<EndpointCluster>(),
+                    Array.Empty<ConduitEndpoint>(),
                     manhattanThresholdFt);
             }
 
@@ -53,7 +53,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
                 {
                     // A pair exactly at the threshold is joined, because only a distance strictly
                     // greater is skipped.
-                    double distance = ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ManhattanDistance(sorted[first], sorted[second]);
+                    double distance = ManhattanDistance(sorted[first], sorted[second]);
                     // Null endpoints and endpoints missing X or Y get an infinite distance, so
                     // they always end up as singletons. A negative threshold leaves every endpoint
                     // alone. A NaN threshold makes the comparison false, so every pair with a
@@ -63,20 +63,20 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
                         continue;
                     }
 
-                    ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.Union(parents, ranks, first, second);
+                    Union(parents, ranks, first, second);
                 }
             }
 
-            Dictionary<int, List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>> groups =
-                new Dictionary<int, List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>>();
+            Dictionary<int, List<ConduitEndpoint>> groups =
+                new Dictionary<int, List<ConduitEndpoint>>();
             for (int index = 0; index < count; index++)
             {
                 // FindRoot compresses paths as it walks, so this loop also flattens the parent
                 // array.
-                int root = ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.FindRoot(parents, index);
-                if (!groups.TryGetValue(root, out List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> members))
+                int root = FindRoot(parents, index);
+                if (!groups.TryGetValue(root, out List<ConduitEndpoint> members))
                 {
-                    members = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+                    members = new List<ConduitEndpoint>();
                     groups[root] = members;
                 }
 
@@ -85,31 +85,31 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
                 members.Add(sorted[index]);
             }
 
-            IEnumerable<IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>> sortedGroups =
-                groups.Values.Select(group => ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.SortEndpoints(group));
+            IEnumerable<IReadOnlyList<ConduitEndpoint>> sortedGroups =
+                groups.Values.Select(group => SortEndpoints(group));
             // Clusters are ordered by their smallest member under CompareEndpoints. This makes the
             // ordinal assigned below reproducible for the same input set.
             var orderedClusters = sortedGroups
-                .OrderBy(static group => group[0], Comparer<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>.Create(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.CompareEndpoints))
+                .OrderBy(static group => group[0], Comparer<ConduitEndpoint>.Create(CompareEndpoints))
                 .ToList();
 
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster> clusters =
-                new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster>(orderedClusters.Count);
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> flattened = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>(count);
+            List<EndpointCluster> clusters =
+                new List<EndpointCluster>(orderedClusters.Count);
+            List<ConduitEndpoint> flattened = new List<ConduitEndpoint>(count);
             for (int ordinal = 0; ordinal < orderedClusters.Count; ordinal++)
             {
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> clusterEndpoints = orderedClusters[ordinal];
+                IReadOnlyList<ConduitEndpoint> clusterEndpoints = orderedClusters[ordinal];
                 // The key is built from the ordinal and the first endpoint in CompareEndpoints
                 // order, which comes before the height-based ordering applied in
                 // NormalizeClusters.
-                string clusterKey = ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.BuildClusterStableKey(ordinal, clusterEndpoints);
-                clusters.Add(new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster(ordinal, clusterKey, clusterEndpoints));
+                string clusterKey = BuildClusterStableKey(ordinal, clusterEndpoints);
+                clusters.Add(new EndpointCluster(ordinal, clusterKey, clusterEndpoints));
                 // Here the flattened list follows CompareEndpoints order within each cluster.
                 // NormalizeClusters rebuilds it in height order instead.
                 flattened.AddRange(clusterEndpoints);
             }
 
-            return new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusteringResult(clusters, flattened, manhattanThresholdFt);
+            return new ClusteringResult(clusters, flattened, manhattanThresholdFt);
         }
 
         /// <summary>
@@ -117,33 +117,33 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// cluster's ordinal and key unchanged. A null, or a result with no clusters, gives an
         /// empty snapshot.
         /// </summary>
-        public static ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterSnapshot NormalizeClusters(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusteringResult result)
+        public static ClusterSnapshot NormalizeClusters(ClusteringResult result)
         {
             if (result == null || result.Clusters == null || result.Clusters.Count == 0)
             {
-                return new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterSnapshot(
-                    Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster>(),
-                    Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>());
+                return new ClusterSnapshot(
+                    Array.Empty<EndpointCluster>(),
+                    Array.Empty<ConduitEndpoint>());
             }
 
             // Sorting by ordinal then key keeps the output order stable even if the incoming list
             // was reordered. Null clusters sort first here, through int.MinValue.
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster> orderedClusters = result.Clusters
+            List<EndpointCluster> orderedClusters = result.Clusters
                 .OrderBy(static cluster => cluster?.ClusterOrdinal ?? int.MinValue)
                 .ThenBy(static cluster => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
                 .ToList();
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster> clusters = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster>(orderedClusters.Count);
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> flattened = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>(result.FlattenedEndpoints?.Count ?? 0);
-            foreach (ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster cluster in orderedClusters)
+            List<EndpointCluster> clusters = new List<EndpointCluster>(orderedClusters.Count);
+            List<ConduitEndpoint> flattened = new List<ConduitEndpoint>(result.FlattenedEndpoints?.Count ?? 0);
+            foreach (EndpointCluster cluster in orderedClusters)
             {
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> orderedEndpoints = ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.OrderClusterEndpoints(cluster?.Endpoints);
+                IReadOnlyList<ConduitEndpoint> orderedEndpoints = OrderClusterEndpoints(cluster?.Endpoints);
                 // A null cluster comes out as ordinal -1 with an empty key and no endpoints, so
                 // later stages never see a null cluster.
-                clusters.Add(new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster(cluster?.ClusterOrdinal ?? -1, cluster?.ClusterStableKey ?? string.Empty, orderedEndpoints));
+                clusters.Add(new EndpointCluster(cluster?.ClusterOrdinal ?? -1, cluster?.ClusterStableKey ?? string.Empty, orderedEndpoints));
                 flattened.AddRange(orderedEndpoints);
             }
 
-            return new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterSnapshot(clusters, flattened);
+            return new ClusterSnapshot(clusters, flattened);
         }
 
         /// <summary>
@@ -152,36 +152,36 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// NormalizeClusters. No distance check happens here, so any two neighbours in a cluster
         /// can be paired.
         /// </summary>
-        public static ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.PairingResult BuildPairs(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterSnapshot snapshot)
+        public static PairingResult BuildPairs(ClusterSnapshot snapshot)
         {
             if (snapshot == null || snapshot.Clusters == null || snapshot.Clusters.Count == 0)
             {
-                return new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.PairingResult(
-                    Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterPairing>(),
-                    Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair>(),
-                    Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>(),
-                    Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>());
+                return new PairingResult(
+                    Array.Empty<ClusterPairing>(),
+                    Array.Empty<EndpointPair>(),
+                    Array.Empty<ConduitEndpoint>(),
+                    Array.Empty<ConduitEndpoint>());
             }
 
             // This repeats NormalizeClusters' cluster ordering, so a snapshot built by other means
             // still pairs in the same order.
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster> orderedClusters = snapshot.Clusters
+            List<EndpointCluster> orderedClusters = snapshot.Clusters
                 .OrderBy(static cluster => cluster?.ClusterOrdinal ?? int.MinValue)
                 .ThenBy(static cluster => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
                 .ToList();
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterPairing> clusterPairings = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterPairing>(orderedClusters.Count);
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair> pairs = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair>();
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> pairedEndpoints = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
-            List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> droppedEndpoints = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+            List<ClusterPairing> clusterPairings = new List<ClusterPairing>(orderedClusters.Count);
+            List<EndpointPair> pairs = new List<EndpointPair>();
+            List<ConduitEndpoint> pairedEndpoints = new List<ConduitEndpoint>();
+            List<ConduitEndpoint> droppedEndpoints = new List<ConduitEndpoint>();
 
-            foreach (ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster cluster in orderedClusters)
+            foreach (EndpointCluster cluster in orderedClusters)
             {
                 int clusterOrdinal = cluster?.ClusterOrdinal ?? -1;
                 string clusterKey = cluster?.ClusterStableKey ?? string.Empty;
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> clusterEndpoints = cluster?.Endpoints ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+                IReadOnlyList<ConduitEndpoint> clusterEndpoints = cluster?.Endpoints ?? Array.Empty<ConduitEndpoint>();
                 // Integer division gives the pair count. For example, 5 endpoints give 2 pairs and
                 // one leftover.
-                List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair> clusterPairs = new List<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair>(clusterEndpoints.Count / 2);
+                List<EndpointPair> clusterPairs = new List<EndpointPair>(clusterEndpoints.Count / 2);
                 // The pair ordinal restarts at 0 in every cluster, so it is only unique when
                 // combined with the cluster ordinal.
                 int pairOrdinal = 0;
@@ -189,9 +189,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
                 // single-endpoint cluster yields no pairs.
                 for (int index = 0; index + 1 < clusterEndpoints.Count; index += 2)
                 {
-                    ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint left = clusterEndpoints[index];
-                    ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint right = clusterEndpoints[index + 1];
-                    ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair pair = new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair(clusterOrdinal, clusterKey, pairOrdinal, left, right);
+                    ConduitEndpoint left = clusterEndpoints[index];
+                    ConduitEndpoint right = clusterEndpoints[index + 1];
+                    EndpointPair pair = new EndpointPair(clusterOrdinal, clusterKey, pairOrdinal, left, right);
                     clusterPairs.Add(pair);
                     pairs.Add(pair);
                     pairedEndpoints.Add(left);
@@ -199,7 +199,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
                     pairOrdinal++;
                 }
 
-                ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint droppedEndpoint = null;
+                ConduitEndpoint droppedEndpoint = null;
                 // Only the last endpoint can be left over. In height order that is the lowest one,
                 // or one with no usable Z or plan coordinates, because those sort last.
                 if (clusterEndpoints.Count % 2 != 0)
@@ -209,24 +209,24 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
                 }
 
                 // DroppedOddEndpoint stays null for even-sized clusters.
-                clusterPairings.Add(new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterPairing(clusterOrdinal, clusterKey, clusterEndpoints, clusterPairs, droppedEndpoint));
+                clusterPairings.Add(new ClusterPairing(clusterOrdinal, clusterKey, clusterEndpoints, clusterPairs, droppedEndpoint));
             }
 
-            return new ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.PairingResult(clusterPairings, pairs, pairedEndpoints, droppedEndpoints);
+            return new PairingResult(clusterPairings, pairs, pairedEndpoints, droppedEndpoints);
         }
 
         /// <summary>
         /// A null input gives an empty list. Ties under CompareEndpoints keep their input order,
         /// because OrderBy is a stable sort.
         /// </summary>
-        public static IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> SortEndpoints(IEnumerable<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> endpoints)
+        public static IReadOnlyList<ConduitEndpoint> SortEndpoints(IEnumerable<ConduitEndpoint> endpoints)
         {
             if (endpoints == null)
             {
-                return Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+                return Array.Empty<ConduitEndpoint>();
             }
 
-            return endpoints.OrderBy(static endpoint => endpoint, Comparer<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>.Create(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.CompareEndpoints)).ToList();
+            return endpoints.OrderBy(static endpoint => endpoint, Comparer<ConduitEndpoint>.Create(CompareEndpoints)).ToList();
         }
 
         /// <summary>
@@ -234,7 +234,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// then IdValue, then UniqueId. Coordinates play no part, so two endpoints with equal keys
         /// and ids compare equal wherever they are.
         /// </summary>
-        public static int CompareEndpoints(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint left, ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint right)
+        public static int CompareEndpoints(ConduitEndpoint left, ConduitEndpoint right)
         {
             if (left == null && right == null)
             {
@@ -271,17 +271,17 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// CompareEndpoints fields as tie-breakers. The plan key is the sum of the coordinates, not
         /// a distance. For example, (2,3) and (4,1) both give 5 and fall through to StableKey.
         /// </summary>
-        public static IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> OrderClusterEndpoints(IEnumerable<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> endpoints)
+        public static IReadOnlyList<ConduitEndpoint> OrderClusterEndpoints(IEnumerable<ConduitEndpoint> endpoints)
         {
             if (endpoints == null)
             {
-                return Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+                return Array.Empty<ConduitEndpoint>();
             }
 
             // Null endpoints get long.MinValue in the IdValue tie-breaker, but they are normally
             // already separated by the Z and X + Y keys.
-            return endpoints.OrderByDescending(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ZSortKey)
-                .ThenBy(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ManhattanSortKey)
+            return endpoints.OrderByDescending(ZSortKey)
+                .ThenBy(ManhattanSortKey)
                 .ThenBy(static endpoint => endpoint?.StableKey ?? string.Empty, StringComparer.Ordinal)
                 .ThenBy(static endpoint => endpoint?.IdValue ?? long.MinValue)
                 .ThenBy(static endpoint => endpoint?.UniqueId ?? string.Empty, StringComparer.Ordinal)
@@ -292,7 +292,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// Missing, NaN or infinite Z maps to negative infinity, so under descending order those
         /// endpoints come last in their cluster.
         /// </summary>
-        private static double ZSortKey(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint endpoint)
+        private static double ZSortKey(ConduitEndpoint endpoint)
         {
             double? z = endpoint?.Z;
             if (!z.HasValue)
@@ -314,7 +314,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// after every endpoint at the same height. A sum that overflows to infinity is treated the
         /// same way as a missing coordinate.
         /// </summary>
-        private static double ManhattanSortKey(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint endpoint)
+        private static double ManhattanSortKey(ConduitEndpoint endpoint)
         {
             double? x = endpoint?.X;
             double? y = endpoint?.Y;
@@ -354,8 +354,8 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// </summary>
         private static void Union(int[] parents, int[] ranks, int first, int second)
         {
-            int firstRoot = ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.FindRoot(parents, first);
-            int secondRoot = ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.FindRoot(parents, second);
+            int firstRoot = FindRoot(parents, first);
+            int secondRoot = FindRoot(parents, second);
             if (firstRoot == secondRoot)
             {
                 return;
@@ -382,7 +382,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// plan coordinate, or produces a non-finite delta. This keeps such endpoints out of any
         /// union.
         /// </summary>
-        private static double ManhattanDistance(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint left, ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint right)
+        private static double ManhattanDistance(ConduitEndpoint left, ConduitEndpoint right)
         {
             if (left == null || right == null)
             {
@@ -410,7 +410,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// invariant-culture formatting, so the key does not change with the user's locale. A
         /// fallback text is used when there is no anchor.
         /// </summary>
-        private static string BuildClusterStableKey(int ordinal, IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> endpoints)
+        private static string BuildClusterStableKey(int ordinal, IReadOnlyList<ConduitEndpoint> endpoints)
         {
             string anchorKey;
             if (endpoints == null || endpoints.Count <= 0)
@@ -435,9 +435,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
         /// give the same key whichever side they were passed on. Equal endpoints take the first
         /// branch.
         /// </summary>
-        private static string BuildCanonicalPairKey(ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint left, ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint right)
+        private static string BuildCanonicalPairKey(ConduitEndpoint left, ConduitEndpoint right)
         {
-            if (ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.CompareEndpoints(left, right) <= 0)
+            if (CompareEndpoints(left, right) <= 0)
             {
                 return string.Format(
                     CultureInfo.InvariantCulture,
@@ -508,18 +508,18 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
             /// <summary>
             /// A null endpoint list becomes empty, so Count is always safe to read.
             /// </summary>
-            public EndpointCluster(int clusterOrdinal, string clusterStableKey, IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> endpoints)
+            public EndpointCluster(int clusterOrdinal, string clusterStableKey, IReadOnlyList<ConduitEndpoint> endpoints)
             {
                 ClusterOrdinal = clusterOrdinal;
                 ClusterStableKey = clusterStableKey ?? string.Empty;
-                Endpoints = endpoints ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+                Endpoints = endpoints ?? Array.Empty<ConduitEndpoint>();
             }
 
             public int ClusterOrdinal { get; }
 
             public string ClusterStableKey { get; }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> Endpoints { get; }
+            public IReadOnlyList<ConduitEndpoint> Endpoints { get; }
         }
 
         /// <summary>
@@ -532,18 +532,18 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
             /// clusters themselves do not use it afterwards.
             /// </summary>
             public ClusteringResult(
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster> clusters,
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> flattenedEndpoints,
+                IReadOnlyList<EndpointCluster> clusters,
+                IReadOnlyList<ConduitEndpoint> flattenedEndpoints,
                 double manhattanThresholdFt)
             {
-                Clusters = clusters ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster>();
-                FlattenedEndpoints = flattenedEndpoints ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+                Clusters = clusters ?? Array.Empty<EndpointCluster>();
+                FlattenedEndpoints = flattenedEndpoints ?? Array.Empty<ConduitEndpoint>();
                 ManhattanThresholdFt = manhattanThresholdFt;
             }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster> Clusters { get; }
+            public IReadOnlyList<EndpointCluster> Clusters { get; }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> FlattenedEndpoints { get; }
+            public IReadOnlyList<ConduitEndpoint> FlattenedEndpoints { get; }
 
             public double ManhattanThresholdFt { get; }
         }
@@ -558,16 +558,16 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
             /// what NormalizeClusters produces.
             /// </summary>
             public ClusterSnapshot(
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster> clusters,
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> flattenedEndpoints)
+                IReadOnlyList<EndpointCluster> clusters,
+                IReadOnlyList<ConduitEndpoint> flattenedEndpoints)
             {
-                Clusters = clusters ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster>();
-                FlattenedEndpoints = flattenedEndpoints ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+                Clusters = clusters ?? Array.Empty<EndpointCluster>();
+                FlattenedEndpoints = flattenedEndpoints ?? Array.Empty<ConduitEndpoint>();
             }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointCluster> Clusters { get; }
+            public IReadOnlyList<EndpointCluster> Clusters { get; }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> FlattenedEndpoints { get; }
+            public IReadOnlyList<ConduitEndpoint> FlattenedEndpoints { get; }
         }
 
         /// <summary>
@@ -583,8 +583,8 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
                 int clusterOrdinal,
                 string clusterStableKey,
                 int pairOrdinalInCluster,
-                ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint left,
-                ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint right)
+                ConduitEndpoint left,
+                ConduitEndpoint right)
             {
                 ClusterOrdinal = clusterOrdinal;
                 ClusterStableKey = clusterStableKey ?? string.Empty;
@@ -601,9 +601,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
 
             public int PairOrdinalInCluster { get; }
 
-            public ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint Left { get; }
+            public ConduitEndpoint Left { get; }
 
-            public ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint Right { get; }
+            public ConduitEndpoint Right { get; }
 
             public string CanonicalPairKey { get; }
 
@@ -622,14 +622,14 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
             public ClusterPairing(
                 int clusterOrdinal,
                 string clusterStableKey,
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> sortedEndpoints,
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair> pairs,
-                ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint droppedOddEndpoint)
+                IReadOnlyList<ConduitEndpoint> sortedEndpoints,
+                IReadOnlyList<EndpointPair> pairs,
+                ConduitEndpoint droppedOddEndpoint)
             {
                 ClusterOrdinal = clusterOrdinal;
                 ClusterStableKey = clusterStableKey ?? string.Empty;
-                SortedEndpoints = sortedEndpoints ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
-                Pairs = pairs ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair>();
+                SortedEndpoints = sortedEndpoints ?? Array.Empty<ConduitEndpoint>();
+                Pairs = pairs ?? Array.Empty<EndpointPair>();
                 DroppedOddEndpoint = droppedOddEndpoint;
             }
 
@@ -637,11 +637,11 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
 
             public string ClusterStableKey { get; }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> SortedEndpoints { get; }
+            public IReadOnlyList<ConduitEndpoint> SortedEndpoints { get; }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair> Pairs { get; }
+            public IReadOnlyList<EndpointPair> Pairs { get; }
 
-            public ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint DroppedOddEndpoint { get; }
+            public ConduitEndpoint DroppedOddEndpoint { get; }
         }
 
         /// <summary>
@@ -654,24 +654,24 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
             /// endpoints hold at most one endpoint per cluster.
             /// </summary>
             public PairingResult(
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterPairing> clusters,
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair> flattenedPairs,
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> flattenedPairedEndpoints,
-                IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> droppedEndpoints)
+                IReadOnlyList<ClusterPairing> clusters,
+                IReadOnlyList<EndpointPair> flattenedPairs,
+                IReadOnlyList<ConduitEndpoint> flattenedPairedEndpoints,
+                IReadOnlyList<ConduitEndpoint> droppedEndpoints)
             {
-                Clusters = clusters ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterPairing>();
-                FlattenedPairs = flattenedPairs ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair>();
-                FlattenedPairedEndpoints = flattenedPairedEndpoints ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
-                DroppedEndpoints = droppedEndpoints ?? Array.Empty<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint>();
+                Clusters = clusters ?? Array.Empty<ClusterPairing>();
+                FlattenedPairs = flattenedPairs ?? Array.Empty<EndpointPair>();
+                FlattenedPairedEndpoints = flattenedPairedEndpoints ?? Array.Empty<ConduitEndpoint>();
+                DroppedEndpoints = droppedEndpoints ?? Array.Empty<ConduitEndpoint>();
             }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ClusterPairing> Clusters { get; }
+            public IReadOnlyList<ClusterPairing> Clusters { get; }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.EndpointPair> FlattenedPairs { get; }
+            public IReadOnlyList<EndpointPair> FlattenedPairs { get; }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> FlattenedPairedEndpoints { get; }
+            public IReadOnlyList<ConduitEndpoint> FlattenedPairedEndpoints { get; }
 
-            public IReadOnlyList<ElviRel.Comandos.Eletrica.CriarConduites.Routing.EndpointClustering.ConduitEndpoint> DroppedEndpoints { get; }
+            public IReadOnlyList<ConduitEndpoint> DroppedEndpoints { get; }
         }
     }
 }
