@@ -1250,14 +1250,14 @@ public partial class ConduitBuilder
         // tighter tolerance than X and Y.
         double targetX = Math.Abs(start.X - end.X) < 0.0164 ? start.X : end.X;
         double targetY = Math.Abs(start.Y - end.Y) < 0.0164 ? start.Y : end.Y;
-        double targetZ = Math.Abs(start.Z - end.Z) < 0.00328 ? start.Z : end.Z;
+        double targetZ = Math.Abs(start.Z - end.Z) < RoutingThresholds.MinSegmentLengthFt ? start.Z : end.Z;
         XYZ target = new XYZ(targetX, targetY, targetZ);
 
         points.Add(start);
         double distance = start.DistanceTo(target);
         // The ends already coincide within tolerance, so the path is just the start point and no
         // conduit can be made from it.
-        if (distance < 0.00328)
+        if (distance < RoutingThresholds.MinSegmentLengthFt)
         {
             return points;
         }
@@ -1281,7 +1281,7 @@ public partial class ConduitBuilder
             // Both parameters must be positive. That places the corner in front of each connector,
             // along the way it faces. A negative value would make the conduit leave through the
             // back of a device.
-            if (startParam >= 0.00328 && endParam >= 0.00328)
+            if (startParam >= RoutingThresholds.MinSegmentLengthFt && endParam >= RoutingThresholds.MinSegmentLengthFt)
             {
                 double cornerX = start.X + startParam * startDirX;
                 double cornerY = start.Y + startParam * startDirY;
@@ -1300,8 +1300,8 @@ public partial class ConduitBuilder
         // Stub length is a third of the direct distance, clamped to between 0.00328 and 0.328. For
         // example, a distance of 0.6 gives 0.2, and a distance of 3 gives the cap of 0.328. The
         // stub makes the conduit leave each connector straight along its facing before any bend.
-        double stubRaw = Math.Max(0.00328, distance / 3d);
-        double stubLength = Math.Max(0.00328, Math.Min(0.328, stubRaw));
+        double stubRaw = Math.Max(RoutingThresholds.MinSegmentLengthFt, distance / 3d);
+        double stubLength = Math.Max(RoutingThresholds.MinSegmentLengthFt, Math.Min(0.328, stubRaw));
         XYZ startStub = start + startDirection * stubLength;
         // The end stub is measured from the target along endDirection. endDirection therefore has
         // to point out of the end device, or the stub lands inside it.
@@ -1540,7 +1540,7 @@ public partial class ConduitBuilder
                 continue;
             }
 
-            if (segmentStart.DistanceTo(segmentEnd) < 0.00328)
+            if (segmentStart.DistanceTo(segmentEnd) < RoutingThresholds.MinSegmentLengthFt)
             {
                 continue;
             }

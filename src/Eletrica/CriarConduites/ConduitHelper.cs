@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using ElviRel.Comandos.Eletrica.CriarConduites.Routing;
 using ElviRel.Utils;
 
 namespace ElviRel.Comandos.Eletrica.CriarConduites;
@@ -101,7 +102,7 @@ public static class ConduitHelper
                             // The absolute value accepts axes pointing either way; 0.95 allows
                             // roughly 18 degrees of misalignment.
                             double dot=Math.Abs(fromDir.Normalize().DotProduct(toDir.Normalize()));
-                            return dot>=0.95;
+                            return dot>=RoutingThresholds.DestinationAxisAlignmentDotThreshold;
                         }
                         catch { return false; }
                     });

@@ -40,7 +40,7 @@ internal static partial class RoutingMath
             : default;
     }
 
-    public static double ClampToUnit(double dot, double epsilon = 1e-9)
+    public static double ClampToUnit(double dot, double epsilon = RoutingThresholds.DotProductClampEpsilon)
     {
         // Values beyond the unit range are clamped whether they are inside epsilon or not. The
         // result always lies in [-1, 1], ready for Acos.
