@@ -16,7 +16,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         public static (List<(Element elem, Connector conn)> comAltura, List<(Element elem, Connector conn)> semAltura) SplitConnectorsByElevation(
             IList<Element> conectores,
             Func<double, Level?> buscarNivel,
-            double alturaMinimaMetros)
+            double alturaMinima)
         {
             var comAltura = new List<(Element elem, Connector conn)>();
             var semAltura = new List<(Element elem, Connector conn)>();
@@ -33,7 +33,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
                 // A connector exactly at the minimum height goes to the insufficient list, since
                 // the test is strict.
-                if (alturaRelativa > alturaMinimaMetros)
+                if (alturaRelativa > alturaMinima)
                 {
                     comAltura.Add((elem, conn));
                     Logger.Info($"[CLUSTER] Conector {elem.Id}: Altura suficiente ({alturaRelativa:F2}m)");
@@ -56,7 +56,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         /// </summary>
         public static List<List<(Element elem, Connector conn)>> ClusterByAxisProximity(
             List<(Element elem, Connector conn)> conectores,
-            double toleranciaMetros)
+            double tolerancia)
         {
             if (conectores.Count == 0)
                 return new List<List<(Element, Connector)>>();
@@ -78,9 +78,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                     var distanciaX = Math.Abs(ponto1.X - ponto2.X);
                     var distanciaY = Math.Abs(ponto1.Y - ponto2.Y);
 
-                    // The tolerance is compared directly against coordinate differences in the
-                    // model's own units, whatever the parameter name says.
-                    if (distanciaX <= toleranciaMetros || distanciaY <= toleranciaMetros)
+                    // The tolerance is compared directly against coordinate differences, so it is
+                    // in the model's own units.
+                    if (distanciaX <= tolerancia || distanciaY <= tolerancia)
                     {
                         // Every index sits in exactly one group; merging moves J's group into I's
                         // and removes it, which keeps that true. Lookup is linear, so the whole
@@ -108,7 +108,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         /// </summary>
         public static List<List<(Element elem, Connector conn)>> ClusterByDistance(
             List<(Element elem, Connector conn)> conectores,
-            double toleranciaMetros)
+            double tolerancia)
         {
             if (conectores.Count == 0)
                 return new List<List<(Element, Connector)>>();
@@ -129,7 +129,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
                     var distancia = ponto1.DistanceTo(ponto2);
 
-                    if (distancia <= toleranciaMetros)
+                    if (distancia <= tolerancia)
                     {
                         var clusterI = clusters.First(c => c.Contains(i));
                         var clusterJ = clusters.First(c => c.Contains(j));
@@ -144,7 +144,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             }
 
             var resultado = clusters.Select(c => c.Select(idx => conectores[idx]).ToList()).ToList();
-            Logger.Info($"[CLUSTER] ✓ {conectores.Count} conectores, conjuntos identificados: {resultado.Count} conjuntos (dist. linear <= {toleranciaMetros:F2})");
+            Logger.Info($"[CLUSTER] ✓ {conectores.Count} conectores, conjuntos identificados: {resultado.Count} conjuntos (dist. linear <= {tolerancia:F2})");
             return resultado;
         }
 

@@ -9,31 +9,31 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing;
 internal static partial class RoutingMath
 {
     public static int Compare(
-        double actual0,
-        double actual1,
-        string actual2,
-        double expected0,
-        double expected1,
-        string expected2)
+        double leftZ,
+        double leftDistance,
+        string leftKind,
+        double rightZ,
+        double rightDistance,
+        string rightKind)
     {
-        // The first key is ordered descending, because it compares expected to actual. The second
-        // key is ascending, and the third is an ordinal string tie-break.
-        var comparison = expected0.CompareTo(actual0);
+        // The first key is ordered descending, because it compares right to left. The second key
+        // is ascending, and the third is an ordinal string tie-break.
+        var comparison = rightZ.CompareTo(leftZ);
         if (comparison != 0)
         {
             return comparison;
         }
 
-        comparison = actual1.CompareTo(expected1);
+        comparison = leftDistance.CompareTo(rightDistance);
         return comparison != 0
             ? comparison
-            : string.Compare(actual2, expected2, StringComparison.Ordinal);
+            : string.Compare(leftKind, rightKind, StringComparison.Ordinal);
     }
 
     public static (double Z, double Distance, string Kind, T Items) FirstOrDefaultItem<T>(
         IEnumerable<(double Z, double Distance, string Kind, T Items)> results)
     {
-        var sortedResults = SortByClosestAngle(results);
+        var sortedResults = SortByHeightThenDistance(results);
         // An empty input yields the default tuple: zeros, a null Kind and a default Items.
         return sortedResults.Count > 0
             ? sortedResults[0]
@@ -63,15 +63,15 @@ internal static partial class RoutingMath
 
 internal static class ConduitFamilyNames
 {
-    public static string ResolveFamilyName(bool firstChangeXy, bool secondChangeX)
+    public static string ResolveFamilyName(bool hasConduitConnector, bool hasElectricalConnector)
     {
         // The first flag takes precedence over the second.
-        if (firstChangeXy)
+        if (hasConduitConnector)
         {
             return MensagensTexto.PipeRoutingDescentAction1;
         }
 
-        if (secondChangeX)
+        if (hasElectricalConnector)
         {
             return MensagensTexto.PipeRoutingDescentAction2;
         }

@@ -9,7 +9,7 @@ internal static partial class RoutingMath
     /// Orders the results with Compare: highest Z first, then the shortest distance, then Kind in
     /// ordinal order. A null input gives an empty list.
     /// </summary>
-    public static List<(double Z, double Distance, string Kind, T Items)> SortByClosestAngle<T>(
+    public static List<(double Z, double Distance, string Kind, T Items)> SortByHeightThenDistance<T>(
         IEnumerable<(double Z, double Distance, string Kind, T Items)> results)
     {
         var sorted = results?.ToList() ?? new List<(double Z, double Distance, string Kind, T Items)>();
