@@ -145,9 +145,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
         public string GetName() => StringCipher.DecryptString(Module.bgh.iad, Module.dh.dux, Module.dg.duv);
 
-        private static IList<Element> GetElements(UIDocument uidoc, Document doc, ConduitOptions s)
+        private static IList<Element> GetElements(UIDocument uidoc, Document doc, ConduitOptions options)
         {
-            switch (s.BuilderMode)
+            switch (options.BuilderMode)
             {
                 case ConduitGroupingMode.IndividualDevices: return ConduitCommands.PickConduitPair(uidoc);
                 case ConduitGroupingMode.MultipleDevices: return ConduitCommands.PickMultipleElements(uidoc);

@@ -68,8 +68,8 @@ public static class ConduitHelper
     }
     public static void ConnectToNearestConnector(Conduit source,Element? destinationElement)
     {
-        var cmDest=source.ConnectorManager;if(cmDest is null)return;
-        var unused=cmDest.UnusedConnectors;if(unused is null)return;
+        var cmSource=source.ConnectorManager;if(cmSource is null)return;
+        var unused=cmSource.UnusedConnectors;if(unused is null)return;
         var unusedConns=unused.Cast<Autodesk.Revit.DB.Connector>().ToList();if(unusedConns.Count==0)return;
         long destId=destinationElement?.Id is not null?ElementIdConverter.GetIdValue(destinationElement.Id):long.MinValue;
         long sourceElementId=source?.Id is not null?ElementIdConverter.GetIdValue(source.Id):long.MinValue;

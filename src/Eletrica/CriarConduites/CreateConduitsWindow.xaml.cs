@@ -306,9 +306,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
                 ElviRel.Utils.Logger.Info(StringCipher.DecryptString(Module.PayloadBlock232.Data, Module.dh.dux, Module.dg.duv) + path + StringCipher.DecryptString(Module.PayloadBlock242.Data, Module.dh.dux, Module.dg.duv));
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
-                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock252.Data, Module.dh.dux, Module.dg.duv) + arg.Message);
+                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock252.Data, Module.dh.dux, Module.dg.duv) + ex.Message);
             }
         }
 
@@ -334,9 +334,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 string json = System.Text.Json.JsonSerializer.Serialize(config, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                 System.IO.File.WriteAllText(System.IO.Path.Combine(configDirectory, ConfigFileName), json);
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
-                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock272.Data, Module.dh.dux, Module.dg.duv) + arg.Message);
+                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock272.Data, Module.dh.dux, Module.dg.duv) + ex.Message);
             }
         }
 
