@@ -438,7 +438,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         public AllowedBends MostRestrictiveAngle { get; set; }
     }
 
-    public class LegacyConduitOptions
+    public class SavedConduitOptions
     {
         public string BuilderMode { get; set; }
 

@@ -286,7 +286,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 var json = System.IO.File.ReadAllText(path);
                 // Property names are matched case-insensitively; a missing file or a null result
                 // leaves the in-memory settings unchanged.
-                var config = System.Text.Json.JsonSerializer.Deserialize<LegacyConduitOptions>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                var config = System.Text.Json.JsonSerializer.Deserialize<SavedConduitOptions>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (config is null) return;
 
                 lock (settingsLock)
@@ -316,10 +316,10 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         {
             try
             {
-                LegacyConduitOptions config;
+                SavedConduitOptions config;
                 lock (settingsLock)
                 {
-                    config = new LegacyConduitOptions
+                    config = new SavedConduitOptions
                     {
                         BuilderMode = savedBuilderMode.ToString(),
                         CeilingTypeName = savedCeilingTypeName,
