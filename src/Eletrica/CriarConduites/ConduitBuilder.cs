@@ -569,7 +569,7 @@ public partial class ConduitBuilder
             }
 
             // Multi-document safety guard: reject elements from a non-active document.
-            if (element.Document != null && !element.Document.Equals((object)_document))
+            if (element.Document != null && !element.Document.Equals(_document))
             {
                 long wrongDocId = element.Id != null ? ElviRel.Utils.ElementIdConverter.GetIdValue(element.Id) : long.MinValue;
                 AddRejection(rejections, new RejectionRecord(

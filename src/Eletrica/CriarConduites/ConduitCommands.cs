@@ -95,8 +95,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             // throw.
             if (space != null)
                 return GetFamilyInstancesInSpace(document, space);
-            IList<Element> empty = new List<Element>();
-            return empty;
+            return new List<Element>();
         }
 
         public static IList<Element> GetElementsInPickedSpaces(UIDocument uiDocument, Document document) =>
@@ -261,8 +260,8 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         {
             // The first result's connectors go straight to the ceiling. The second is the tray
             // data that gets clustered by axis below.
-            var (dataClusters, trayData) = ConnectorClustering.SplitConnectorsByElevation(elements, GetLevelAtElevation, _elevationThreshold);
-            var (directConnectors, verticalClusters) = (dataClusters, ConnectorClustering.ClusterByAxisProximity(trayData, _axisTolerance));
+            var (directConnectors, trayData) = ConnectorClustering.SplitConnectorsByElevation(elements, GetLevelAtElevation, _elevationThreshold);
+            var verticalClusters = ConnectorClustering.ClusterByAxisProximity(trayData, _axisTolerance);
 
             var allTrayCables = new List<(Element element, Connector connector)>();
             var planTrayConduits = new List<Conduit>();

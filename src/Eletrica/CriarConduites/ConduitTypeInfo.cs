@@ -145,7 +145,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 }
             }
 
-            return bestKey != null ? (bestKey, bestScore) : (ValueTuple<string, double>?)null;
+            return bestKey != null ? (bestKey, bestScore) : null;
         }
 
         public static IReadOnlyList<double> GetAvailableDiameters(Document doc, ConduitType conduitType)

@@ -68,13 +68,13 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
             // The handler calls back into this window; UpdateStatus and SetBusy marshal to the UI
             // thread through Dispatcher.Invoke, so the handler may call them from any thread.
-            m_handler.UpdateStatusAction = new Action<string, string>(UpdateStatus);
-            m_handler.SetBusyCallback = new Action<bool>(SetBusy);
-            m_handler.SaveSettingsCallback = new Action(CaptureSettings);
+            m_handler.UpdateStatusAction = UpdateStatus;
+            m_handler.SetBusyCallback = SetBusy;
+            m_handler.SaveSettingsCallback = CaptureSettings;
 
             // The config path is static and set once per process, next to the add-in assembly, or
             // the app base directory when the location has no directory part.
-            if (string.IsNullOrEmpty((configDirectory)))
+            if (string.IsNullOrEmpty(configDirectory))
             {
                 configDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? AppDomain.CurrentDomain.BaseDirectory;
             }

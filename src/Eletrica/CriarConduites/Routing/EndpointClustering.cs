@@ -422,12 +422,11 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites.Routing
                 anchorKey = endpoints[0]?.StableKey ?? StringCipher.DecryptString(Module.ConstantBlock542.Values54, Module.CipherKeyBlock.Key, Module.CipherIvBlock.Iv);
             }
 
-            string clusterAnchorKey = anchorKey;
             return string.Format(
                 CultureInfo.InvariantCulture,
                 StringCipher.DecryptString(Module.ConstantBlock552.Values55, Module.CipherKeyBlock.Key, Module.CipherIvBlock.Iv),
                 ordinal,
-                clusterAnchorKey);
+                anchorKey);
         }
 
         /// <summary>
