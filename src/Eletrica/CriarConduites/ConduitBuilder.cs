@@ -11,9 +11,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites;
 
 public partial class ConduitBuilder
 {
-    private readonly Autodesk.Revit.DB.Document _document;
+    private readonly Document _document;
     private readonly ConduitOptions _settings;
-    private readonly Func<double, Autodesk.Revit.DB.Level> _levelResolver;
+    private readonly Func<double, Level> _levelResolver;
 
     public string? LastRunStatusMessage { get; private set; }
 
@@ -21,14 +21,14 @@ public partial class ConduitBuilder
     /// Conduits are recorded as they are created, so CreatedConduits also lists those from pairs
     /// that fail later.
     /// </summary>
-    private void RegisterCreatedConduit(Autodesk.Revit.DB.ElementId elementId)
+    private void RegisterCreatedConduit(ElementId elementId)
     {
         CreatedConduits.Add(elementId);
     }
 
-    public List<Autodesk.Revit.DB.ElementId> CreatedConduits { get; } = new List<Autodesk.Revit.DB.ElementId>();
+    public List<ElementId> CreatedConduits { get; } = new List<ElementId>();
 
-    public ConduitBuilder(Autodesk.Revit.DB.Document document, ConduitOptions settings, Func<double, Autodesk.Revit.DB.Level> levelResolver)
+    public ConduitBuilder(Document document, ConduitOptions settings, Func<double, Level> levelResolver)
     {
         _document = document;
         _settings = settings;
@@ -72,23 +72,23 @@ public partial class ConduitBuilder
         if (plan == null || plan.Clusters == null || plan.Clusters.Count == 0)
         {
             return new ClusterSet(
-                Array.Empty<Cluster2>(),
+                Array.Empty<EndpointCluster>(),
                 Array.Empty<EndpointInfo>());
         }
 
-        List<Cluster2> orderedClusters = plan.Clusters
-            .OrderBy((Cluster2 cluster) => cluster?.ClusterOrdinal ?? int.MinValue)
-            .ThenBy((Cluster2 cluster) => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
+        List<EndpointCluster> orderedClusters = plan.Clusters
+            .OrderBy((EndpointCluster cluster) => cluster?.ClusterOrdinal ?? int.MinValue)
+            .ThenBy((EndpointCluster cluster) => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
             .ToList();
 
-        List<Cluster2> sortedClusters = new List<Cluster2>(orderedClusters.Count);
+        List<EndpointCluster> sortedClusters = new List<EndpointCluster>(orderedClusters.Count);
         List<EndpointInfo> flattened = new List<EndpointInfo>(plan.FlattenedEndpoints?.Count ?? 0);
-        foreach (Cluster2 cluster in orderedClusters)
+        foreach (EndpointCluster cluster in orderedClusters)
         {
             // Elevation-descending order decides the pairing: PairClusters pairs neighbours in
             // this order, so each pair joins endpoints at adjacent heights.
             IReadOnlyList<EndpointInfo> sortedEndpoints = EndpointOrdering.OrderByElevationDesc(cluster?.Endpoints);
-            sortedClusters.Add(new Cluster2(
+            sortedClusters.Add(new EndpointCluster(
                 cluster?.ClusterOrdinal ?? -1,
                 cluster?.ClusterStableKey ?? string.Empty,
                 sortedEndpoints));
@@ -111,7 +111,7 @@ public partial class ConduitBuilder
         IReadOnlyList<EndpointInfo> ordered = EndpointOrdering.OrderEndpoints(endpoints);
         if (ordered.Count == 0)
         {
-            return new RoutingPlan(Array.Empty<Cluster2>(), Array.Empty<EndpointInfo>(), thresholdFt);
+            return new RoutingPlan(Array.Empty<EndpointCluster>(), Array.Empty<EndpointInfo>(), thresholdFt);
         }
 
         int count = ordered.Count;
@@ -163,13 +163,13 @@ public partial class ConduitBuilder
             .OrderBy((IReadOnlyList<EndpointInfo> group) => group[0], Comparer<EndpointInfo>.Create(EndpointOrdering.CompareEndpoints))
             .ToList();
 
-        List<Cluster2> clusters = new List<Cluster2>(orderedGroups.Count);
+        List<EndpointCluster> clusters = new List<EndpointCluster>(orderedGroups.Count);
         List<EndpointInfo> flattened = new List<EndpointInfo>(count);
         for (int ordinal = 0; ordinal < orderedGroups.Count; ordinal++)
         {
             IReadOnlyList<EndpointInfo> group = orderedGroups[ordinal];
             string clusterKey = BuildClusterKey(ordinal, group);
-            clusters.Add(new Cluster2(ordinal, clusterKey, group));
+            clusters.Add(new EndpointCluster(ordinal, clusterKey, group));
             flattened.AddRange(group);
         }
 
@@ -569,7 +569,7 @@ public partial class ConduitBuilder
             }
 
             // Multi-document safety guard: reject elements from a non-active document.
-            if (element.Document != null && !element.Document.Equals((object)_document))
+            if (element.Document != null && !element.Document.Equals(_document))
             {
                 long wrongDocId = element.Id != null ? ElviRel.Utils.ElementIdConverter.GetIdValue(element.Id) : long.MinValue;
                 AddRejection(rejections, new RejectionRecord(
@@ -1032,9 +1032,9 @@ public partial class ConduitBuilder
 
         // Re-sorted with the same keys as SortClusters, so the result does not depend on the
         // caller having sorted the clusters already.
-        List<Cluster2> orderedClusters = clusterSet.Clusters
-            .OrderBy((Cluster2 cluster) => cluster?.ClusterOrdinal ?? int.MinValue)
-            .ThenBy((Cluster2 cluster) => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
+        List<EndpointCluster> orderedClusters = clusterSet.Clusters
+            .OrderBy((EndpointCluster cluster) => cluster?.ClusterOrdinal ?? int.MinValue)
+            .ThenBy((EndpointCluster cluster) => cluster?.ClusterStableKey ?? string.Empty, StringComparer.Ordinal)
             .ToList();
 
         List<PairedCluster> pairedClusters = new List<PairedCluster>(orderedClusters.Count);
@@ -1042,7 +1042,7 @@ public partial class ConduitBuilder
         List<EndpointInfo> pairedEndpoints = new List<EndpointInfo>();
         List<EndpointInfo> droppedEndpoints = new List<EndpointInfo>();
 
-        foreach (Cluster2 cluster in orderedClusters)
+        foreach (EndpointCluster cluster in orderedClusters)
         {
             int clusterOrdinal = cluster?.ClusterOrdinal ?? -1;
             string clusterKey = cluster?.ClusterStableKey ?? string.Empty;
@@ -1250,14 +1250,14 @@ public partial class ConduitBuilder
         // tighter tolerance than X and Y.
         double targetX = Math.Abs(start.X - end.X) < 0.0164 ? start.X : end.X;
         double targetY = Math.Abs(start.Y - end.Y) < 0.0164 ? start.Y : end.Y;
-        double targetZ = Math.Abs(start.Z - end.Z) < 0.00328 ? start.Z : end.Z;
+        double targetZ = Math.Abs(start.Z - end.Z) < RoutingThresholds.MinSegmentLengthFt ? start.Z : end.Z;
         XYZ target = new XYZ(targetX, targetY, targetZ);
 
         points.Add(start);
         double distance = start.DistanceTo(target);
         // The ends already coincide within tolerance, so the path is just the start point and no
         // conduit can be made from it.
-        if (distance < 0.00328)
+        if (distance < RoutingThresholds.MinSegmentLengthFt)
         {
             return points;
         }
@@ -1281,7 +1281,7 @@ public partial class ConduitBuilder
             // Both parameters must be positive. That places the corner in front of each connector,
             // along the way it faces. A negative value would make the conduit leave through the
             // back of a device.
-            if (startParam >= 0.00328 && endParam >= 0.00328)
+            if (startParam >= RoutingThresholds.MinSegmentLengthFt && endParam >= RoutingThresholds.MinSegmentLengthFt)
             {
                 double cornerX = start.X + startParam * startDirX;
                 double cornerY = start.Y + startParam * startDirY;
@@ -1300,8 +1300,8 @@ public partial class ConduitBuilder
         // Stub length is a third of the direct distance, clamped to between 0.00328 and 0.328. For
         // example, a distance of 0.6 gives 0.2, and a distance of 3 gives the cap of 0.328. The
         // stub makes the conduit leave each connector straight along its facing before any bend.
-        double stubRaw = Math.Max(0.00328, distance / 3d);
-        double stubLength = Math.Max(0.00328, Math.Min(0.328, stubRaw));
+        double stubRaw = Math.Max(RoutingThresholds.MinSegmentLengthFt, distance / 3d);
+        double stubLength = Math.Max(RoutingThresholds.MinSegmentLengthFt, Math.Min(0.328, stubRaw));
         XYZ startStub = start + startDirection * stubLength;
         // The end stub is measured from the target along endDirection. endDirection therefore has
         // to point out of the end device, or the stub lands inside it.
@@ -1540,7 +1540,7 @@ public partial class ConduitBuilder
                 continue;
             }
 
-            if (segmentStart.DistanceTo(segmentEnd) < 0.00328)
+            if (segmentStart.DistanceTo(segmentEnd) < RoutingThresholds.MinSegmentLengthFt)
             {
                 continue;
             }
@@ -2012,9 +2012,9 @@ public partial class ConduitBuilder
         }
     }
 
-    private sealed class Cluster2
+    private sealed class EndpointCluster
     {
-        public Cluster2(
+        public EndpointCluster(
             int clusterOrdinal,
             string clusterStableKey,
             IReadOnlyList<EndpointInfo> endpoints)
@@ -2038,16 +2038,16 @@ public partial class ConduitBuilder
     private sealed class RoutingPlan
     {
         public RoutingPlan(
-            IReadOnlyList<Cluster2>? clusters,
+            IReadOnlyList<EndpointCluster>? clusters,
             IReadOnlyList<EndpointInfo>? flattenedEndpoints,
             double manhattanThresholdFt)
         {
-            Clusters = clusters ?? Array.Empty<Cluster2>();
+            Clusters = clusters ?? Array.Empty<EndpointCluster>();
             FlattenedEndpoints = flattenedEndpoints ?? Array.Empty<EndpointInfo>();
             ManhattanThresholdFt = manhattanThresholdFt;
         }
 
-        public IReadOnlyList<Cluster2> Clusters { get; }
+        public IReadOnlyList<EndpointCluster> Clusters { get; }
 
         public IReadOnlyList<EndpointInfo> FlattenedEndpoints { get; }
 
@@ -2057,14 +2057,14 @@ public partial class ConduitBuilder
     private sealed class ClusterSet
     {
         public ClusterSet(
-            IReadOnlyList<Cluster2>? clusters,
+            IReadOnlyList<EndpointCluster>? clusters,
             IReadOnlyList<EndpointInfo>? flattenedEndpoints)
         {
-            Clusters = clusters ?? Array.Empty<Cluster2>();
+            Clusters = clusters ?? Array.Empty<EndpointCluster>();
             FlattenedEndpoints = flattenedEndpoints ?? Array.Empty<EndpointInfo>();
         }
 
-        public IReadOnlyList<Cluster2> Clusters { get; }
+        public IReadOnlyList<EndpointCluster> Clusters { get; }
 
         public IReadOnlyList<EndpointInfo> FlattenedEndpoints { get; }
     }

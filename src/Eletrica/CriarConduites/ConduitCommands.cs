@@ -24,9 +24,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 throw new InvalidOperationException(StringCipher.DecryptString(Module.blw.ilh, Module.dh.dux, Module.dg.duv));
             }
 
-            // Any instance for which dkc returns non-null is accepted. Everything else is logged
-            // with its id, category and family, and then rejected.
-            if (dkc(instance) != null)
+            // Any instance for which FindFreeConnector returns non-null is accepted. Everything else
+            // is logged with its id, category and family, and then rejected.
+            if (FindFreeConnector(instance) != null)
                 return;
             long elementId = ElementIdConverter.GetIdValue(instance.Id);
             // The fallbacks keep the log line readable when the category or symbol is missing.
@@ -85,7 +85,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
         public static IList<Element> PickMultipleElements(UIDocument uiDocument) =>
             uiDocument.Selection.PickObjects(ObjectType.Element, new ConnectorSelectionFilter(), StringCipher.DecryptString(Module.PayloadBlock082.Data, Module.dh.dux, Module.dg.duv))
-                .Select(reference => uiDocument.Document.GetElement(reference)).Where(element => dkc(element) != null).ToList();
+                .Select(reference => uiDocument.Document.GetElement(reference)).Where(element => FindFreeConnector(element) != null).ToList();
 
         public static IList<Element> GetElementsInPickedSpace(UIDocument uiDocument, Document document)
         {
@@ -95,8 +95,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
             // throw.
             if (space != null)
                 return GetFamilyInstancesInSpace(document, space);
-            IList<Element> empty = new List<Element>();
-            return empty;
+            return new List<Element>();
         }
 
         public static IList<Element> GetElementsInPickedSpaces(UIDocument uiDocument, Document document) =>
@@ -114,7 +113,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 .Where(instance => instance.get_Parameter(BuiltInParameter.ROOM_ELEMENT_ID)?.AsInteger() == space.Id.IntegerValue).Cast<Element>().ToList();
     }
 
-    public class ConduitBuilder2
+    public class ConduitRoutingManager
     {
         private readonly Document _document;
 
@@ -146,7 +145,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
         public string LastRunStatusMessage { get; private set; }
 
-        public ConduitBuilder2(Document document)
+        public ConduitRoutingManager(Document document)
         {
             _document = document;
             // Levels are sorted highest first so that GetLevelAtElevation can take the first match
@@ -261,8 +260,8 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         {
             // The first result's connectors go straight to the ceiling. The second is the tray
             // data that gets clustered by axis below.
-            var (dataClusters, trayData) = ConnectorClustering.SplitConnectorsByElevation(elements, GetLevelAtElevation, _elevationThreshold);
-            var (directConnectors, verticalClusters) = (dataClusters, ConnectorClustering.ClusterByAxisProximity(trayData, _axisTolerance));
+            var (directConnectors, trayData) = ConnectorClustering.SplitConnectorsByElevation(elements, GetLevelAtElevation, _elevationThreshold);
+            var verticalClusters = ConnectorClustering.ClusterByAxisProximity(trayData, _axisTolerance);
 
             var allTrayCables = new List<(Element element, Connector connector)>();
             var planTrayConduits = new List<Conduit>();
@@ -438,7 +437,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         public AllowedBends MostRestrictiveAngle { get; set; }
     }
 
-    public class LegacyConduitOptions
+    public class SavedConduitOptions
     {
         public string BuilderMode { get; set; }
 

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using ElviRel.Comandos.Eletrica.CriarConduites.Routing;
 using ElviRel.Utils;
 
 namespace ElviRel.Comandos.Eletrica.CriarConduites;
@@ -67,8 +68,8 @@ public static class ConduitHelper
     }
     public static void ConnectToNearestConnector(Conduit source,Element? destinationElement)
     {
-        var cmDest=source.ConnectorManager;if(cmDest is null)return;
-        var unused=cmDest.UnusedConnectors;if(unused is null)return;
+        var cmSource=source.ConnectorManager;if(cmSource is null)return;
+        var unused=cmSource.UnusedConnectors;if(unused is null)return;
         var unusedConns=unused.Cast<Autodesk.Revit.DB.Connector>().ToList();if(unusedConns.Count==0)return;
         long destId=destinationElement?.Id is not null?ElementIdConverter.GetIdValue(destinationElement.Id):long.MinValue;
         long sourceElementId=source?.Id is not null?ElementIdConverter.GetIdValue(source.Id):long.MinValue;
@@ -101,7 +102,7 @@ public static class ConduitHelper
                             // The absolute value accepts axes pointing either way; 0.95 allows
                             // roughly 18 degrees of misalignment.
                             double dot=Math.Abs(fromDir.Normalize().DotProduct(toDir.Normalize()));
-                            return dot>=0.95;
+                            return dot>=RoutingThresholds.DestinationAxisAlignmentDotThreshold;
                         }
                         catch { return false; }
                     });

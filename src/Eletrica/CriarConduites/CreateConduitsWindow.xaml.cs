@@ -68,13 +68,13 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
             // The handler calls back into this window; UpdateStatus and SetBusy marshal to the UI
             // thread through Dispatcher.Invoke, so the handler may call them from any thread.
-            m_handler.UpdateStatusAction = new Action<string, string>(UpdateStatus);
-            m_handler.SetBusyCallback = new Action<bool>(SetBusy);
-            m_handler.SaveSettingsCallback = new Action(CaptureSettings);
+            m_handler.UpdateStatusAction = UpdateStatus;
+            m_handler.SetBusyCallback = SetBusy;
+            m_handler.SaveSettingsCallback = CaptureSettings;
 
             // The config path is static and set once per process, next to the add-in assembly, or
             // the app base directory when the location has no directory part.
-            if (string.IsNullOrEmpty((configDirectory)))
+            if (string.IsNullOrEmpty(configDirectory))
             {
                 configDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? AppDomain.CurrentDomain.BaseDirectory;
             }
@@ -286,7 +286,7 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 var json = System.IO.File.ReadAllText(path);
                 // Property names are matched case-insensitively; a missing file or a null result
                 // leaves the in-memory settings unchanged.
-                var config = System.Text.Json.JsonSerializer.Deserialize<LegacyConduitOptions>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                var config = System.Text.Json.JsonSerializer.Deserialize<SavedConduitOptions>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (config is null) return;
 
                 lock (settingsLock)
@@ -306,9 +306,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
 
                 ElviRel.Utils.Logger.Info(StringCipher.DecryptString(Module.PayloadBlock232.Data, Module.dh.dux, Module.dg.duv) + path + StringCipher.DecryptString(Module.PayloadBlock242.Data, Module.dh.dux, Module.dg.duv));
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
-                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock252.Data, Module.dh.dux, Module.dg.duv) + arg.Message);
+                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock252.Data, Module.dh.dux, Module.dg.duv) + ex.Message);
             }
         }
 
@@ -316,10 +316,10 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
         {
             try
             {
-                LegacyConduitOptions config;
+                SavedConduitOptions config;
                 lock (settingsLock)
                 {
-                    config = new LegacyConduitOptions
+                    config = new SavedConduitOptions
                     {
                         BuilderMode = savedBuilderMode.ToString(),
                         CeilingTypeName = savedCeilingTypeName,
@@ -334,9 +334,9 @@ namespace ElviRel.Comandos.Eletrica.CriarConduites
                 string json = System.Text.Json.JsonSerializer.Serialize(config, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
                 System.IO.File.WriteAllText(System.IO.Path.Combine(configDirectory, ConfigFileName), json);
             }
-            catch (Exception arg)
+            catch (Exception ex)
             {
-                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock272.Data, Module.dh.dux, Module.dg.duv) + arg.Message);
+                ElviRel.Utils.Logger.Warn(StringCipher.DecryptString(Module.PayloadBlock272.Data, Module.dh.dux, Module.dg.duv) + ex.Message);
             }
         }
 
